@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Talvidor.App.Settings;
 
 /// <summary>Well-known per-user data locations under %LOCALAPPDATA%\TALVIDOR.</summary>
