@@ -16,7 +16,6 @@ using Talvidor.App.Settings;
 using Talvidor.App.Shell;
 using Talvidor.App.Updates;
 using Talvidor.App.Actions;
-using Talvidor.App.Optimization;
 
 namespace Talvidor.App;
 
@@ -161,7 +160,7 @@ public partial class App : Application
                 // handoff; otherwise a save-rejected update could be overwritten by a timer launch.
                 UserLifecycleRegistration.PauseWatchdog(TimeSpan.FromMinutes(5));
                 // Maintenance-only runs do not restart; a normal run restarts into the tray.
-                manager.WaitExitThenApplyUpdates(asset, silent: true, restart: !_maintenanceOnly, restartArgs: ["--tray"]);
+                manager.WaitExitThenApplyUpdates(asset, silent: true, restart: !_maintenanceOnly, restartArgs: [LifecycleTaskPolicy.WatchdogArgument]);
                 _updateLease = lease;
                 QuitCore();
                 return true;
@@ -240,7 +239,7 @@ public partial class App : Application
 
         // Tray and maintenance launches take the quiet path, so a background start never brings an
         // existing window forward.
-        _singleInstance = e.Args.Contains("--tray") || e.Args.Contains(Program.MaintenanceArgument)
+        _singleInstance = e.Args.Contains(LifecycleTaskPolicy.WatchdogArgument) || e.Args.Contains(Program.MaintenanceArgument)
             ? SingleInstance.TryAcquireQuietly()
             : SingleInstance.TryAcquire();
         if (_singleInstance is null)
@@ -443,7 +442,7 @@ public partial class App : Application
             // The automatic background scan runs only after the user has finished a first scan,
             // and never on top of one already running.
             if (Settings.FirstScanCompleted && !Services.Scan.IsRunning)
-                await Services.Scan.RunAsync(userInitiated: false);
+                await Services.Scan.RunAsync(paced: false);
         }
         catch (Exception exception)
         {

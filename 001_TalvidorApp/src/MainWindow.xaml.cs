@@ -86,6 +86,19 @@ public partial class MainWindow : Window
         _workspace.RunAutomatic(dnsOnly);
     }
 
+    /// <summary>
+    /// Modal confirmation owned by the main window: "Apply <paramref name="title"/>?". True means
+    /// go ahead; false or null leaves the change unapplied.
+    /// </summary>
+    internal static bool? PromptOptimization(string title)
+    {
+        var text = $"Apply {title}?\n\nThe original values are saved so the change can be restored in Activity.";
+        var answer = App.Current.Window is { IsVisible: true } owner
+            ? MessageBox.Show(owner, text, "TALVIDOR", MessageBoxButton.YesNo, MessageBoxImage.Question)
+            : MessageBox.Show(text, "TALVIDOR", MessageBoxButton.YesNo, MessageBoxImage.Question);
+        return answer switch { MessageBoxResult.Yes => true, MessageBoxResult.No => false, _ => null };
+    }
+
     private void OnSectionChecked(object sender, RoutedEventArgs e)
     {
         // Checked can fire during InitializeComponent, before _workspace is assigned.

@@ -4,7 +4,6 @@ using Velopack;
 using Talvidor.Lifecycle;
 using Talvidor.App.Settings;
 using Talvidor.App.Updates;
-using Talvidor.App.Optimization;
 using Talvidor.App.Shell;
 using Talvidor.App.Monitoring;
 
@@ -12,7 +11,7 @@ namespace Talvidor.App;
 
 internal static class Program
 {
-    internal const string MaintenanceArgument = "--background-maintenance";
+    internal const string MaintenanceArgument = LifecycleTaskPolicy.MaintenanceArgument;
     internal static InstallationUpdateLock? InstallationLock { get; private set; }
 
     [STAThread]
@@ -25,6 +24,11 @@ internal static class Program
             .OnAfterUpdateFastCallback(_ => LifecycleHooks.Register(firstInstall: false))
             .OnBeforeUninstallFastCallback(_ => LifecycleHooks.Remove())
             .Run();
+
+        // While an update hand-off holds the watchdog paused, a sign-in or maintenance launch ends
+        // quietly, so a timer launch cannot overwrite the pending update.
+        if ((args.Contains(LifecycleTaskPolicy.WatchdogArgument) || args.Contains(MaintenanceArgument))
+            && UserLifecycleRegistration.IsWatchdogPaused()) return 0;
 
         if (LifecycleHooks.IsInstalled)
         {

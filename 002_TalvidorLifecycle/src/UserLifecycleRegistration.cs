@@ -112,6 +112,17 @@ public static class UserLifecycleRegistration
             RegistryValueKind.QWord);
     }
 
+    /// <summary>
+    /// True while a pause written by PauseWatchdog is running; a stored end beyond MaximumPause
+    /// from now does not count.
+    /// </summary>
+    public static bool IsWatchdogPaused()
+    {
+        using var key = Registry.CurrentUser.OpenSubKey(LifecycleTaskPolicy.PauseKey);
+        return key?.GetValue(LifecycleTaskPolicy.PauseValue) is long ticks &&
+               LifecycleTaskPolicy.IsPaused(ticks, DateTimeOffset.UtcNow);
+    }
+
     public static void ClearWatchdogPause()
     {
         using var key = Registry.CurrentUser.OpenSubKey(@"Software\TALVIDOR\Lifecycle", writable: true);

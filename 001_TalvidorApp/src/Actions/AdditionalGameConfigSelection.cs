@@ -64,7 +64,7 @@ internal static class AdditionalGameConfigSelection
         {
             "cs2" => SteamVideoConfigSelection.Resolve(),
             "dota-2" => DotaVideoConfigSelection.Resolve(),
-            "halo-infinite" => LastGamesConfigSelection.Resolve(game),
+            "halo-infinite" => FinalTitlesConfigSelection.Resolve(game),
             "apex-legends" or "overwatch" => FinalTitlesConfigSelection.Resolve(game),
             _ => Resolve(game, CurrentRoot(game))
         };
@@ -102,7 +102,7 @@ internal static class AdditionalGameConfigSelection
 
         if (game == "halo-infinite")
         {
-            return LastGamesConfigSelection.Resolve(game, trustedRoot);
+            return FinalTitlesConfigSelection.Resolve(game, trustedRoot);
         }
 
         if (game is "apex-legends" or "overwatch")

@@ -266,7 +266,7 @@ internal sealed class ExactGameConfigSetting : IOptimizationSetting
             throw new InvalidOperationException("The game configuration changed before the write. Its contents were kept.");
         try
         {
-            _store.Replace(before.File, Convert.FromBase64String(desired.File!.Bytes));
+            _store.Replace(before.File!, Convert.FromBase64String(desired.File!.Bytes));
             if (Read() != Serialize(desired))
                 throw new InvalidOperationException("The exact game configuration could not be verified.");
         }
@@ -284,7 +284,7 @@ internal sealed class ExactGameConfigSetting : IOptimizationSetting
                     // The game could have started while the failed write was handled, so the stop
                     // check is repeated before the revert.
                     _store.EnsureStopped();
-                    _store.Replace(current, Convert.FromBase64String(before.File!.Bytes));
+                    _store.Replace(current!, Convert.FromBase64String(before.File!.Bytes));
                     if (Read() != expected)
                         throw new IOException("Exact original-state verification failed.");
                 }

@@ -8,18 +8,20 @@ internal static class FinalTitlesConfigSelection
 {
     internal const string ApexRelativePath = "Respawn/Apex/local/videoconfig.txt";
     internal const string OverwatchRelativePath = "Overwatch/Settings/Settings_v0.ini";
+    internal const string HaloRelativePath = "HaloInfinite/Settings/SpecControlSettings.json";
     // Reparse point, offline, recall-on-open, pinned, unpinned and recall-on-data-access.
     private const FileAttributes Unsupported = FileAttributes.ReparsePoint | FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x80000 | (FileAttributes)0x100000 | (FileAttributes)0x400000;
 
     /// <summary>
-    /// Apex uses Saved Games and Overwatch uses Documents; any other title is rejected.
+    /// Apex uses Saved Games, Overwatch uses Documents and Halo Infinite uses Local AppData; any
+    /// other title is rejected.
     /// </summary>
     internal static GameConfigCandidate Resolve(string game)
-        => Resolve(game, game switch { "apex-legends" => WindowsSavedGamesFolder.Resolve(), "overwatch" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), _ => throw new InvalidDataException("This title has no supported configuration location.") });
+        => Resolve(game, game switch { "apex-legends" => WindowsSavedGamesFolder.Resolve(), "overwatch" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "halo-infinite" => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), _ => throw new InvalidDataException("This title has no supported configuration location.") });
 
     internal static GameConfigCandidate Resolve(string game, string trustedRoot)
     {
-        string relative = game switch { "apex-legends" => ApexRelativePath, "overwatch" => OverwatchRelativePath, _ => throw new InvalidDataException("This title has no supported configuration location.") };
+        string relative = game switch { "apex-legends" => ApexRelativePath, "overwatch" => OverwatchRelativePath, "halo-infinite" => HaloRelativePath, _ => throw new InvalidDataException("This title has no supported configuration location.") };
         // Rejects UNC and other non-local roots, dot segments and lengths near the Windows path
         // limit before anything is resolved.
         if (string.IsNullOrWhiteSpace(trustedRoot) || trustedRoot.Length > 32_760 || !Path.IsPathFullyQualified(trustedRoot) || trustedRoot.StartsWith(@"\\", StringComparison.Ordinal) || trustedRoot.Split('\\', '/').Any(part => part is "." or ".."))

@@ -250,7 +250,7 @@ internal static class GameConfigDotaVideo
 
     private static InvalidDataException Unsupported() => new("This Dota video settings file or recipe has an unsupported or ambiguous shape. Existing files were kept.");
 
-    private sealed class Reader(string text)
+    internal sealed class Reader(string text)
     {
         private int index;
 

@@ -13,7 +13,7 @@ internal static class GameConfigApexVideo
     /// Every recipe that is not exactly one edit of the owned key, within three allowed values
     /// including 0.6, 0.8 and 1, is rejected rather than partially applied.
     /// </summary>
-    internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string?[] values, bool allowGlobalSection)
+    internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
         if (original.Length > 2 * 1024 * 1024 || allowGlobalSection || edits.Count != 1 || requiredValues?.Count > 0 || edits[0] is not { Section: Root, Key: OwnedKey } owned || !Allowed(owned.Value) || owned.AllowedValues is not { Length: 3 } allowed || !allowed.Contains(Original) || !allowed.Contains(Balanced) || !allowed.Contains(Reference)) throw Unsupported();

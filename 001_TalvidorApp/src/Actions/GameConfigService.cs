@@ -1,7 +1,5 @@
 using System.IO;
 
-using Talvidor.Domain.Resources;
-
 namespace Talvidor.App.Actions;
 
 /// <summary>
@@ -273,4 +271,4 @@ internal static class GameConfigSelection
 internal sealed record GameConfigFileState(string Identity, string Bytes);
 
 internal sealed record GameConfigSnapshot(int Version, string Resource,
-    string User, string Location, GameConfigFileState File, string Binding);
+    string User, string Location, GameConfigFileState? File, string? Binding);

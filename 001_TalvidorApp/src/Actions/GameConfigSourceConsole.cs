@@ -34,7 +34,7 @@ internal static class GameConfigSourceConsole
     internal static byte[] Transform(
         byte[] original,
         IReadOnlyList<GameConfigEdit> edits,
-        IReadOnlyList<GameConfigEdit> requiredValues,
+        IReadOnlyList<GameConfigEdit>? requiredValues,
         out string[] values,
         bool allowGlobalSection)
     {

@@ -1,5 +1,3 @@
-using Talvidor.App.Rollback;
-
 namespace Talvidor.App.Actions;
 
 /// <summary>Reversible per-user Windows Game Mode transition with both retained endpoints.</summary>

@@ -31,7 +31,7 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
         // discarded when the session is destroyed.
         if (s.Read() != expected) throw new InvalidOperationException("NVIDIA profile changed before target preparation.");
         using var b = Buffer(SettingSize);
-        Marshal.WriteInt32(b.DangerousGetHandle(), SettingIdOffset, 0x10F9DC81);
+        Marshal.WriteInt32(b.DangerousGetHandle(), SettingIdOffset, unchecked((int)NvidiaDrsSetting.SettingId));
         Marshal.WriteInt32(b.DangerousGetHandle(), CurrentValueOffset, unchecked((int)value));
         Check(s.Api.SetSetting(s.Handle, s.Profile, b.DangerousGetHandle()), "prepare power-management target in an unsaved session");
         var current = s.Read();
@@ -51,7 +51,7 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
         // The count is passed in as capacity and overwritten with the driver's count; reads are
         // still clamped to 100 entries below.
         uint availableCount = 100;
-        int availableStatus = s.Api.AvailableValues(0x10F9DC81, ref availableCount, available.DangerousGetHandle());
+        int availableStatus = s.Api.AvailableValues(NvidiaDrsSetting.SettingId, ref availableCount, available.DangerousGetHandle());
         int globalStatus = s.Api.CurrentGlobal(s.Handle, out var global);
         return new
         {
@@ -71,7 +71,7 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             using var name = Buffer(ProfileSize);
             int profileStatus = s.Api.ProfileInfo(s.Handle, profile, name.DangerousGetHandle());
             using var setting = Buffer(SettingSize);
-            int settingStatus = s.Api.GetSetting(s.Handle, profile, 0x10F9DC81, setting.DangerousGetHandle());
+            int settingStatus = s.Api.GetSetting(s.Handle, profile, NvidiaDrsSetting.SettingId, setting.DangerousGetHandle());
             var ptr = setting.DangerousGetHandle();
             return new
             {
@@ -113,11 +113,11 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
         if (desired.Exists && desired.Location == 0 && !desired.CurrentPredefined)
         {
             using var b = Buffer(SettingSize);
-            Marshal.WriteInt32(b.DangerousGetHandle(), SettingIdOffset, 0x10F9DC81);
+            Marshal.WriteInt32(b.DangerousGetHandle(), SettingIdOffset, unchecked((int)NvidiaDrsSetting.SettingId));
             Marshal.WriteInt32(b.DangerousGetHandle(), CurrentValueOffset, unchecked((int)desired.CurrentValue));
             Check(session.Api.SetSetting(session.Handle, session.Profile, b.DangerousGetHandle()), "set power management");
         }
-        else Check(session.Api.DeleteSetting(session.Handle, session.Profile, 0x10F9DC81), "remove power-management override");
+        else Check(session.Api.DeleteSetting(session.Handle, session.Profile, NvidiaDrsSetting.SettingId), "remove power-management override");
         // Nothing reaches the driver store until Save succeeds; a failed set or delete leaves the
         // stored settings untouched.
         Check(session.Api.Save(session.Handle), "save power management");
@@ -209,10 +209,10 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             var profileName = Marshal.PtrToStringUni(name.DangerousGetHandle() + 4, 2048)?.TrimEnd('\0') ?? "";
             uint profileLocation = unchecked((uint)Marshal.ReadInt32(name.DangerousGetHandle(), 4104));
             using var setting = Buffer(SettingSize);
-            int status = Api.GetSetting(Handle, Profile, 0x10F9DC81, setting.DangerousGetHandle());
+            int status = Api.GetSetting(Handle, Profile, NvidiaDrsSetting.SettingId, setting.DangerousGetHandle());
             // Status -160 is treated as an absent setting and yields a placeholder with Exists
             // false and location 3 instead of throwing.
-            if (status == -160) return new(profileName, profileLocation, 0x10F9DC81, 0, 3, true, false, null, 0, false);
+            if (status == -160) return new(profileName, profileLocation, NvidiaDrsSetting.SettingId, 0, 3, true, false, null, 0, false);
             Check(status, "read power management");
             var ptr = setting.DangerousGetHandle();
             // The offset equal to ProfileSize, 4116, is reused here as a field position inside the

@@ -20,7 +20,7 @@ public sealed record NetworkOptimizationAssessment(
     /// The serialized state read at assessment time, kept so a later apply can compare it against
     /// what it reads then.
     /// </summary>
-    internal string ExpectedSnapshot { get; init; }
+    internal string ExpectedSnapshot { get; init; } = "";
 }
 
 public static class NetworkOptimizationCatalog
@@ -120,7 +120,7 @@ public static class NetworkOptimizationCatalog
 
         // The setting gets HardwareInventory.Read as a delegate rather than this snapshot, so each
         // later call can read current state.
-        return new NetworkAdvancedPropertySetting(matches[0], HardwareInventory.Read, new NativeNetworkRegistryStore());
+        return new NetworkAdvancedPropertySetting(matches[0], HardwareInventory.Read, new NativeNetworkRegistryStore(), elevate: true);
     }
 
     internal static IOptimizationSetting Resolve(string key) => Create(key);

@@ -9,7 +9,8 @@ internal interface IGameConfigFileStore
 {
     string ResourceIdentity { get; }
     string UserIdentity { get; }
-    GameConfigFileState Read();
+    /// <summary>Null when the game has not created the file yet.</summary>
+    GameConfigFileState? Read();
     void EnsureStopped();
     /// <summary>
     /// The expected state lets the store refuse the replace if the file changed since Read.
@@ -31,7 +32,7 @@ internal interface IUserRegistryStore
 {
     string UserSid { get; }
     bool KeyExists(string path);
-    RawRegistryValue Read(string path, string name);
+    RawRegistryValue? Read(string path, string name);
     void Set(string path, string name, RawRegistryValue value);
     void DeleteValue(string path, string name);
     string[] ValueNames(string path);
@@ -41,7 +42,7 @@ internal interface IUserRegistryStore
 
 internal interface INetworkRegistryStore
 {
-    RawRegistryValue Read(Monitoring.NetworkAdapterCapability adapter);
+    RawRegistryValue? Read(Monitoring.NetworkAdapterCapability adapter);
     void Write(Monitoring.NetworkAdapterCapability adapter, RawRegistryValue expected, RawRegistryValue value);
 }
 

@@ -5,7 +5,7 @@ namespace Talvidor.App.Actions;
 public sealed record OptimizationStatus(OptimizationPhase Phase, int Count, int VerifiedChanges,
     IReadOnlyList<Recommendation> Pending, IReadOnlyList<Recommendation> Optional)
 {
-    public bool IsGreen => Phase is OptimizationPhase.Optimized or OptimizationPhase.FullyOptimized;
+    public bool IsGreen => Phase is OptimizationPhase.Optimized or OptimizationPhase.Ready;
 }
 
 public static class OptimizationStatusRules
@@ -40,6 +40,6 @@ public static class OptimizationStatusRules
         if (optimized) return new(OptimizationPhase.Optimized, 0, verified, required, optional);
         // Optional items only surface as improvements when nothing has been optimized yet.
         if (optional.Count > 0) return new(OptimizationPhase.Improvements, optional.Count, verified, required, optional);
-        return new(scan.ChecksPassed ? OptimizationPhase.FullyOptimized : OptimizationPhase.PerformanceSupported, 0, verified, required, optional);
+        return new(OptimizationPhase.Ready, 0, verified, required, optional);
     }
 }

@@ -119,6 +119,34 @@ public sealed class Optimizer
         return engine.Apply(setting, target, expected);
     }
 
+    /// <summary>
+    /// Reviews every catalog preference from its live state. Each row carries the snapshot it was
+    /// read from, so ApplyCatalogAsync can refuse a preference that changed after review.
+    /// </summary>
+    public IReadOnlyList<SystemOptimizationAssessment> AssessCatalog()
+    {
+        var history = History();
+        return SystemOptimizationCatalog.Entries.Select(entry =>
+        {
+            var definition = entry.Definition;
+            bool active = history.Any(c => c.Key == "catalog:" + definition.Id && c.CanRestore);
+            try
+            {
+                var setting = SystemOptimizationCatalog.Create(definition.Id);
+                var snapshot = setting.Read();
+                var unsupported = SystemOptimizationCatalog.UnsupportedReason(entry, setting.Parse(snapshot));
+                var desired = setting.IsDesired(snapshot);
+                return new SystemOptimizationAssessment(definition, unsupported is null, setting.Describe(snapshot), desired, active,
+                    unsupported ?? (desired ? "The requested preference is already set." : "The exact current value will be saved before applying."))
+                { ExpectedSnapshot = snapshot };
+            }
+            catch (Exception ex) when (OptimizationEngine.Recoverable(ex))
+            {
+                return new SystemOptimizationAssessment(definition, false, "Unavailable", false, active, ex.Message);
+            }
+        }).ToArray();
+    }
+
     public bool IsRunning => Volatile.Read(ref _running) != 0;
 
     internal IDisposable? TryAcquireMaintenanceLease()
@@ -277,7 +305,14 @@ public sealed class Optimizer
                         else Setting(recording, "0");
                     });
                 if (Has(RecommendationKind.PowerPlan))
-                    Try("Power settings", () => Setting(new PowerSetting(), "high-performance"));
+                    Try("Power settings", () =>
+                    {
+                        // Only an already available High performance plan is selected, and the
+                        // automatic run selects it only on confirmed AC power.
+                        if (!HasHighPerformance()) Add(new("Power settings", "Kept", "The High performance plan is not available. The current plan was kept."));
+                        else if (automatic && !PowerSetting.OnAcPower) Add(new("Power settings", "Kept", "Automatic selection requires AC power. The current plan was kept."));
+                        else Setting(new PowerSetting(), PowerPlanInfo.HighPerformance.ToString());
+                    });
 
                 if (Has(RecommendationKind.StartupApps))
                     Try("Startup apps", () =>
@@ -395,7 +430,7 @@ public sealed class Optimizer
         // the number of names.
         foreach (var name in names)
             await Task.WhenAll(rows.Select(async row => row.Samples.Add(
-                await DnsProbe.LookupAsync(row.Resolver.Primary, name, TimeSpan.FromSeconds(1.5), allowPrivate: true) ?? double.NaN)));
+                await DnsProbe.LookupAsync(row.Resolver.Primary, name, TimeSpan.FromSeconds(1.5)) ?? double.NaN)));
 
         // A public resolver only wins if policy judges it a material improvement over the current
         // one. Among those, the lowest median wins.
@@ -406,7 +441,7 @@ public sealed class Optimizer
             return new("DNS", "Kept", $"Current DNS kept ({currentRow.Succeeded}/6 replies, median {currentRow.MedianText} ms). No reliable material improvement measured. IPv6 unchanged.");
         // The candidate's secondary must answer too, so a pair that cannot fail over is never
         // written.
-        if (best.Resolver.Secondary is null || await DnsProbe.LookupAsync(best.Resolver.Secondary, "www.microsoft.com", TimeSpan.FromSeconds(2), allowPrivate: true) is null)
+        if (best.Resolver.Secondary is null || await DnsProbe.LookupAsync(best.Resolver.Secondary, "www.microsoft.com", TimeSpan.FromSeconds(2)) is null)
             return new("DNS", "Kept", "The candidate's backup resolver did not answer. Current DNS kept.");
 
         // The network is read again after probing. A different active adapter or an unsupported
@@ -488,7 +523,7 @@ public sealed class Optimizer
         {
             // The NVIDIA row carries its read snapshot, so a later apply can confirm nothing
             // changed in between.
-            var nvidia = NvidiaDrsSetting.CreateNative(includeSound: true);
+            var nvidia = NvidiaDrsSetting.CreateNative();
             var results = new List<HardwareOptimizationAssessment>();
             try
             {
@@ -605,7 +640,7 @@ public sealed class Optimizer
 
     internal static IOptimizationSetting ResolveHardware(string key) => key switch
     {
-        "gpu:nvidia:base-profile:preferred-pstate" => NvidiaDrsSetting.CreateNative(includeSound: true),
+        "gpu:nvidia:base-profile:preferred-pstate" => NvidiaDrsSetting.CreateNative(),
         _ when key.StartsWith("network:interrupt-moderation:", StringComparison.Ordinal) => NetworkOptimizationCatalog.Create(key),
         _ when key.StartsWith("network:wifi-power-ac:", StringComparison.Ordinal) => WifiPowerOptimizationCatalog.Create(key),
         _ => throw new InvalidDataException("Unsupported hardware action. Original information has been kept.")

@@ -12,4 +12,4 @@ internal sealed record GameConfigLocation(string Directory, string RelativeFile,
 /// <summary>
 /// AccountName is carried with the paths of each candidate file.
 /// </summary>
-internal sealed record GameConfigCandidate(string TrustedRoot, string RelativePath, string FullPath, string AccountName);
+internal sealed record GameConfigCandidate(string TrustedRoot, string RelativePath, string FullPath, string? AccountName = null);

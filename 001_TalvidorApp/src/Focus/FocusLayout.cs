@@ -133,7 +133,7 @@ internal static class FocusLayout
         return grid;
     }
 
-    internal static UIElement Table(IEnumerable<UIElement> rows, double rowHeight = 70)
+    internal static FrameworkElement Table(IEnumerable<UIElement> rows, double rowHeight = 70)
     {
         var stack = new StackPanel();
         foreach (var row in rows)

@@ -87,8 +87,9 @@ internal static class FocusUI
 		grid.RowDefinitions.Add(new() { Height = new(18) }); grid.RowDefinitions.Add(new() { Height = new(44) }); grid.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
 		var header = Row(Label(label), Text(hardware ?? "", 10, Muted), 18);
 		var value = Bound(source, property, 34, null, unit.Length > 0 ? "{0}" + unit : null);
-		// Percent metrics are pinned to a 0–100 scale; every other unit passes NaN as the maximum.
-		var chart = new SparkChart { Series = series, Maximum = unit == "%" ? 100 : double.NaN, MinimumScale = 1, Stroke = Lime, Margin = new(0,4,0,2) };
+		// Percent metrics are pinned to a 0–100 scale; every other unit takes a nice maximum, at least 1,
+		// over the samples held when the plate is built.
+		var chart = new FocusSparkline { Series = series, Maximum = unit == "%" ? 100 : ChartGeometry.NiceMaximum(series.Tail(series.Count).Where(double.IsFinite).DefaultIfEmpty(0).Max(), 1), Unit = unit, Margin = new(0,4,0,2) };
 		Grid.SetRow(value, 1); Grid.SetRow(chart, 2); grid.Children.Add(header); grid.Children.Add(value); grid.Children.Add(chart);
 		return Card(grid, 16);
 	}

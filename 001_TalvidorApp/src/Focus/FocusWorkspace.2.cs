@@ -141,10 +141,10 @@ internal sealed partial class FocusWorkspace : UserControl
             // IsEnabled follows CanSelect, so the check handlers below only fire for entries the
             // user is allowed to toggle.
             CheckBox box = new() { Style = (Style)FindResource("FocusCheck"), IsChecked = captured.IsSelected, IsEnabled = captured.CanSelect };
-            // The handlers update only the label text. The selection itself is read later by
-            // UpdateStartupSelection and ApplyStartupSelections.
-            box.Checked += (_, _) => changeText.Text = captured.IsProtected ? "Keep" : "Disable at sign-in";
-            box.Unchecked += (_, _) => changeText.Text = "Keep";
+            // The handlers write the selection into the entry, which the run reads, then update the
+            // label and the selection summary.
+            box.Checked += (_, _) => { captured.IsSelected = true; changeText.Text = captured.IsProtected ? "Keep" : "Disable at sign-in"; UpdateStartupSelection(); };
+            box.Unchecked += (_, _) => { captured.IsSelected = false; changeText.Text = "Keep"; UpdateStartupSelection(); };
             rows.Add(FocusLayout.Cells([72, 75, -1, 210, 230],
                 box,
                 StartupIcon(captured),
@@ -162,6 +162,7 @@ internal sealed partial class FocusWorkspace : UserControl
 
         // Runs after every row and the footer controls exist, so the selection count and the apply
         // button state reflect the initial check states.
+        (_startupEntries, _startupSelectionText, _startupCountText, _startupApply) = (entries, selected, count, apply);
         UpdateStartupSelection();
         return sp;
     }
@@ -382,7 +383,7 @@ internal sealed partial class FocusWorkspace : UserControl
         panel.AppendChild(image);
         // The column widths match the header cells, 54 for the icon (32 plus a 16 margin,
         // roughly), then the name and 425 and 266, so the values line up under their labels.
-        foreach ((string path, double width) in new[] { (nameof(ProcessRow.Name), 632.0), (nameof(ProcessRow.CpuText), 425.0), (nameof(ProcessRow.MemoryText), 266.0) })
+        foreach ((string path, double width) in new[] { (nameof(ProcessActivityRow.Name), 632.0), (nameof(ProcessActivityRow.CpuText), 425.0), (nameof(ProcessActivityRow.MemoryText), 266.0) })
         {
             FrameworkElementFactory text = new(typeof(TextBlock));
             text.SetBinding(TextBlock.TextProperty, new Binding(path));

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Talvidor.App.Actions;
-using Talvidor.App.Infrastructure;
 using Talvidor.App.Monitoring;
 using Talvidor.App.Settings;
 
@@ -13,78 +12,66 @@ namespace Talvidor.App.Focus;
 internal sealed partial class FocusWorkspace : UserControl
 {
     /// <summary>
-    /// Runs one focus pass: optional scan, pick a single recommendation when dnsOnly or only is
-    /// given, confirm unless automatic, then apply and turn the results into one summary message.
+    /// Runs one focus pass: pick the changes (the single DNS item when dnsOnly, only one kind when
+    /// only is given), confirm a single-kind manual run, then apply with progress, record the run,
+    /// rescan and end on the results page.
     /// </summary>
     private async Task Run(bool automatic, bool dnsOnly = false, RecommendationKind? only = null)
     {
-        // Re-entry guard; _busy is cleared only in finally, so every early return below still
-        // releases it.
-        if (_busy) return;
-        _busy = true;
-        LoadStorageReport();
-        Render();
+        // Re-entry guard; a running scan would replace the recommendations under the run, so it
+        // also returns.
+        if (_busy || _services.Scan.IsRunning || _services.Optimizer.IsRunning) return;
+        var selected = SelectRunChanges(_services.Scan.Result?.Recommendations ?? [], automatic, dnsOnly, only);
+        // A manual run with nothing selected does nothing; an automatic run leaves the choice to
+        // the optimizer.
+        if (!automatic && selected.Count == 0) return;
+        // Declining clears the selection so a later run cannot apply it silently.
+        if (!automatic && only is not null && MainWindow.PromptOptimization(selected[0].Title) != true)
+        {
+            foreach (var recommendation in selected) recommendation.IsSelected = false;
+            Render();
+            return;
+        }
+        // A DNS-only run is a manual run of the single DNS item, so the optimizer does not treat
+        // every other kind as selected.
+        var runAutomatic = automatic && !dnsOnly;
+        PrepareRunProgress(PlanChanges(_services.Scan.Result, selected, runAutomatic));
+        // Progress<T> posts reports to the UI thread later; the gate stops a late report from
+        // overwriting the final list.
+        var accepting = true;
         try
         {
-            if (!_services.Scan.IsRunning) await _services.Scan.RunAsync(false);
-            // Checked again after the await because the scan may still be running; then nothing is
-            // selected and the later check returns.
-            if (!_services.Scan.IsRunning)
+            IProgress<OptimizationResult> progress = new Progress<OptimizationResult>(result =>
             {
-                // For DNS the Check-tier card sorts first, with Key as tie-breaker. First() throws
-                // when neither DNS card is present.
-                var selected = dnsOnly
-                    ? _services.Scan.Scan.Recommendations.Where(r =>
-                            r.Key is "card.dns_cloudflare" or "card.dns_adguard").ToArray()
-                        .OrderByDescending(r => r.Impact == ImpactTier.Check).ThenBy(r => r.Key).First()
-                    : only is null
-                        ? null
-                        : _services.Scan.Scan.Recommendations.FirstOrDefault(r => r.Kind == only);
-                if (selected is not null)
-                {
-                    _selected = [selected.Kind];
-                    _dnsOnlyRun = dnsOnly;
-                    // Progress rows cover the whole step chain the engine may touch for these
-                    // kinds, not just the picked one.
-                    _progressKinds = selected.Kind is RecommendationKind.HighestPerformance or RecommendationKind.Defaults
-                        ? [RecommendationKind.RestoreBalanced, RecommendationKind.HighestPerformance, RecommendationKind.CleanRestartCpuDefault, RecommendationKind.Defaults]
-                        : selected.Kind == RecommendationKind.GameDirectX
-                            ? [RecommendationKind.BrowserGraphics, RecommendationKind.GameDirectX]
-                            : [selected.Kind];
-                    // Declining clears the selection so a later run cannot apply it silently.
-                    if (!automatic && MainWindow.PromptOptimization(selected.Title) != true) { _selected = []; return; }
-                }
-            }
-            if (_services.Scan.IsRunning || _services.Optimizer.IsRunning) return;
-            // A DNS run must resolve to exactly one DNS kind; anything else is reported through
-            // the scan instead of applying.
-            if (dnsOnly && (_selected.Count != 1 || _selected[0] is not
-                    (RecommendationKind.DnsCloudflare or RecommendationKind.DnsAdGuard)))
-            { _services.Scan.Scan.Fail("no_safe_action", "DNS is not one safe recommendation."); return; }
-            if (only == RecommendationKind.BrowserGraphics && _selected.Count != 1)
-            { _services.Scan.Scan.Fail("no_safe_action", "Browser graphics is not available."); return; }
-            _results = await _services.Optimizer.RunAsync(_selected, _services.Scan.Scan);
-            var engineMessage = _services.Optimizer.FailureMessage;
-            // Failed means the engine failed or any result did; mixed means at least one change
-            // also landed, which gets its own wording.
-            var failed = _services.Optimizer.State == OptimizationState.Failed || _results.Any(r => r.Failed);
-            var mixed = _results.Any(r => r.Failed) && _results.Any(r => r.Status is "Applied" or "Restored");
-            _message = failed && !mixed ? engineMessage ?? "Focus failed. No new risky changes were started."
-                : mixed ? "Some changes finished. You can keep them or undo like before."
-                : _selected.Count == 0 ? "Chosen checks are already clear. Nothing changed."
-                : "Done. Undo is available for every change.";
-            // A failure message that asks for a new scan triggers that rescan right away.
-            if (_message.Contains("Run a new scan", StringComparison.OrdinalIgnoreCase)) await _services.Scan.RunAsync(false);
-            App.Current.UpdateSettings(App.Current.Settings with { FirstScanCompleted = true, WelcomeCompleted = true });
-            Go("overview");
+                if (!accepting) return;
+                // Keyed by Title, the same titles PlanChanges gives the planned rows.
+                var index = _results.FindIndex(r => r.Title == result.Title);
+                if (index < 0) _results.Add(result);
+                else _results[index] = result;
+                if (_page == "progress") Render();
+            });
+            var results = await _services.Optimizer.RunAsync(runAutomatic, selected, progress);
+            accepting = false;
+            _results.Clear();
+            _results.AddRange(results);
+            // LastOptimizedAt is cleared when any action failed, so a partial run never counts as
+            // a completed optimization.
+            var failed = results.Any(r => r.Failed);
+            var settings = App.Current.Settings with { FirstScanCompleted = true, WelcomeCompleted = true, LastOptimizedAt = failed ? null : DateTimeOffset.Now };
+            if (settings != App.Current.Settings) App.Current.UpdateSettings(settings);
+            // A silent rescan refreshes the recommendations against the new state.
+            await _services.Scan.RunAsync(false);
         }
         catch (Exception exception) when (OptimizationEngine.Recoverable(exception))
         {
-            _services.Scan.Scan.Fail("game_running", exception.Message);
-            _message = exception.Message;
-            Go("overview");
+            _results.Add(new OptimizationResult("Optimizer", "Needs attention", exception.Message));
         }
-        finally { _busy = false; Render(); }
+        finally
+        {
+            accepting = false;
+            _busy = false;
+            Go("results");
+        }
     }
 
     /// <summary>
@@ -135,7 +122,7 @@ internal sealed partial class FocusWorkspace : UserControl
 
     internal void ShowWelcome() => Go("welcome");
 
-    internal static string aah(OptimizationCoverageCategory category) => category switch
+    internal static string CoverageCategoryTitle(OptimizationCoverageCategory category) => category switch
     {
         OptimizationCoverageCategory.Hardware => "Hardware",
         OptimizationCoverageCategory.Process => "Apps & processes",
@@ -146,9 +133,9 @@ internal sealed partial class FocusWorkspace : UserControl
     /// <summary>
     /// UpdateSettings returns an error text or null; null means the save succeeded.
     /// </summary>
-    private void aba(AppSettings value) { _message = App.Current.UpdateSettings(value) ?? "Preferences saved automatically"; Schedule(); }
+    private void SaveSettings(AppSettings value) { _message = App.Current.UpdateSettings(value) ?? "Preferences saved automatically"; Schedule(); }
 
-    private void abb(Canvas host, string title, string text, string icon, double y, bool value, Action<bool> set, bool enabled = true)
+    private void Toggle(Canvas host, string title, string text, string icon, double y, bool value, Action<bool> set, bool enabled = true)
     {
         FocusLayout.Glyph(host, icon, 28, y + 10, 35, enabled ? FocusUI.White : FocusUI.Muted);
         FocusLayout.Copy(host, title, 103, y, 233, 38, 20);

@@ -230,7 +230,7 @@ internal sealed partial class FocusWorkspace : UserControl
     {
         var canvas = FocusLayout.Surface();
         var main = FocusLayout.Plate(canvas, "system-main", 0, 0, 1031, 780); SectionHeading(main, "Optimize", "Choose what to improve.", "Supported changes for this PC.");
-        FocusLayout.At(main, OptimizationTabs(), 26, 170, 710, 50); FocusLayout.TextAction(main, "More preferences  ›", () => _window.Navigate(Section.Activity), 760, 171, 245, 41); FocusLayout.LineAt(main, 26, 217, 978);
+        FocusLayout.At(main, OptimizationTabs(), 26, 170, 710, 50); FocusLayout.TextAction(main, "More preferences  ›", () => Go("preferences"), 760, 171, 245, 41); FocusLayout.LineAt(main, 26, 217, 978);
         var recommendations = (_services.Scan.Result?.Recommendations ?? []).Where(r => !OptimizationStatusRules.IsOptional(r.Kind)).ToList();
         var summary = FocusLayout.Plate(main, "system-summary", 26, 238, 979, 55);
         FocusLayout.At(summary, FocusLayout.Status($"{recommendations.Count} recommended", FocusUI.Amber, true), 15, 10, 224, 34);
@@ -239,8 +239,7 @@ internal sealed partial class FocusWorkspace : UserControl
         var panel = FocusLayout.Plate(main, "system-table", 17, 311, 997, 264);
         FocusLayout.At(panel, FocusLayout.Cells([494, 154, -1], FocusUI.Label("Change"), FocusUI.Label("Current"), FocusUI.Label("Proposed")), 18, 10, 960, 34);
         FocusLayout.LineAt(panel, 18, 45, 960);
-        // Hardware choices are committed before the system recommendations are applied.
-        var apply = FocusUI.Button("Apply changes  →", () => { CommitHardware(); ApplySystemRecommendations(); }, true);
+        var apply = FocusUI.Button("Apply changes  →", ApplySystemRecommendations, true);
         var countText = FocusUI.Text("", 23, FocusUI.White, true);
         // Keeps the selected count and the apply button in step with the checkboxes. The button is
         // disabled while busy or when nothing is selected.
@@ -268,13 +267,13 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.At(panel, FocusLayout.Table(rows, 65), 18, 46, 960, 213);
         var optional = FocusLayout.Plate(main, "system-optional", 17, 591, 997, 177);
         FocusLayout.Eyebrow(optional, "Optional assessments", 18, 10, 700); FocusLayout.LineAt(optional, 18, 46, 960);
-        FocusLayout.At(optional, FocusLayout.Cells([50, 72, -1, 190], new Border { Width = 25, Height = 25, BorderBrush = FocusUI.Muted, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(2) }, FocusUI.Icon("Icon.Grid", 36), FocusLayout.Description("Startup apps", "Review startup apps that may impact performance."), FocusUI.Link("Review apps  ›", () => _window.Navigate(Section.Activity))), 18, 47, 960, 62);
+        FocusLayout.At(optional, FocusLayout.Cells([50, 72, -1, 190], new Border { Width = 25, Height = 25, BorderBrush = FocusUI.Muted, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(2) }, FocusUI.Icon("Icon.Grid", 36), FocusLayout.Description("Startup apps", "Review startup apps that may impact performance."), FocusUI.Link("Review apps  ›", () => ChangeTab("Startup"))), 18, 47, 960, 62);
         FocusLayout.LineAt(optional, 18, 110, 960);
-        FocusLayout.At(optional, FocusLayout.Cells([50, 72, -1, 220], new Border { Width = 25, Height = 25, BorderBrush = FocusUI.Muted, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(2) }, FocusUI.Icon("Icon.Globe", 36), FocusLayout.Description("DNS", "Compare DNS lookup times."), FocusUI.Link("Compare resolvers  ›", () => _window.Navigate(Section.Network))), 18, 111, 960, 60);
+        FocusLayout.At(optional, FocusLayout.Cells([50, 72, -1, 220], new Border { Width = 25, Height = 25, BorderBrush = FocusUI.Muted, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(2) }, FocusUI.Icon("Icon.Globe", 36), FocusLayout.Description("DNS", "Compare DNS lookup times."), FocusUI.Link("Compare resolvers  ›", () => _window.Navigate(Section.Connection))), 18, 111, 960, 60);
         var hardwarePanel = FocusLayout.Plate(canvas, "system-hardware", 1045, 0, 393, 780); FocusLayout.Eyebrow(hardwarePanel, "Your hardware", 24, 16, 700); HardwareRows(hardwarePanel);
         var footer = FocusLayout.Plate(canvas, "system-footer", 0, 794, 1438, 86);
         FocusLayout.At(footer, countText, 26, 17, 480, 29);
-        FocusLayout.TextAction(footer, "View supported scope and limitations  ›", () => _window.Navigate(Section.History), 26, 44, 720, 34).Padding = new Thickness(0);
+        FocusLayout.TextAction(footer, "View supported scope and limitations  ›", () => Go("coverage"), 26, 44, 720, 34).Padding = new Thickness(0);
         FocusLayout.At(footer, apply, 860, 19, 300, 50);
         // Clears every selection and then rebuilds the page through navigation rather than
         // updating each checkbox.

@@ -190,7 +190,7 @@ internal static class GameLibrary
 
     internal static void Add(string path) => Store.Add(path);
     internal static void Replace(LocalGame previous, string path) =>
-        Store.Update(previous, previous.Name, path, previous.Arguments, previous.WorkingDirectory);
+        Store.Update(previous, previous.Name, path, previous.Arguments, previous.WorkingDirectory ?? "");
     internal static void UpdateLocal(LocalGame previous, string name, string path, string arguments, string workingDirectory) =>
         Store.Update(previous, name, path, arguments, workingDirectory);
     internal static void Remove(LocalGame game) => Store.Remove(game);

@@ -10,6 +10,9 @@ internal static partial class AdapterCapabilityRules
 {
     internal static readonly Guid DisplayClass = new("4d36e968-e325-11ce-bfc1-08002be10318");
     internal static readonly Guid NetworkClass = new("4d36e972-e325-11ce-bfc1-08002be10318");
+    internal const ushort AmdVendorId = 0x1002;
+    // ValueTuple items are fields, which System.Text.Json skips unless told otherwise.
+    private static readonly JsonSerializerOptions FingerprintJson = new() { IncludeFields = true };
 
     internal static (PciDeviceIdentity? Device, string? Error) ReadPciIdentity(
         string instanceId,
@@ -98,7 +101,7 @@ internal static partial class AdapterCapabilityRules
     /// fingerprint.
     /// </summary>
     internal static string Fingerprint(object value) => Convert.ToHexString(
-        SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value))));
+        SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, FingerprintJson))));
 
     internal static AdapterNumericRange? NumericRange(string? type, string min, string max, string step)
     {
@@ -144,6 +147,9 @@ internal static partial class AdapterCapabilityRules
     [GeneratedRegex(@"(?:^|&)REV_([0-9A-F]{2})(?=&|$)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex RevisionPattern();
 }
+
+/// <summary>PCI vendor and device, with the optional subsystem and revision from the IDs.</summary>
+public sealed record PciDeviceIdentity(ushort VendorId, ushort DeviceId, uint? SubsystemId, byte? Revision);
 
 public sealed record AmdAdlxFeature(
     string Name,

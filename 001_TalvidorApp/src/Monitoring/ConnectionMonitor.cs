@@ -5,8 +5,6 @@ using System.Windows.Threading;
 
 namespace Talvidor.App.Monitoring;
 
-public enum ConnectionState { Checking, Online, Attention, Offline, Paused }
-
 /// <summary>
 /// Measures against Cloudflare  (1.1.1.1) :
 /// - RTT = wall-clock round trip to the server  (same as `ping`).
@@ -24,6 +22,7 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
     public static readonly IPAddress TestServer = IPAddress.Parse("1.1.1.1");
     public const string TestServerLabel = "Cloudflare 1.1.1.1";
     private const int StatsWindow = 30;
+    private static readonly TimeSpan LookupTimeout = TimeSpan.FromMilliseconds(1500);
 
     public MetricSeries Latency { get; } = new(300);
     public MetricSeries Jitter { get; } = new(300);
@@ -162,7 +161,7 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
                 var server = network.PrimaryDns;
                 if (server is not null)
                     for (int i = 0; i < 10; i++)
-                        dns.Add(await DnsProbe.LookupAsync(server, LookupNames[i]) ?? double.NaN);
+                        dns.Add(await DnsProbe.LookupAsync(server, LookupNames[i], LookupTimeout) ?? double.NaN);
 
                 return new DiagnosticsResult(
                     DateTime.Now,
@@ -240,7 +239,7 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
                         // Rotating through names spreads lookups so repeated queries do not all
                         // hit the same cached entry.
                         var name = LookupNames[_lookupIndex++ % LookupNames.Length];
-                        dns = await DnsProbe.LookupAsync(server, name, token: token);
+                        dns = await DnsProbe.LookupAsync(server, name, LookupTimeout, token);
                         dnsMeasured = true;
                     }
                 }

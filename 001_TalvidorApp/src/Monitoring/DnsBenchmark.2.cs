@@ -21,6 +21,8 @@ public sealed partial class DnsBenchmark : ObservableObject
     public double Progress { get; private set; }
     public DateTime? CompletedAt { get; private set; }
     public DnsBenchmarkRow? Best { get; private set; }
+    /// <summary>True once a run has completed and no new run is in progress.</summary>
+    public bool HasResults => CompletedAt is not null && !IsRunning;
     public string CompletedText => CompletedAt is { } completed
         ? "Tested " + Display.Ago(completed).ToLowerInvariant()
         : "Not tested yet";

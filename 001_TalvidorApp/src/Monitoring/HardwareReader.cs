@@ -95,7 +95,7 @@ public static partial class HardwareReader
                 LuidLow: adapter.LuidLow,
                 LuidHigh: adapter.LuidHigh,
                 DriverVersion: driver?.Version,
-                DriverDisplayVersion: FormatDriverVersion(vendor, driver?.Version, driver?.RadeonVersion),
+                DisplayDriverVersion: FormatDriverVersion(vendor, driver?.Version, driver?.RadeonVersion),
                 DriverDate: driver?.Date,
                 DriverProvider: driver?.Provider));
         }
@@ -119,7 +119,7 @@ public static partial class HardwareReader
                     LuidLow: 0,
                     LuidHigh: 0,
                     DriverVersion: d.Version,
-                    DriverDisplayVersion: FormatDriverVersion(vendor, d.Version, d.RadeonVersion),
+                    DisplayDriverVersion: FormatDriverVersion(vendor, d.Version, d.RadeonVersion),
                     DriverDate: d.Date,
                     DriverProvider: d.Provider));
             }

@@ -29,6 +29,11 @@ public sealed class LiveMetrics : ObservableObject
     public double? UploadMbps { get; private set; }
     public bool IsPaused { get; private set; }
     public bool HasSamples { get; private set; }
+    /// <summary>
+    /// Sticky: true once any applied sample carried a GPU temperature, so one missed reading does
+    /// not relabel the tile as unavailable.
+    /// </summary>
+    public bool HasGpuTemperature { get; private set; }
     public string CpuText => Display.Number(CpuPercent, "0");
     public string GpuText => Display.Number(GpuPercent, "0");
     public string CpuTemperatureText => "—";
@@ -54,6 +59,7 @@ public sealed class LiveMetrics : ObservableObject
         DownloadMbps = sample.DownloadMbps;
         UploadMbps = sample.UploadMbps;
         HasSamples = true;
+        if (sample.GpuTemperature is not null) HasGpuTemperature = true;
         // Missing readings go into the history as NaN so every series stays the same length and
         // aligned in time.
         Cpu.Add(sample.CpuPercent ?? double.NaN);

@@ -69,3 +69,15 @@ public sealed record NetworkAdapterCapability(
     public string MutationUnavailableReason
         => "Inventory is read-only. Interrupt-moderation staging is assessed separately; other properties remain unavailable.";
 }
+
+/// <summary>Numeric range advertised under <c>Ndi\Params\&lt;keyword&gt;</c> (min, max, step).</summary>
+public sealed record AdapterNumericRange(long Minimum, long Maximum, long Step);
+
+/// <summary>
+/// Raw current value under the adapter's software key: the native registry type and the
+/// base64-encoded bytes, or the error that kept it from being read.
+/// </summary>
+public sealed record AdapterRegistryValue(bool Exists, uint? NativeType, string? RawDataBase64, string? Error);
+
+/// <summary>One <c>Ndi\Params\&lt;keyword&gt;\enum</c> entry: the value written and its label.</summary>
+public sealed record AdapterPropertyChoice(string RegistryValue, string DisplayName);

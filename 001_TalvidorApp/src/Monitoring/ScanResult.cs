@@ -24,7 +24,7 @@ public sealed record ScanResult(
 	/// <summary>
 	/// Any missing reading, or antivirus reported off or unknown, marks the scan incomplete.
 	/// </summary>
-	public bool HasUnavailableChecks => Hardware?.PrimaryGpu is null || Settings is null || Settings.GameModeOn is null || Settings.BackgroundRecordingOn is null || Settings.PowerPlan is null || Settings.Antivirus == SecurityHealth.OffOrUnknown || StartupApps is null || BackgroundApps is null || Network is null;
+	public bool HasUnavailableChecks => Hardware?.PrimaryGpu is null || Settings is null || Settings.GameModeOn is null || Settings.BackgroundRecordingOn is null || Settings.PowerPlan is null || Settings.Antivirus is SecurityHealth.Unknown or SecurityHealth.NotMonitored || StartupApps is null || BackgroundApps is null || Network is null;
 	/// <summary>
 	/// Passing also needs no recommendations and antivirus positively reported as protected.
 	/// </summary>

@@ -89,7 +89,7 @@ public sealed class ScanService : ObservableObject
             if (paced && started.Elapsed < TimeSpan.FromMilliseconds(350))
                 await Task.Delay(TimeSpan.FromMilliseconds(350) - started.Elapsed);
 
-            step.Status = ok ? StepStatus.Ready : StepStatus.Failed;
+            step.Status = ok ? StepStatus.Complete : StepStatus.CouldNotCheck;
             // With six steps, finishing the third step gives 3/6 = 0.5, shown as "50".
             Progress = (i + 1d) / Steps.Count;
             // A failed hardware read keeps the snapshot from an earlier scan on screen.

@@ -13,4 +13,10 @@ internal static class AppPaths
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TALVIDOR");
 
     public static string SettingsFile { get; } = Path.Combine(DataDirectory, "settings.json");
+
+    /// <summary>The optimizer's change journal.</summary>
+    public static string OptimizationJournalFile { get; } = Path.Combine(DataDirectory, "optimization-journal.json");
+
+    /// <summary>The legacy Game Mode journal; it holds other records than the optimizer's, so it keeps its own file.</summary>
+    public static string GameModeJournalFile { get; } = Path.Combine(DataDirectory, "game-mode-journal.json");
 }

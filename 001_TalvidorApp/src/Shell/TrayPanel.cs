@@ -128,7 +128,7 @@ public partial class TrayPanel : Window
                 OptimizationPhase.NeedsAttention =>
                     (BadgeKind.Warning, "Needs attention", "WarningPillStyle", "AmberBrush"),
                 OptimizationPhase.Improvements =>
-                    (BadgeKind.Attention, $"{count} {(count == 1 ? "check" : "checks")} available", "WarningPillStyle", "AmberBrush"),
+                    (BadgeKind.Warning, $"{count} {(count == 1 ? "check" : "checks")} available", "WarningPillStyle", "AmberBrush"),
                 OptimizationPhase.Optimized =>
                     (BadgeKind.Success, "Optimized", "SuccessPillStyle", "SuccessBrush"),
                 OptimizationPhase.Ready =>

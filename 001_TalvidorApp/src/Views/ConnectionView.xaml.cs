@@ -317,7 +317,7 @@ public partial class ConnectionView : UserControl
         await _services.DnsBenchmark.RunAsync(_services.Connection.Network);
     }
 
-    private void OnOptimizeDns(object sender, RoutedEventArgs e) => App.Current.Window?.OptimizeNow(includeDns: true);
+    private void OnOptimizeDns(object sender, RoutedEventArgs e) => App.Current.Window?.OptimizeNow(dnsOnly: true);
 
     /// <summary>Refreshes the quick-DNS strip and the benchmark hero card.</summary>
     private void UpdateBenchmark()

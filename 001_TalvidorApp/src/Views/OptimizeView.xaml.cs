@@ -276,7 +276,7 @@ public sealed partial class OptimizeView : UserControl
             }
             // A silent rescan refreshes the recommendations against the new state, so items
             // applied successfully drop off the review list.
-            await _services.Scan.RunAsync(showProgress: false);
+            await _services.Scan.RunAsync(paced: false);
         }
         catch (Exception ex) when (OptimizationEngine.Recoverable(ex))
         {
@@ -319,9 +319,8 @@ public sealed partial class OptimizeView : UserControl
             case SecurityHealth.Protected:
                 SetStrip(StripSecurityBadge, StripSecurityState, StripSecurityDetail, BadgeKind.Success, "Protected", "SuccessBrush", "Real-time protection is on. TALVIDOR never changes it.");
                 break;
-            case SecurityHealth.NoneInstalled:
-            case SecurityHealth.OfflineDatabase:
-            case SecurityHealth.ActionNeeded:
+            case SecurityHealth.NotMonitored:
+            case SecurityHealth.AttentionNeeded:
                 SetStrip(StripSecurityBadge, StripSecurityState, StripSecurityDetail, BadgeKind.Warning, "Needs attention", "AmberBrush", "Open Windows Security to check protection.");
                 break;
             // Unknown or unread antivirus states fall back to a neutral badge, never to a success

@@ -252,7 +252,7 @@ public partial class OverviewView : UserControl
 
     private static string SecurityNote(ScanResult result)
     {
-        return result?.Settings?.Antivirus is SecurityHealth.NotInstalled or SecurityHealth.Disabled or SecurityHealth.NotUpdating
+        return result?.Settings?.Antivirus is SecurityHealth.NotMonitored or SecurityHealth.Snoozed or SecurityHealth.AttentionNeeded
             ? "Recommended settings are verified. Windows Security reports a problem; open it to check protection."
             : null;
     }
