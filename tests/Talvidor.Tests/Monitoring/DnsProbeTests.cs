@@ -29,8 +29,9 @@ public sealed class DnsProbeTests
             }
         });
 
+        // A reply that must count gets a generous timeout, so a loaded machine can't fail it.
         var elapsed = await DnsProbe.LookupAsync((IPEndPoint)server.Client.LocalEndPoint!, "www.example.com",
-            TimeSpan.FromMilliseconds(400), requireAnswer: requireAnswer);
+            TimeSpan.FromMilliseconds(answered ? 5000 : 400), requireAnswer: requireAnswer);
 
         Assert.Equal(answered, elapsed is not null);
     }
