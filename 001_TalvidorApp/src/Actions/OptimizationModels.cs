@@ -43,7 +43,7 @@ internal interface IUserRegistryStore
 internal interface INetworkRegistryStore
 {
     RawRegistryValue? Read(Monitoring.NetworkAdapterCapability adapter);
-    void Write(Monitoring.NetworkAdapterCapability adapter, RawRegistryValue expected, RawRegistryValue value);
+    void Write(Monitoring.NetworkAdapterCapability adapter, RawRegistryValue? expected, RawRegistryValue? value);
 }
 
 internal interface ICoupledConfigSession : IDisposable
