@@ -23,6 +23,8 @@ internal static class Program
             .OnAfterInstallFastCallback(_ => LifecycleHooks.Register(firstInstall: true))
             .OnAfterUpdateFastCallback(_ => LifecycleHooks.Register(firstInstall: false))
             .OnBeforeUninstallFastCallback(_ => LifecycleHooks.Remove())
+            // The instance Velopack restarts after an update is the hand-off the pause waited for.
+            .OnRestarted(_ => UserLifecycleRegistration.ClearWatchdogPause())
             .Run();
 
         // While an update hand-off holds the watchdog paused, a sign-in or maintenance launch ends

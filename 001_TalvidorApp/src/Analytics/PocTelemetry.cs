@@ -32,7 +32,7 @@ internal sealed class PocTelemetry : IDisposable
     /// </summary>
     internal static bool IsLocalEndpoint(Uri uri) => uri.Scheme == "http" && (uri.Host is "127.0.0.1" or "localhost" or "[::1]") && string.IsNullOrEmpty(uri.UserInfo) && uri.AbsolutePath == "/events" && string.IsNullOrEmpty(uri.Query);
 
-    internal static Identity LoadIdentity(string directory, string attributionToken)
+    internal static Identity LoadIdentity(string directory, string? attributionToken)
     {
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, "identity.json");

@@ -97,39 +97,62 @@ internal sealed class SingleInstance : IDisposable
 
     private async Task ServeAsync(CancellationToken token)
     {
+        NamedPipeServerStream? pipe = null;
         while (!token.IsCancellationRequested)
         {
             try
             {
-                // CurrentUserOnly restricts the pipe to this user (ACL on Windows, peer check elsewhere).
-                await using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                pipe ??= CreateServer();
                 await pipe.WaitForConnectionAsync(token);
-                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
-                timeout.CancelAfter(TimeSpan.FromSeconds(5));
-                using var reader = new StreamReader(pipe, leaveOpen: true);
-                await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
-                string? request = await reader.ReadLineAsync(timeout.Token);
-                Action? handler = request switch
-                {
-                    Show => _show,
-                    QuitRequest => _quit,
-                    CheckUpdates => _checkUpdates,
-                    _ => null
-                };
-                handler?.Invoke();
-                await writer.WriteLineAsync((handler is null ? "no" : "ok").AsMemory(), timeout.Token);
+                // The next instance is listening before this one closes, so a request that follows
+                // at once is not refused.
+                NamedPipeServerStream current = pipe;
+                pipe = CreateServer();
+                await using (current) await AnswerAsync(current, token);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
-                return;
+                break;
             }
-            catch (Exception)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
-                // A client that disconnects or stalls, or a failing callback, costs only that request.
+                pipe?.Dispose();
+                pipe = null;
+                try { await Task.Delay(TimeSpan.FromSeconds(1), token); }
+                catch (OperationCanceledException) { break; }
             }
         }
+        pipe?.Dispose();
     }
+
+    /// <summary>Reads one request line and answers it; a stalled or broken client costs only its own request.</summary>
+    private async Task AnswerAsync(NamedPipeServerStream pipe, CancellationToken token)
+    {
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(5));
+            using var reader = new StreamReader(pipe, leaveOpen: true);
+            await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+            string? request = await reader.ReadLineAsync(timeout.Token);
+            Action? handler = request switch
+            {
+                Show => _show,
+                QuitRequest => _quit,
+                CheckUpdates => _checkUpdates,
+                _ => null
+            };
+            handler?.Invoke();
+            await writer.WriteLineAsync((handler is null ? "no" : "ok").AsMemory(), timeout.Token);
+        }
+        catch (Exception) when (!token.IsCancellationRequested)
+        {
+        }
+    }
+
+    /// <summary>CurrentUserOnly restricts the pipe to this user (ACL on Windows, peer check elsewhere).</summary>
+    private static NamedPipeServerStream CreateServer() => new(PipeName, PipeDirection.InOut, 2,
+        PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     private static string CreatePipeName()
     {

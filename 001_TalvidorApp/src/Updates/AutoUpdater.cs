@@ -20,8 +20,13 @@ internal sealed class AutoUpdater : IDisposable
     private bool _disposed;
 
     public AutoUpdater(UpdateConfiguration configuration, Func<UpdateManager, VelopackAsset, Task<bool>> tryApply)
+        : this(new UpdateManager(configuration.FeedUrl, new UpdateOptions { ExplicitChannel = configuration.Channel }), tryApply)
     {
-        _manager = new UpdateManager(configuration.FeedUrl, new UpdateOptions { ExplicitChannel = configuration.Channel });
+    }
+
+    internal AutoUpdater(UpdateManager manager, Func<UpdateManager, VelopackAsset, Task<bool>> tryApply)
+    {
+        _manager = manager;
         _tryApply = tryApply;
     }
 

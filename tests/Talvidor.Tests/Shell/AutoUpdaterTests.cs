@@ -1,23 +1,27 @@
 using Talvidor.App.Updates;
+using Velopack;
+using Velopack.Locators;
 
 namespace Talvidor.Tests.Shell;
 
 public sealed class AutoUpdaterTests : IDisposable
 {
-    private readonly string _feed = Directory.CreateTempSubdirectory("talvidor-feed-").FullName;
+    private readonly string _folder = Directory.CreateTempSubdirectory("talvidor-feed-").FullName;
 
-    public void Dispose() => Directory.Delete(_feed, recursive: true);
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
-    public async Task FailedCheckIsReportedAndOnlyAUserCheckRetriesBeforeTheRetryInterval()
+    public async Task TimerChecksWaitForTheUpdateIntervalButUserChecksDoNot()
     {
-        // Not an installed app, so Velopack refuses the check without touching any network.
-        using var updater = new AutoUpdater(new UpdateConfiguration(_feed, null), (_, _) => Task.FromResult(false));
+        // The feed is an empty local folder: no network, and no release to offer.
+        var locator = new TestVelopackLocator("TALVIDOR.Desktop", "1.0.0", Path.Combine(_folder, "packages"), null);
+        var manager = new UpdateManager(Path.Combine(_folder, "feed"), null, locator);
+        using var updater = new AutoUpdater(manager, (_, _) => throw new InvalidOperationException("nothing to apply"));
         int changes = 0;
         updater.Changed += (_, _) => changes++;
 
         await updater.CheckAsync();
-        Assert.StartsWith("Update check failed", updater.Status);
+        Assert.StartsWith("TALVIDOR is up to date", updater.Status);
         Assert.NotEqual(0, changes);
 
         changes = 0;
@@ -26,6 +30,6 @@ public sealed class AutoUpdaterTests : IDisposable
 
         await updater.CheckAsync(userInitiated: true);
         Assert.NotEqual(0, changes);
-        Assert.StartsWith("Update check failed", updater.Status);
+        Assert.StartsWith("TALVIDOR is up to date", updater.Status);
     }
 }
