@@ -232,15 +232,7 @@ internal sealed partial class FocusWorkspace : UserControl
         var accepting = true;
         try
         {
-            IProgress<OptimizationResult> progress = new Progress<OptimizationResult>(result =>
-            {
-                if (!accepting) return;
-                var index = _results.FindIndex(r => r.Title == result.Title);
-                if (index < 0) _results.Add(result);
-                else _results[index] = result;
-                if (_page == "progress") Render();
-            });
-            var results = await _services.Optimizer.ApplyCatalogAsync(selected, progress);
+            var results = await _services.Optimizer.ApplyCatalogAsync(selected, TrackResults(() => accepting));
             accepting = false;
             _results.Clear();
             _results.AddRange(results);

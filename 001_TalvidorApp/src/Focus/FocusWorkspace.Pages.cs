@@ -60,6 +60,20 @@ internal sealed partial class FocusWorkspace : UserControl
     }
 
     /// <summary>
+    /// Stores each progress report in _results by Title, the key the planned rows use, and redraws
+    /// the progress page. Progress&lt;T&gt; posts reports later, so none is taken once
+    /// <paramref name="accepting"/> turns false and the final list has replaced them.
+    /// </summary>
+    private IProgress<OptimizationResult> TrackResults(Func<bool> accepting) => new Progress<OptimizationResult>(result =>
+    {
+        if (!accepting()) return;
+        var index = _results.FindIndex(r => r.Title == result.Title);
+        if (index < 0) _results.Add(result);
+        else _results[index] = result;
+        if (_page == "progress") Render();
+    });
+
+    /// <summary>
     /// Shows the details of one recommendation row in a dialog, without leaving the page: current
     /// and proposed values and what the change does.
     /// </summary>
