@@ -72,6 +72,9 @@ public sealed class AppServices : IDisposable
     /// </summary>
     public async Task StartAsync(bool paused)
     {
+        // The launch pause is applied before the hardware read, so a pause chosen during that
+        // read is not overwritten.
+        SetPaused(paused);
         Task history = ReloadHistoryAsync();
         HardwareSnapshot? hardware = null;
         try
@@ -84,7 +87,6 @@ public sealed class AppServices : IDisposable
             CrashLog.Write(exception);
         }
         if (_disposed) return;
-        SetPaused(paused);
         if (hardware is not null) SetHardware(hardware);
         else _performance.Start(null);
         Connection.Start();

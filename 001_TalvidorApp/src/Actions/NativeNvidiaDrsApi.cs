@@ -166,18 +166,18 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             if (!OperatingSystem.IsWindows() || !Environment.Is64BitProcess) throw new InvalidOperationException("NVIDIA settings require a 64-bit Windows process.");
             if (!NativeLibrary.TryLoad(Path.Combine(Environment.SystemDirectory, "nvapi64.dll"), out _module)) throw new InvalidOperationException("The installed NVIDIA NVAPI driver is unavailable.");
             var query = Marshal.GetDelegateForFunctionPointer<QueryInterface>(NativeLibrary.GetExport(_module, "nvapi_QueryInterface"));
-            Check(Get<Initialize>(0x015049D8, query)(), "initialize NVAPI");
-            Create = Get<CreateSession>(0x06B2D226, query);
+            Check(Get<Initialize>(0x0150E828, query)(), "initialize NVAPI");
+            Create = Get<CreateSession>(0x0694D52E, query);
             Destroy = Get<SessionCall>(0xDAD9CFF8, query);
             Load = Get<SessionCall>(0x375DBD6B, query);
             Save = Get<SessionCall>(0xFCBC7E14, query);
-            BaseProfile = Get<GetProfile>(0xDA8F0F60, query);
-            ProfileInfo = Get<ProfileCall>(0x61CD6A76, query);
-            CurrentGlobal = Get<GetProfile>(0x617BFF1F, query);
-            AvailableValues = Get<AvailableValues>(0x2EC750D0, query);
+            BaseProfile = Get<GetProfile>(0xDA8466A0, query);
+            ProfileInfo = Get<ProfileCall>(0x61CD6FD6, query);
+            CurrentGlobal = Get<GetProfile>(0x617BFF9F, query);
+            AvailableValues = Get<AvailableValues>(0x2EC39F90, query);
             GetSetting = Get<GetSetting>(0x73BF8338, query);
-            SetSetting = Get<ProfileCall>(0x578BEC02, query);
-            DeleteSetting = Get<DeleteSetting>(0xE4A26D1A, query);
+            SetSetting = Get<ProfileCall>(0x577DD202, query);
+            DeleteSetting = Get<DeleteSetting>(0xE4A26362, query);
             EnumSettings = Get<EnumSettings>(0xAE3039DA, query);
         }
         internal static T Get<T>(uint id, QueryInterface query) where T : Delegate

@@ -451,7 +451,7 @@ public sealed class Optimizer
             return new("DNS", "Kept", "Network changed during assessment. Run Optimize now again.");
         // Primary and secondary are written together as "primary,secondary".
         var result = await Task.Run(() => _engine.Apply(setting, $"{best.Resolver.Primary},{best.Resolver.Secondary}", before));
-        return result with { Detail = $"{best.Name}: {best.MedianText} ms, {best.ReliabilityText} replies; current {currentRow.MedianText} ms. {result.Detail} IPv6 unchanged." };
+        return result with { Title = "DNS", Detail = $"{best.Name}: {best.MedianText} ms, {best.ReliabilityText} replies; current {currentRow.MedianText} ms. {result.Detail} IPv6 unchanged." };
     }
 
     public IReadOnlyList<HardwareOptimizationAssessment> AssessGameSettings()

@@ -89,6 +89,7 @@ internal sealed partial class FocusWorkspace : UserControl
         // limited to this page's category.
         FocusLayout.Action(footer, "Review GPU settings  →", async () => await LoadHardwareOptionsAsync("Graphics"), 8, 18, 321, 55, primary: true);
         FocusLayout.Action(footer, "Inspect GPU identity", async () => await LoadDevicesAsync("Graphics"), 348, 18, 339, 55);
+        if (_message != null) FocusLayout.Copy(footer, _message, 706, 18, 680, 55, 16, FocusUI.Amber);
         return sp;
     }
 

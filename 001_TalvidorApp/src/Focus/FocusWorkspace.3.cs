@@ -104,7 +104,7 @@ internal sealed partial class FocusWorkspace : UserControl
         _window = window;
         _services = App.Current.Services;
         _services.StatusChanged += (_, _) => Schedule();
-        _services.HardwareChanged += (_, _) => Schedule();
+        _services.HardwareChanged += (_, _) => { _driverGpus = null; _driversCheckedAt = null; Schedule(); };
         _services.Scan.PropertyChanged += (_, _) => { if (_page == "scan") Schedule(); };
         _services.DnsBenchmark.PropertyChanged += (_, _) => { if (_tab == "Network") Schedule(); };
         // These locals are captured by the handler below and hold the last seen diagnostics state,

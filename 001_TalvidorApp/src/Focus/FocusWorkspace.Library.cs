@@ -267,14 +267,14 @@ internal sealed partial class FocusWorkspace : UserControl
         for (int i = 0; i < summaries.Count; i++)
         {
             var summary = summaries[i];
-            var plate = FocusLayout.Plate(page, "coverage-summary-" + i, i * (width + 14), 250, width, 170);
+            var plate = FocusLayout.Plate(page, "coverage-summary-" + i, i * (width + 14), 250, width, 250);
             FocusLayout.Eyebrow(plate, summary.Title, 22, 14, width - 44);
             FocusLayout.Copy(plate, $"{summary.ConfigurableCount} configurable", 22, 46, width - 44, 30, 21, FocusUI.Lime, true);
             FocusLayout.Copy(plate, $"{summary.ReadOnlyCount} read-only · {summary.UnavailableCount} unavailable", 22, 78, width - 44, 26, 16, FocusUI.Muted);
-            FocusLayout.Copy(plate, summary.Detail, 22, 106, width - 44, 58, 14, FocusUI.Muted);
+            FocusLayout.Copy(plate, summary.Detail, 22, 106, width - 44, 132, 14, FocusUI.Muted);
         }
 
-        var list = FocusLayout.Plate(page, "coverage-list", 0, 434, 1438, 446);
+        var list = FocusLayout.Plate(page, "coverage-list", 0, 514, 1438, 366);
         double[] widths = [-2, 160, -1, -1];
         FocusLayout.At(list, FocusLayout.Cells(widths, FocusUI.Label("Optimization"), FocusUI.Label("Mode"), FocusUI.Label("Scope"),
             FocusUI.Label("Activation")), 24, 12, 1388, 30);
@@ -298,7 +298,7 @@ internal sealed partial class FocusWorkspace : UserControl
                     FocusUI.Text(entry.ActivationNote, 16, FocusUI.Muted)));
             }
         }
-        FocusLayout.At(list, FocusLayout.Table(rows, 56), 24, 46, 1388, 390);
+        FocusLayout.At(list, FocusLayout.Table(rows, 56), 24, 46, 1388, 310);
         return page;
     }
 
@@ -690,18 +690,10 @@ internal sealed partial class FocusWorkspace : UserControl
             CheckFileExists = true,
             Title = "Locate " + game.Name
         };
-        if (dialog.ShowDialog(_window) != true) return;
-        try
-        {
-            GameLibrary.Replace(game, dialog.FileName);
-            _gameDraft = null;
-            Reload(game, new LocalGame(game.Name, "Local", dialog.FileName).Identity);
-            ShowMessage("Executable updated.");
-        }
-        catch (Exception ex) when (OptimizationEngine.Recoverable(ex))
-        {
-            ShowMessage(ex.Message);
-        }
+        if (dialog.ShowDialog(_window) != true || _gameDraft is not { } draft) return;
+        // The chosen file joins the unsaved draft; "Save changes" stores it with the other edits.
+        _gameDraft = draft with { Executable = dialog.FileName };
+        Render();
     }
 
     private void RemoveGame(LocalGame game)
