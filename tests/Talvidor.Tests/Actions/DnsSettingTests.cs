@@ -19,4 +19,18 @@ public sealed class DnsSettingTests
     [InlineData("1.1.1.1,1.1.1.2,1.1.1.3,1.1.1.4,1.1.1.5,1.1.1.6,1.1.1.7,1.1.1.8,1.1.1.9")]
     public void NormalizeRefusesUnsupportedServers(string raw) =>
         Assert.Throws<InvalidOperationException>(() => DnsSetting.Normalize(raw));
+
+    [Theory]
+    [InlineData(true, null, "192.0.2.1,192.0.2.2", null)]
+    [InlineData(false, null, "auto", "DNS lookup verification failed.")]
+    [InlineData(false, "198.51.100.7", "198.51.100.7", "DNS changed outside TALVIDOR during verification. The current DNS and saved original have been kept.")]
+    public void ApplyIsVerifiedOrRolledBackUnlessSomeoneElseChangedIt(bool resolves, string? otherWriter, string final, string? error)
+    {
+        var current = "auto";
+        bool Verify() { if (otherWriter is not null) current = otherWriter; return resolves; }
+        var failure = Record.Exception(() => DnsSetting.WriteNativeVerified("auto", "192.0.2.1,192.0.2.2",
+            () => current, value => current = value, value => current == value, Verify));
+        Assert.Equal(error, failure?.Message);
+        Assert.Equal(final, current);
+    }
 }

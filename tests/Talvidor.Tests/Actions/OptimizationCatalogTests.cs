@@ -46,12 +46,30 @@ public sealed class OptimizationCatalogTests
     }
 
     [Fact]
-    public void WindowsPreferenceCatalogKeysEveryEntryAndRefusesUnknownIds()
+    public void ReviewedWindowsPreferenceIsAppliedRestoredExactlyAndRefusedAfterOutsideChange()
     {
-        Assert.Equal(4, SystemOptimizationCatalog.Entries.Select(e => e.Runtime).Distinct().Count());
-        Assert.All(SystemOptimizationCatalog.Entries, entry =>
-            Assert.Equal("catalog:" + entry.Definition.Id, SystemOptimizationCatalog.Create(entry.Definition.Id).Key));
-        Assert.Throws<InvalidDataException>(() => SystemOptimizationCatalog.Find("no-such-preference"));
+        var folder = Directory.CreateTempSubdirectory("talvidor-catalog-").FullName;
+        try
+        {
+            var entry = SystemOptimizationCatalog.Find("menu-delay-off");
+            var store = new MemoryRegistry();
+            store.Set(entry.Path, entry.ValueName, RawRegistryValue.String("400"));
+            var runtime = new MemoryRuntime();
+            var setting = new ExactUserRegistrySetting(entry.Definition.Id, entry.Definition.Title, entry.Path, entry.ValueName, entry.Desired, store, runtime);
+            var engine = new OptimizationEngine(new OptimizationJournal(Path.Combine(folder, "optimizations.json")), _ => setting);
+            var original = setting.Read();
+            var review = new SystemOptimizationAssessment(entry.Definition, true, "400", false, false, "") { ExpectedSnapshot = original };
+
+            Assert.Equal("Applied", Optimizer.ApplyReviewedCatalog(engine, setting, review, new Progress<OptimizationResult>()).Status);
+            Assert.Equal((RawRegistryValue.String("0"), "0"), (store.Read(entry.Path, entry.ValueName), runtime.Value));
+            Assert.Equal("Restored", engine.Restore(engine.Preview(Assert.Single(engine.History()).Id)).Status);
+            Assert.Equal(original, setting.Read());
+
+            store.Set(entry.Path, entry.ValueName, RawRegistryValue.String("200"));
+            Assert.Equal("Needs attention", Optimizer.ApplyReviewedCatalog(engine, setting, review, new Progress<OptimizationResult>()).Status);
+            Assert.Equal(RawRegistryValue.String("200"), store.Read(entry.Path, entry.ValueName));
+        }
+        finally { Directory.Delete(folder, recursive: true); }
     }
 
     [Theory]
@@ -77,6 +95,36 @@ public sealed class OptimizationCatalogTests
     [Fact]
     public void RuntimePreferenceRefusesMalformedMouseState() =>
         Assert.Throws<InvalidDataException>(() => new SystemParametersPreference(RuntimePreferenceKind.PointerAcceleration).Target("6,10"));
+
+    /// <summary>The current user's registry kept in memory; setting a value creates its key and its ancestors.</summary>
+    private sealed class MemoryRegistry : IUserRegistryStore
+    {
+        private readonly HashSet<string> _keys = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<(string, string), RawRegistryValue> _values = [];
+        public string UserSid => "S-1-5-21-test";
+        public bool KeyExists(string path) => _keys.Contains(path);
+        public RawRegistryValue? Read(string path, string name) => _values.GetValueOrDefault((path, name));
+        public void Set(string path, string name, RawRegistryValue value)
+        {
+            for (int end = path.IndexOf('\\'); end > 0; end = path.IndexOf('\\', end + 1)) _keys.Add(path[..end]);
+            _keys.Add(path);
+            _values[(path, name)] = value;
+        }
+        public void DeleteValue(string path, string name) => _values.Remove((path, name));
+        // Keys are only checked for foreign data when the write created them, which this test never does.
+        public string[] ValueNames(string path) => throw new NotSupportedException();
+        public string[] ChildNames(string path) => throw new NotSupportedException();
+        public void DeleteEmptyKey(string path) => throw new NotSupportedException();
+    }
+
+    /// <summary>The live Windows preference; its target is always zero.</summary>
+    private sealed class MemoryRuntime : IRuntimePreference
+    {
+        public string Value = "400";
+        public string Read() => Value;
+        public string Target(string before) => "0";
+        public void Write(string value) => Value = value;
+    }
 
     /// <summary>Satisfies the constructor; these tests never read or write a file.</summary>
     private sealed class UnusedStore : IGameConfigFileStore

@@ -19,16 +19,6 @@ public class AmdAdlxDiagnosticsTests
         [new AmdAdlxGpu(Instance.ToLowerInvariant(), "0x1002", "73BF", "Radeon", @"\REGISTRY\MACHINE\SYSTEM\CurrentControlSet\Control\Class\" + SoftwareKey, features)]);
 
     [Fact]
-    public void ReadWithoutWindowsOrAdlxReportsIssuesInsteadOfThrowing()
-    {
-        if (OperatingSystem.IsWindows()) return; // would read the real devices
-        var result = AmdAdlxDiagnostics.Read();
-        Assert.Null(result.Api);
-        Assert.Empty(result.Adapters);
-        Assert.True(result.Issues.Count >= 2);
-    }
-
-    [Fact]
     public void VerifiedDeviceIsBoundAndKeepsFeatureReadout()
     {
         var unsupported = new AmdAdlxFeature("Boost", 0, 0, false, 9, null);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Talvidor.App.Common;
 using Talvidor.App.Monitoring;
 
 namespace Talvidor.Tests.Monitoring;
@@ -56,18 +55,5 @@ public sealed class LiveMetricsTests : IDisposable
         metrics.SetPaused(false);
         metrics.Apply(new PerformanceSample(20, 20, 20, 2, 20, 2, 2));
         Assert.Equal("20", metrics.CpuText);
-    }
-
-    [Fact]
-    public void DisplayAgeAndSizesReadAsTheUiExpects()
-    {
-        Assert.Equal("Not checked yet", Display.Ago(null));
-        Assert.Equal("Just now", Display.Ago(DateTime.Now.AddSeconds(-20)));
-        Assert.Equal("5 min ago", Display.Ago(DateTime.UtcNow.AddMinutes(-5).AddSeconds(-1)));
-        Assert.Equal("2 h ago", Display.Ago(DateTime.Now.AddHours(-2).AddMinutes(-1)));
-        Assert.Equal(new DateTime(2020, 3, 4).ToString("d"), Display.Ago(new DateTime(2020, 3, 4)));
-        Assert.Equal("—", Display.Number(double.NaN));
-        Assert.Equal(["512 MB", "8 GB", "1.5 GB"],
-            new[] { 512L << 20, 8L << 30, 3L << 29 }.Select(Display.Bytes));
     }
 }

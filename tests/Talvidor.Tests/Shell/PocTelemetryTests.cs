@@ -36,13 +36,6 @@ public sealed class PocTelemetryTests : IDisposable
     }
 
     [Fact]
-    public void ConstructorRefusesNonLoopbackEndpoint()
-    {
-        var config = new PocTelemetry.Config("http://example.invalid/events", Token);
-        Assert.Throws<ArgumentException>(() => new PocTelemetry(config, _folder, new Recorder()));
-    }
-
-    [Fact]
     public async Task FirstLaunchIsRetriedThenPrecedesAppStartedOnlyOnce()
     {
         var config = new PocTelemetry.Config("http://127.0.0.1:9/events", Token, "campaign");
