@@ -20,7 +20,7 @@ internal sealed class NativeNetworkRegistryStore : INetworkRegistryStore
     public RawRegistryValue? Read(NetworkAdapterCapability adapter)
     {
         using var key = Open(adapter, false);
-        return ReadRaw(key, NetworkOptimizationCatalog.Keyword);
+        return NativeUserRegistryStore.ReadRaw(key, NetworkOptimizationCatalog.Keyword);
     }
 
     /// <summary>
@@ -30,7 +30,7 @@ internal sealed class NativeNetworkRegistryStore : INetworkRegistryStore
     public void Write(NetworkAdapterCapability adapter, RawRegistryValue? expected, RawRegistryValue? value)
     {
         using var key = Open(adapter, true);
-        if (ReadRaw(key, NetworkOptimizationCatalog.Keyword) != expected)
+        if (NativeUserRegistryStore.ReadRaw(key, NetworkOptimizationCatalog.Keyword) != expected)
             throw new InvalidOperationException("The adapter value changed before it could be written; nothing was changed.");
         if (value is null) key.DeleteValue(NetworkOptimizationCatalog.Keyword, false);
         else
@@ -54,27 +54,5 @@ internal sealed class NativeNetworkRegistryStore : INetworkRegistryStore
             ?? throw new InvalidOperationException("The adapter's driver software key is unavailable.");
     }
 
-    /// <summary>
-    /// The raw type and bytes of one value, or null when it is absent, with the same retry loop as
-    /// NativeUserRegistryStore.Read.
-    /// </summary>
-    internal static RawRegistryValue? ReadRaw(RegistryKey key, string name)
-    {
-        for (int attempt = 0; attempt < 4; attempt++)
-        {
-            uint size = 0; int probe = RegQueryValueEx(key.Handle, name, 0, out _, null, ref size);
-            if (probe == 2) return null; // ERROR_FILE_NOT_FOUND
-            if (probe != 0 && probe != 234) throw new System.ComponentModel.Win32Exception(probe); // ERROR_MORE_DATA
-            if (size > NativeUserRegistryStore.MaxBytes) throw new InvalidOperationException("Registry value is too large to snapshot safely.");
-            var bytes = new byte[(int)size];
-            int result = RegQueryValueEx(key.Handle, name, 0, out var type, bytes, ref size);
-            if (result is 2 or 234) continue; // deleted or grew while being read: retry a stable value
-            if (result != 0) throw new System.ComponentModel.Win32Exception(result);
-            return new RawRegistryValue(type, Convert.ToBase64String(bytes, 0, checked((int)size)));
-        }
-        throw new InvalidOperationException("Registry value changed repeatedly during capture.");
-    }
-
-    [DllImport("advapi32.dll", EntryPoint = "RegQueryValueExW", CharSet = CharSet.Unicode)] private static extern int RegQueryValueEx(SafeRegistryHandle key, string name, nint reserved, out uint type, byte[]? data, ref uint size);
     [DllImport("advapi32.dll", EntryPoint = "RegSetValueExW", CharSet = CharSet.Unicode)] private static extern int RegSetValueEx(SafeRegistryHandle key, string name, uint reserved, uint type, byte[] data, int size);
 }

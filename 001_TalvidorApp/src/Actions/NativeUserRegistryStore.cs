@@ -20,7 +20,14 @@ internal sealed class NativeUserRegistryStore : IUserRegistryStore
     public bool KeyExists(string path) { using var root = Root(); using var key = root.OpenSubKey(path); return key is not null; }
     public RawRegistryValue? Read(string path, string name)
     {
-        using var root = Root(); using var key = root.OpenSubKey(path); if (key is null) return null;
+        using var root = Root(); using var key = root.OpenSubKey(path); return key is null ? null : ReadRaw(key, name);
+    }
+    /// <summary>
+    /// The raw type and bytes of one value under an open key, or null when it is absent. The
+    /// network and Wi-Fi power stores read their machine values through it too.
+    /// </summary>
+    internal static RawRegistryValue? ReadRaw(RegistryKey key, string name)
+    {
         for (int attempt = 0; attempt < 4; attempt++)
         {
             // A null buffer asks only for the size; 234 (more data) is also an accepted probe

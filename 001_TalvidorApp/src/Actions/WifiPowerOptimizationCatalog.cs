@@ -157,7 +157,7 @@ internal sealed class NativeWifiPowerStore : IWifiPowerStore
         using var plan = root.OpenSubKey(SchemesPath + scheme.ToString("D")) ?? throw new InvalidOperationException("The power plan is no longer present.");
         using var key = plan.OpenSubKey($@"{WirelessSubgroup:D}\{PowerSavingMode:D}");
         if (key is null) return new(null, null);
-        return new(NativeNetworkRegistryStore.ReadRaw(key, "ACSettingIndex"), NativeNetworkRegistryStore.ReadRaw(key, "DCSettingIndex"));
+        return new(NativeUserRegistryStore.ReadRaw(key, "ACSettingIndex"), NativeUserRegistryStore.ReadRaw(key, "DCSettingIndex"));
     }
 
     public void WriteAc(Guid scheme, WifiPowerValues expected, RawRegistryValue value)
