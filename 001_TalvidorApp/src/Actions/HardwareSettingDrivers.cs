@@ -83,7 +83,7 @@ internal sealed class NvidiaDrsSetting : IOptimizationSetting
         catch(Exception e) when(OptimizationEngine.Recoverable(e)) { code=1; }
         return true;
     }
-    private static bool IsAdministrator() { using var id=WindowsIdentity.GetCurrent(); return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator); }
+    internal static bool IsAdministrator() { using var id=WindowsIdentity.GetCurrent(); return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator); }
     private static void RunHelper(string expected,string desired)
     {
         // Snapshots are Base64 encoded so the JSON travels as single arguments without quoting

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using Talvidor.App.Monitoring;
@@ -61,28 +60,14 @@ internal sealed class NetworkAdvancedPropertySetting : IOptimizationSetting
         var adapter = Current();
         if (Snapshot(adapter) != expected)
             throw new InvalidOperationException("Network adapter setting or device identity changed; no write was made.");
-        if (_elevate && !NetworkHelperProcess.IsAdministrator()) NetworkHelperProcess.Run(HelperFlag, Key, expected, value, "Network adapter");
+        if (_elevate && !NvidiaDrsSetting.IsAdministrator()) NetworkHelperProcess.Run(HelperFlag, Key, expected, value, "Network adapter");
         else _store.Write(adapter, before.Value, desired.Value);
         if (Read() != value)
             throw new InvalidOperationException("Windows did not keep the requested adapter value. Saved original retained in Activity.");
     }
 
-    /// <summary>
-    /// Once the flag matches the process is the helper and always reports handled; malformed
-    /// arguments or missing elevation exit 1 without writing.
-    /// </summary>
-    internal static bool TryRunHelper(string[] args, out int code)
-    {
-        code = 1; if (args.Length == 0 || args[0] != HelperFlag) return false;
-        try
-        {
-            if (!NetworkHelperProcess.TryParse(args, NetworkOptimizationCatalog.Prefix, out var key, out var expected, out var value) ||
-                !NetworkHelperProcess.IsAdministrator()) return true;
-            NetworkOptimizationCatalog.Create(key).Write(expected, value); code = 0;
-        }
-        catch (Exception e) when (OptimizationEngine.Recoverable(e)) { code = 1; }
-        return true;
-    }
+    internal static bool TryRunHelper(string[] args, out int code) =>
+        NetworkHelperProcess.TryRun(args, HelperFlag, NetworkOptimizationCatalog.Prefix, NetworkOptimizationCatalog.Create, out code);
 
     private NetworkAdapterCapability Current()
     {
@@ -128,8 +113,6 @@ internal sealed class NetworkAdvancedPropertySetting : IOptimizationSetting
 /// </summary>
 internal static class NetworkHelperProcess
 {
-    internal static bool IsAdministrator() { using var id = WindowsIdentity.GetCurrent(); return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator); }
-
     internal static void Run(string flag, string key, string expected, string value, string name)
     {
         var psi = new ProcessStartInfo(Environment.ProcessPath ?? throw new InvalidOperationException("App path unavailable.")) { UseShellExecute = true, Verb = "runas" };
@@ -151,5 +134,21 @@ internal static class NetworkHelperProcess
         try { expected = Encoding.UTF8.GetString(Convert.FromBase64String(args[2])); value = Encoding.UTF8.GetString(Convert.FromBase64String(args[3])); }
         catch (FormatException) { return false; }
         key = args[1]; return true;
+    }
+
+    /// <summary>
+    /// Once the flag matches the process is the helper and always reports handled; malformed
+    /// arguments or missing elevation exit 1 without writing.
+    /// </summary>
+    internal static bool TryRun(string[] args, string flag, string prefix, Func<string, IOptimizationSetting> create, out int code)
+    {
+        code = 1; if (args.Length == 0 || args[0] != flag) return false;
+        try
+        {
+            if (!TryParse(args, prefix, out var key, out var expected, out var value) || !NvidiaDrsSetting.IsAdministrator()) return true;
+            create(key).Write(expected, value); code = 0;
+        }
+        catch (Exception e) when (OptimizationEngine.Recoverable(e)) { code = 1; }
+        return true;
     }
 }

@@ -70,28 +70,14 @@ internal sealed class WifiPowerSetting : IOptimizationSetting
             throw new InvalidOperationException(reason);
         if (Read() != expected)
             throw new InvalidOperationException("Wi-Fi power policy or wireless hardware changed; no write was made.");
-        if (_elevate && !NetworkHelperProcess.IsAdministrator()) NetworkHelperProcess.Run(HelperFlag, Key, expected, value, "Wi-Fi power");
+        if (_elevate && !NvidiaDrsSetting.IsAdministrator()) NetworkHelperProcess.Run(HelperFlag, Key, expected, value, "Wi-Fi power");
         else _store.WriteAc(_scheme, before.Values, desired.Values.Ac);
         if (Read() != value)
             throw new InvalidOperationException("Windows did not keep the requested Wi-Fi power value. Saved original retained in Activity.");
     }
 
-    /// <summary>
-    /// Once the flag matches the process is the helper and always reports handled; malformed
-    /// arguments or missing elevation exit 1 without writing.
-    /// </summary>
-    internal static bool TryRunHelper(string[] args, out int code)
-    {
-        code = 1; if (args.Length == 0 || args[0] != HelperFlag) return false;
-        try
-        {
-            if (!NetworkHelperProcess.TryParse(args, WifiPowerOptimizationCatalog.Prefix, out var key, out var expected, out var value) ||
-                !NetworkHelperProcess.IsAdministrator()) return true;
-            WifiPowerOptimizationCatalog.Create(key).Write(expected, value); code = 0;
-        }
-        catch (Exception e) when (OptimizationEngine.Recoverable(e)) { code = 1; }
-        return true;
-    }
+    internal static bool TryRunHelper(string[] args, out int code) =>
+        NetworkHelperProcess.TryRun(args, HelperFlag, WifiPowerOptimizationCatalog.Prefix, WifiPowerOptimizationCatalog.Create, out code);
 
     /// <summary>
     /// The reviewed interface must still be present; the sorted list of all wireless interfaces
