@@ -185,20 +185,21 @@ internal sealed partial class FocusWorkspace : UserControl
 
         var done = _planned.Count(p => _results.Any(r => r.Title == p.Target && r.Status != "Working"));
         var table = FocusLayout.Plate(page, "progress-table", 0, 214, 1438, 560);
+        double[] widths = [-1, 220, 40, 220, 220];
         FocusLayout.At(table, FocusLayout.Status($"{done} of {_planned.Count} finished", _busy ? FocusUI.Amber : FocusUI.Lime, true), 24, 14, 600, 34);
-        FocusLayout.At(table, FocusLayout.Cells([-1, 220, 40, 220, 220], FocusUI.Label("Change"), FocusUI.Label("Current"), FocusUI.Label(""), FocusUI.Label("Proposed"), FocusUI.Label("Status")), 24, 60, 1388, 30);
+        FocusLayout.At(table, FocusLayout.Cells(widths, FocusUI.Label("Change"), FocusUI.Label("Current"), FocusUI.Label(""), FocusUI.Label("Proposed"), FocusUI.Label("Status")), 24, 60, 1388, 30);
         FocusLayout.LineAt(table, 24, 92, 1388);
         var rows = new List<UIElement>();
         foreach (var (target, current, recommended) in _planned)
         {
             var result = _results.FirstOrDefault(r => r.Title == target);
-            rows.Add(FocusLayout.Cells([-1, 220, 40, 220, 220],
+            rows.Add(FocusLayout.Cells(widths,
                 FocusLayout.Description(target, result?.Detail ?? "Waiting for the earlier steps."),
                 FocusUI.Text(current, 18), FocusUI.Text("→", 22, FocusUI.Muted), FocusUI.Text(recommended, 18, FocusUI.Lime),
                 FocusUI.Text(result?.Status ?? "Waiting", 18, result is null ? FocusUI.Muted : ResultBrush(result))));
         }
         foreach (var result in _results.Where(r => !_planned.Any(p => p.Target == r.Title)))
-            rows.Add(FocusLayout.Cells([-1, 220, 40, 220, 220],
+            rows.Add(FocusLayout.Cells(widths,
                 FocusLayout.Description(result.Title, result.Detail), FocusUI.Text("—", 18), FocusUI.Text("", 18), FocusUI.Text("—", 18),
                 FocusUI.Text(result.Status, 18, ResultBrush(result))));
         if (rows.Count == 0) rows.Add(FocusUI.Text("Preparing the changes…", 20, FocusUI.Muted));
@@ -218,7 +219,8 @@ internal sealed partial class FocusWorkspace : UserControl
     {
         var page = FocusLayout.Surface();
         var failed = _results.Any(r => r.Failed);
-        var changed = _results.Any(r => r.Status is "Applied" or "Restored");
+        var applied = _results.Count(r => r.Status is "Applied" or "Restored");
+        var changed = applied > 0;
         var mixed = failed && changed;
         var header = FocusLayout.Plate(page, "results-header", 0, 0, 1438, 222);
         SectionHeading(header, _restoring ? "Activity" : "Optimize",
@@ -234,7 +236,7 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Copy(header, summary, 28, 132, 1380, 60, 21, failed ? FocusUI.Amber : FocusUI.Muted);
 
         var table = FocusLayout.Plate(page, "results-table", 0, 236, 1438, 540);
-        FocusLayout.Copy(table, $"{_results.Count(r => r.Status is "Applied" or "Restored")} {(_restoring ? "restored" : "applied")} · {_results.Count(r => r.Failed)} need attention", 24, 14, 800, 30, 20, null, true);
+        FocusLayout.Copy(table, $"{applied} {(_restoring ? "restored" : "applied")} · {_results.Count(r => r.Failed)} need attention", 24, 14, 800, 30, 20, null, true);
         FocusLayout.At(table, FocusLayout.Cells([-1, 260, 220], FocusUI.Label("Change"), FocusUI.Label("Value"), FocusUI.Label("Status")), 24, 56, 1388, 30);
         FocusLayout.LineAt(table, 24, 88, 1388);
         var rows = new List<UIElement>();
