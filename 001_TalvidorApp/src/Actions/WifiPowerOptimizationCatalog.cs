@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using Talvidor.App.Monitoring.Native;
 
 namespace Talvidor.App.Actions;
 
@@ -111,10 +112,10 @@ internal sealed class NativeWifiPowerStore : IWifiPowerStore
 
     public Guid ActiveScheme()
     {
-        var result = PowerGetActiveScheme(0, out var pointer);
+        var result = NativeMethods.PowerGetActiveScheme(0, out var pointer);
         if (result != 0) throw new Win32Exception((int)result);
         try { return Marshal.PtrToStructure<Guid>(pointer); }
-        finally { LocalFree(pointer); }
+        finally { NativeMethods.LocalFree(pointer); }
     }
 
     /// <summary>
@@ -171,9 +172,7 @@ internal sealed class NativeWifiPowerStore : IWifiPowerStore
         if (result != 0) throw new Win32Exception((int)result);
     }
 
-    [DllImport("powrprof.dll")] private static extern uint PowerGetActiveScheme(nint userRootPowerKey, out nint activePolicyGuid);
     [DllImport("powrprof.dll")] private static extern uint PowerWriteACValueIndex(nint rootPowerKey, ref Guid schemeGuid, ref Guid subGroupOfPowerSettingsGuid, ref Guid powerSettingGuid, uint acValueIndex);
-    [DllImport("kernel32.dll")] private static extern nint LocalFree(nint memory);
     [DllImport("wlanapi.dll")] private static extern uint WlanOpenHandle(uint clientVersion, nint reserved, out uint negotiatedVersion, out nint clientHandle);
     [DllImport("wlanapi.dll")] private static extern uint WlanEnumInterfaces(nint clientHandle, nint reserved, out nint interfaceList);
     [DllImport("wlanapi.dll")] private static extern void WlanFreeMemory(nint memory);
