@@ -1,7 +1,5 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 using Talvidor.App.Monitoring;
 
 namespace Talvidor.App.Actions;
@@ -33,12 +31,7 @@ internal sealed class NativeNetworkRegistryStore : INetworkRegistryStore
         if (NativeUserRegistryStore.ReadRaw(key, NetworkOptimizationCatalog.Keyword) != expected)
             throw new InvalidOperationException("The adapter value changed before it could be written; nothing was changed.");
         if (value is null) key.DeleteValue(NetworkOptimizationCatalog.Keyword, false);
-        else
-        {
-            var bytes = Convert.FromBase64String(value.Bytes);
-            int result = RegSetValueEx(key.Handle, NetworkOptimizationCatalog.Keyword, 0, value.Type, bytes, bytes.Length);
-            if (result is not 0) throw new System.ComponentModel.Win32Exception(result);
-        }
+        else NativeUserRegistryStore.SetRaw(key, NetworkOptimizationCatalog.Keyword, value);
         // Flushed so the read-back and the restore record agree with what is on disk.
         key.Flush();
     }
@@ -53,6 +46,4 @@ internal sealed class NativeNetworkRegistryStore : INetworkRegistryStore
         return root.OpenSubKey(ClassRoot + adapter.Driver.SoftwareKeyPath, writable)
             ?? throw new InvalidOperationException("The adapter's driver software key is unavailable.");
     }
-
-    [DllImport("advapi32.dll", EntryPoint = "RegSetValueExW", CharSet = CharSet.Unicode)] private static extern int RegSetValueEx(SafeRegistryHandle key, string name, uint reserved, uint type, byte[] data, int size);
 }

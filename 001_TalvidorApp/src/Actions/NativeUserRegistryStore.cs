@@ -53,10 +53,15 @@ internal sealed class NativeUserRegistryStore : IUserRegistryStore
     {
         // CreateSubKey recreates missing ancestors, which is what makes restoring a key that
         // existed before possible.
-        using var root = Root(); using var key = root.CreateSubKey(path, true)!; var bytes = Convert.FromBase64String(value.Bytes);
-        int result = RegSetValueEx(key.Handle, name, 0, value.Type, bytes, bytes.Length); if (result is not 0) throw new System.ComponentModel.Win32Exception(result);
+        using var root = Root(); using var key = root.CreateSubKey(path, true)!; SetRaw(key, name, value);
         // Flushed so a later verification read and the restore record agree with what is on disk.
         key.Flush();
+    }
+    /// <summary>Writes the exact type and bytes; the network store writes through it too.</summary>
+    internal static void SetRaw(RegistryKey key, string name, RawRegistryValue value)
+    {
+        var bytes = Convert.FromBase64String(value.Bytes);
+        int result = RegSetValueEx(key.Handle, name, 0, value.Type, bytes, bytes.Length); if (result is not 0) throw new System.ComponentModel.Win32Exception(result);
     }
     /// <summary>
     /// A missing key or value already means absence, so both return without error.
