@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -479,11 +478,7 @@ public static class GameOptimizationCatalog
             foreach (var name in recipe.GameExecutableNames)
             {
                 // Every name in GameExecutableNames is checked, including FortniteLauncher.exe.
-                // Process handles are disposed before any throw so the guard does not leak them.
-                var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name));
-                var running = processes.Length != 0;
-                foreach (var process in processes) process.Dispose();
-                if (running) throw new InvalidOperationException("Close Fortnite before reviewing, changing or restoring its configuration.");
+                if (NativeGameConfigFileStore.IsRunning(Path.GetFileNameWithoutExtension(name))) throw new InvalidOperationException("Close Fortnite before reviewing, changing or restoring its configuration.");
             }
             return ReadFortniteInstallation(manifests).Fingerprint;
         }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -158,13 +157,8 @@ internal sealed class NativeGenshinRegistryStore : IGenshinRegistryStore
 
     public void EnsureStopped()
     {
-        foreach (var name in new[] { "GenshinImpact", "YuanShen" })
-        {
-            var processes = Process.GetProcessesByName(name);
-            var running = processes.Length != 0;
-            foreach (var process in processes) process.Dispose();
-            if (running) throw new InvalidOperationException("Close Genshin Impact before changing or restoring its settings. They were kept.");
-        }
+        if (NativeGameConfigFileStore.IsRunning("GenshinImpact") || NativeGameConfigFileStore.IsRunning("YuanShen"))
+            throw new InvalidOperationException("Close Genshin Impact before changing or restoring its settings. They were kept.");
     }
 
     public void Replace(GenshinRegistryValue expected, RawRegistryValue target)

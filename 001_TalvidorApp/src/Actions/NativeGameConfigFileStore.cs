@@ -46,13 +46,15 @@ internal sealed class NativeGameConfigFileStore : IGameConfigFileStore
     public void EnsureStopped()
     {
         foreach (var name in _processes)
-        {
-            // Handles are disposed before any throw so the guard does not leak them.
-            var processes = Process.GetProcessesByName(name);
-            var running = processes.Length != 0;
-            foreach (var process in processes) process.Dispose();
-            if (running) throw new InvalidOperationException($"Close {name} before changing or restoring this game configuration. Existing files were kept.");
-        }
+            if (IsRunning(name)) throw new InvalidOperationException($"Close {name} before changing or restoring this game configuration. Existing files were kept.");
+    }
+
+    /// <summary>Process handles are disposed before answering, so a guard does not leak them.</summary>
+    internal static bool IsRunning(string processName)
+    {
+        var processes = Process.GetProcessesByName(processName);
+        foreach (var process in processes) process.Dispose();
+        return processes.Length != 0;
     }
 
     public void Replace(GameConfigFileState expected, byte[] bytes)
