@@ -311,7 +311,7 @@ public static class LifecycleTaskPolicy
         string? watchdogXml,
         string? maintenanceXml,
         bool maintenanceEnabled) =>
-        IsUserSid(sid!) && IsLocalInstallRoot(installRoot!) &&
+        sid is not null && installRoot is not null && IsUserSid(sid) && IsLocalInstallRoot(installRoot) &&
         watchdogXml is not null && maintenanceXml is not null &&
         maintenanceEnabled &&
         TryValidate(TaskName(sid!, false), watchdogXml, out var watchdog) &&

@@ -60,9 +60,9 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             Global = globalStatus == 0 ? Read(global) : null,
             AvailableStatus = availableStatus,
             AvailableCount = availableCount,
-            AvailableFlags = U32(available.DangerousGetHandle(), 4),
-            DefaultValue = U32(available.DangerousGetHandle(), 8),
-            DefaultIsPredefined = U32(available.DangerousGetHandle(), 12),
+            AvailableValueCount = U32(available.DangerousGetHandle(), 4),
+            SettingType = U32(available.DangerousGetHandle(), 8),
+            DefaultValue = U32(available.DangerousGetHandle(), 12),
             AvailableValues = availableStatus == 0 ? Enumerable.Range(0, (int)Math.Min(availableCount, 100)).Select(i => U32(available.DangerousGetHandle(), 4112 + SettingIdOffset * i)).ToArray() : Array.Empty<uint>()
         };
 

@@ -93,9 +93,11 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
         _dispatcher = dispatcher;
         // Re-read the adapter the moment the network changes (VPN on/off, Wi-Fi
         // hop) — otherwise a quiet idle connection shows a stale "Disconnected".
-        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += (_, _) => _networkChanged = true;
-        System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += (_, _) => _networkChanged = true;
+        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += OnNetworkChanged;
+        System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkChanged;
     }
+
+    private void OnNetworkChanged(object? sender, EventArgs e) => _networkChanged = true;
 
     /// <summary>
     /// The loop runs on a dedicated long-running task; cancelling _stop through Dispose ends it at
@@ -349,5 +351,12 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
         }
     }
 
-    public void Dispose() => _stop.Cancel();
+    public void Dispose()
+    {
+        _stop.Cancel();
+        // The OS events are static; their handlers are removed so they no longer keep this
+        // monitor alive.
+        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= OnNetworkChanged;
+        System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetworkChanged;
+    }
 }

@@ -40,6 +40,7 @@ public partial class ConnectionView : UserControl
         // reattaches them once per load.
         Connection.PropertyChanged += OnConnectionChanged;
         _services.DnsBenchmark.PropertyChanged += OnBenchmarkChanged;
+        _services.StatusChanged += OnStatusChanged;
         // Prepare runs before UpdateBenchmark so the first refresh already reflects the current
         // network.
         _services.DnsBenchmark.Prepare(Connection.Network);
@@ -51,11 +52,15 @@ public partial class ConnectionView : UserControl
     {
         Connection.PropertyChanged -= OnConnectionChanged;
         _services.DnsBenchmark.PropertyChanged -= OnBenchmarkChanged;
+        _services.StatusChanged -= OnStatusChanged;
     }
 
     private void OnConnectionChanged(object sender, PropertyChangedEventArgs e) => UpdateState();
 
     private void OnBenchmarkChanged(object sender, PropertyChangedEventArgs e) => UpdateBenchmark();
+
+    // The status turns Optimizing while the optimizer runs, so Review DNS follows it.
+    private void OnStatusChanged(object? sender, EventArgs e) => UpdateBenchmark();
 
     private Brush Res(string key) => (Brush)FindResource(key);
 
@@ -324,8 +329,7 @@ public partial class ConnectionView : UserControl
     {
         DnsBenchmark benchmark = _services.DnsBenchmark;
         RunBenchmarkButton.IsEnabled = !benchmark.IsRunning;
-        // Review DNS also waits for the optimizer, but only this view's benchmark events refresh
-        // it, so it stays as last set until a benchmark event or a load.
+        // Review DNS also waits for the optimizer; status changes refresh it as well.
         ReviewDnsButton.IsEnabled = !benchmark.IsRunning && !_services.Optimizer.IsRunning;
 
         RunBenchmarkText.Text = benchmark.IsRunning

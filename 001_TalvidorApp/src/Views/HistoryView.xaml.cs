@@ -120,6 +120,14 @@ public partial class HistoryView : UserControl
             await App.Current.Services.Scan.RunAsync(false);
             Refresh();
         }
+        catch (Exception ex) when (OptimizationEngine.Recoverable(ex))
+        {
+            // A restore that returned keeps its result and the failed rescan follows it; a restore
+            // that threw is shown as needing attention.
+            if (_preview is not null) RestoreHeading.Text = "Restore needs attention";
+            RestoreResult.Text = (_preview is null ? RestoreResult.Text + " Rescan failed: " : "Restore could not be completed. ") + ex.Message;
+            Refresh();
+        }
         finally
         {
             _restoring = false;

@@ -385,6 +385,7 @@ public partial class OverviewView : UserControl
                 break;
             case OptimizationPhase.NeedsAttention:
             case OptimizationPhase.Optimized:
+            case OptimizationPhase.Ready:
                 App.Current.Window?.Navigate(Section.History);
                 break;
             default:

@@ -26,8 +26,7 @@ public partial class SettingsView : UserControl
         var settings = App.Current.Settings;
         PauseToggle.IsChecked = settings.MonitoringPaused;
         ConnectionNotifyToggle.IsChecked = settings.NotifyConnectionProblems;
-        // This switch starts off, whatever the stored settings hold.
-        DriverNotifyToggle.IsChecked = false;
+        DriverNotifyToggle.IsChecked = settings.NotifyDriverUpdates;
         ReduceMotionToggle.IsChecked = settings.ReduceMotion;
     }
 

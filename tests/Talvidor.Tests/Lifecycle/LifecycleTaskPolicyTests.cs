@@ -108,5 +108,7 @@ public class LifecycleTaskPolicyTests
         Assert.False(LifecycleTaskPolicy.IsCompleteRegistration(Sid, Root, watchdog, maintenance, false));
         Assert.False(LifecycleTaskPolicy.IsCompleteRegistration(Sid, Root, watchdog, null, true));
         Assert.False(LifecycleTaskPolicy.IsCompleteRegistration(Sid, @"C:\Elsewhere", watchdog, maintenance, true));
+        Assert.False(LifecycleTaskPolicy.IsCompleteRegistration(null, Root, watchdog, maintenance, true));
+        Assert.False(LifecycleTaskPolicy.IsCompleteRegistration(Sid, null, watchdog, maintenance, true));
     }
 }
