@@ -1,88 +1,140 @@
 using Talvidor.App.Common;
-using System.Net;
 
 namespace Talvidor.App.Monitoring;
 
-/// <summary>
-/// A named, public resolver with its primary and optional secondary address.
-/// </summary>
-public sealed record ResolverDefinition(string Name, string Key, IPAddress Primary, IPAddress? Secondary)
+/// <summary>Measures every known public resolver against the current provider.</summary>
+public sealed partial class DnsBenchmark : ObservableObject
 {
     /// <summary>
-    /// A resolver without a secondary shows just its primary address.
+    /// Each resolver gets this many lookups; Rank treats a row as reliable only when at least half
+    /// of them succeed (10 of 20).
     /// </summary>
-    public string AddressText => Secondary is null ? Primary.ToString() : $"{Primary} · {Secondary}";
-}
-
-public static class Resolvers
-{
-    public static readonly IReadOnlyList<ResolverDefinition> Public =
-    [
-        new("Cloudflare", "cloudflare", IPAddress.Parse("1.1.1.1"), IPAddress.Parse("1.0.0.1")),
-        new("Google", "google", IPAddress.Parse("8.8.8.8"), IPAddress.Parse("8.8.4.4")),
-        new("Quad9", "quad9", IPAddress.Parse("9.9.9.9"), IPAddress.Parse("149.112.112.112")),
-    ];
-
-    /// <summary>
-    /// Matches either address, so a system set to a provider's secondary still gets that provider's
-    /// name.
-    /// </summary>
-    public static ResolverDefinition? Find(IPAddress address) =>
-        Public.FirstOrDefault(r =>
-            r.Primary.Equals(address) || (r.Secondary?.Equals(address) ?? false));
-
-    public static string NameFor(IPAddress address) => Find(address)?.Name ?? "Current provider";
-}
-
-/// <summary>
-/// One resolver's benchmark results. `Status` starts as "Waiting", so a row only
-/// counts as recommended once it has been measured and marked as such.
-/// </summary>
-public sealed class DnsBenchmarkRow(ResolverDefinition resolver, bool isCurrent) : ObservableObject
-{
-    public ResolverDefinition Resolver { get; } = resolver;
-    public bool IsCurrent { get; } = isCurrent;
-    /// <summary>
-    /// A current resolver that is one of the public ones keeps its public name and key; only an
-    /// unknown one becomes "Current provider".
-    /// </summary>
-    public string Name => IsCurrent && Resolvers.Find(Resolver.Primary) is null
-        ? "Current provider" : Resolver.Name;
-    public string Detail => IsCurrent && Resolvers.Find(Resolver.Primary) is null
-        ? $"Your DNS · {Resolver.Primary}" : Resolver.AddressText;
-    /// <summary>
-    /// The key drives IconKey, so an unknown current resolver always gets the building icon.
-    /// </summary>
-    public string Key => IsCurrent && Resolvers.Find(Resolver.Primary) is null
-        ? "current" : Resolver.Key;
-    public List<double> Samples { get; } = new();
-    /// <summary>
-    /// Failed lookups are stored as NaN, so Attempted counts them while Succeeded does not; "3/5"
-    /// means two failed.
-    /// </summary>
-    public double? MedianMs => ConnectionStats.Median(Samples);
-    public int Succeeded => Samples.Count(s => !double.IsNaN(s));
-    public int Attempted => Samples.Count;
-    public string MedianText => MedianMs is { } m ? $"{m:0}" : "—";
-    public string ReliabilityText => $"{Succeeded}/{Attempted}";
-    public double BarFraction { get; set; }
-    public string Status { get; set; } = "Waiting";
-    /// <summary>
-    /// Both statuses count, so the current resolver is still shown as recommended when it also
-    /// measures best.
-    /// </summary>
-    public bool IsRecommended => Status is "Recommended" or "Current · best";
-    /// <summary>Icon resource key for the provider mark.</summary>
-    public string IconKey => Key switch
+    public const int LookupsPerResolver = 20;
+    private static readonly string[] Names =
     {
-        "cloudflare" => "Icon.Cloud",
-        "google" => "Icon.Search",
-        "quad9" => "Icon.Shield",
-        _ => "Icon.Building"
+        "www.microsoft.com", "www.google.com", "www.cloudflare.com", "www.wikipedia.org", "www.amazon.com",
+        "www.youtube.com", "www.github.com", "store.steampowered.com", "www.epicgames.com", "www.twitch.tv"
     };
+
+    public List<DnsBenchmarkRow> Rows { get; private set; } = [];
+    public bool IsRunning { get; private set; }
+    public double Progress { get; private set; }
+    public DateTime? CompletedAt { get; private set; }
+    public DnsBenchmarkRow? Best { get; private set; }
+    /// <summary>True once a run has completed and no new run is in progress.</summary>
+    public bool HasResults => CompletedAt is not null && !IsRunning;
+    public string CompletedText => CompletedAt is { } completed
+        ? "Tested " + Display.Ago(completed).ToLowerInvariant()
+        : "Not tested yet";
+
     /// <summary>
-    /// Samples and Status change without notifications, so callers must call this after updating
-    /// them to refresh the row.
+    /// Builds idle rows for display without touching results, so an earlier or running benchmark is
+    /// never overwritten.
     /// </summary>
-    public void Refresh() => OnPropertyChanged(string.Empty);
+    public void Prepare(NetworkSnapshot? network)
+    {
+        if (IsRunning || HasResults)
+        {
+            return;
+        }
+
+        Rows = CreateRows(network);
+        // An empty property name tells bindings that every property changed.
+        OnPropertyChanged(string.Empty);
+    }
+
+    public async Task RunAsync(NetworkSnapshot? network)
+    {
+        if (IsRunning)
+        {
+            return;
+        }
+
+        var rows = CreateRows(network);
+        Rows = rows;
+        IsRunning = true;
+        Progress = 0;
+        Best = null;
+        foreach (var row in rows)
+        {
+            row.Status = "Testing";
+        }
+        OnPropertyChanged(string.Empty);
+
+        var total = rows.Count * LookupsPerResolver;
+        var done = 0;
+        // Rounds run across all resolvers before the next name, so a slow moment on the network
+        // hits every resolver rather than one.
+        for (var i = 0; i < LookupsPerResolver; i++)
+        {
+            foreach (var row in rows)
+            {
+                // Round i uses name i modulo the list length, so with 20 rounds each of the 10
+                // names is asked twice per resolver.
+                var latency = await DnsProbe.LookupAsync(
+                    row.Resolver.Primary, Names[i % Names.Length], TimeSpan.FromMilliseconds(1500));
+                // A failed or timed-out lookup is stored as NaN, which the statistics count as
+                // loss and skip for median and jitter.
+                row.Samples.Add(latency ?? double.NaN);
+                done++;
+            }
+
+            // Progress moves once per round: with 20 rounds it climbs in steps of 0.05.
+            Progress = (double)done / total;
+            foreach (var row in rows)
+            {
+                row.Refresh();
+            }
+
+            OnPropertyChanged(nameof(Progress));
+        }
+
+        Rank(rows);
+        CompletedAt = DateTime.Now;
+        IsRunning = false;
+        OnPropertyChanged(string.Empty);
+    }
+
+    /// <summary>
+    /// Marks the public resolver matching the current primary server as current; an unknown current
+    /// server is appended as its own row, so it is always measured too.
+    /// </summary>
+    private static List<DnsBenchmarkRow> CreateRows(NetworkSnapshot? network)
+    {
+        var current = network?.PrimaryDns;
+        var rows = Resolvers.Public.Select(resolver =>
+            new DnsBenchmarkRow(resolver, current is not null && Resolvers.Find(current) == resolver)).ToList();
+        if (current is not null && Resolvers.Find(current) is null)
+        {
+            rows.Add(new DnsBenchmarkRow(
+                new ResolverDefinition("Current provider", "current", current, null), true));
+        }
+
+        return rows;
+    }
+
+    internal void Rank(List<DnsBenchmarkRow> rows)
+    {
+        // Best is the reliable row with the most successes, ties broken by the lower median.
+        var successful = rows.Where(r => r.Succeeded >= LookupsPerResolver / 2).ToList();
+        Best = successful.OrderByDescending(r => r.Succeeded)
+            .ThenBy(r => r.MedianMs)
+            .FirstOrDefault();
+
+        // Bars scale against the slowest median; rows without a median count as 0 here and get no
+        // bar.
+        var worst = rows.Select(r => r.MedianMs ?? 0).DefaultIfEmpty(0).Max();
+        foreach (var row in rows)
+        {
+            // The 0.06 floor keeps very fast resolvers visible, e.g. a 2 ms median against a 100
+            // ms worst shows 6% instead of 2%.
+            row.BarFraction = worst > 0 && row.MedianMs is { } median
+                ? Math.Max(0.06, median / worst)
+                : 0;
+            row.Status = row == Best
+                ? row.IsCurrent ? "Current · best" : "Recommended"
+                : !successful.Contains(row) ? "Unreliable" : row.IsCurrent ? "Current" : "Available";
+            row.Refresh();
+        }
+    }
 }
