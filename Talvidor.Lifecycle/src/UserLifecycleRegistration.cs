@@ -105,9 +105,9 @@ public static class UserLifecycleRegistration
 
         // Stores an absolute UTC tick deadline, so the pause is unaffected by local time zone
         // changes.
-        using var key = Registry.CurrentUser.CreateSubKey(@"Software\TALVIDOR\Lifecycle")!;
+        using var key = Registry.CurrentUser.CreateSubKey(LifecycleTaskPolicy.PauseKey)!;
         key.SetValue(
-            "WatchdogPauseUntilUtcTicks",
+            LifecycleTaskPolicy.PauseValue,
             DateTimeOffset.UtcNow.Add(duration).UtcTicks,
             RegistryValueKind.QWord);
     }
@@ -125,10 +125,10 @@ public static class UserLifecycleRegistration
 
     public static void ClearWatchdogPause()
     {
-        using var key = Registry.CurrentUser.OpenSubKey(@"Software\TALVIDOR\Lifecycle", writable: true);
+        using var key = Registry.CurrentUser.OpenSubKey(LifecycleTaskPolicy.PauseKey, writable: true);
         if (key is null) return;
         // A missing key or value is not an error.
-        key.DeleteValue("WatchdogPauseUntilUtcTicks", throwOnMissingValue: false);
+        key.DeleteValue(LifecycleTaskPolicy.PauseValue, throwOnMissingValue: false);
     }
 
     public static void Remove()
