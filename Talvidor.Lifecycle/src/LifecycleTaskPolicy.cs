@@ -314,9 +314,9 @@ public static class LifecycleTaskPolicy
         sid is not null && installRoot is not null && IsUserSid(sid) && IsLocalInstallRoot(installRoot) &&
         watchdogXml is not null && maintenanceXml is not null &&
         maintenanceEnabled &&
-        TryValidate(TaskName(sid!, false), watchdogXml, out var watchdog) &&
-        TryValidate(TaskName(sid!, true), maintenanceXml, out var maintenance) &&
-        string.Equals(watchdog!.InstallRoot, installRoot!.TrimEnd('\\'),
+        TryValidate(TaskName(sid, false), watchdogXml, out var watchdog) &&
+        TryValidate(TaskName(sid, true), maintenanceXml, out var maintenance) &&
+        string.Equals(watchdog!.InstallRoot, installRoot.TrimEnd('\\'),
             StringComparison.OrdinalIgnoreCase) &&
         string.Equals(maintenance!.InstallRoot, installRoot.TrimEnd('\\'),
             StringComparison.OrdinalIgnoreCase);
