@@ -193,8 +193,7 @@ public sealed partial class OptimizeView : UserControl
             return;
         }
 
-        var scanned = _services.Scan.Result?.Recommendations.Where(r => r.IsSelected).ToList() ?? [];
-        var selected = scanned;
+        var selected = _services.Scan.Result?.Recommendations.Where(r => r.IsSelected).ToList() ?? [];
         if (dnsOnly)
         {
             // DNS-only mode ignores the user's selections and runs a single synthetic DNS
