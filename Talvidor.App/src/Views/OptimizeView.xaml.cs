@@ -330,11 +330,11 @@ public sealed partial class OptimizeView : UserControl
         }
     }
 
-    private void SetStrip(StatusBadge badge, TextBlock state, TextBlock detail, BadgeKind kind, string text, string brush, string description)
+    private void SetStrip(StatusBadge badge, TextBlock state, TextBlock detail, BadgeKind kind, string text, string brushKey, string description)
     {
         badge.Kind = kind;
         state.Text = text;
-        state.Foreground = (Brush)FindResource(brush);
+        state.Foreground = (Brush)FindResource(brushKey);
         detail.Text = description;
     }
 

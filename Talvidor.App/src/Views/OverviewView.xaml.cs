@@ -257,15 +257,15 @@ public partial class OverviewView : UserControl
             : null;
     }
 
-    private void SetPill(string style, BadgeKind badge, string text, string brush)
+    private void SetPill(string styleKey, BadgeKind badge, string text, string brushKey)
     {
-        StatusPill.Style = (Style)FindResource(style);
+        StatusPill.Style = (Style)FindResource(styleKey);
         StatusPill.HorizontalAlignment = HorizontalAlignment.Center;
         StatusPill.VerticalAlignment = VerticalAlignment.Bottom;
         StatusPill.Padding = new Thickness(10, 7, 16, 7);
         StatusPillBadge.Kind = badge;
         StatusPillText.Text = text;
-        StatusPillText.Foreground = (Brush)FindResource(brush);
+        StatusPillText.Foreground = (Brush)FindResource(brushKey);
     }
 
     private void UpdateImprovements(ScanResult result, OptimizationStatus status)
