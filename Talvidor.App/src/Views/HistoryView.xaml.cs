@@ -13,7 +13,7 @@ public partial class HistoryView : UserControl
     private OptimizationPreview? _preview;
     private bool _restoring;
     private int _previewRevision;
-    private Optimizer Actions => App.Current.Services.Optimizer;
+    private Optimizer Optimizer => App.Current.Services.Optimizer;
 
     public HistoryView()
     {
@@ -39,7 +39,7 @@ public partial class HistoryView : UserControl
     {
         try
         {
-            var changes = await Task.Run(Actions.History);
+            var changes = await Task.Run(Optimizer.History);
             HistoryList.ItemsSource = changes;
             HistoryProblem.Text = "";
             EmptyText.Visibility = changes.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -64,7 +64,7 @@ public partial class HistoryView : UserControl
         try
         {
             RestoreResult.Text = "Reading the current Windows setting…";
-            var preview = await Task.Run(() => Actions.Preview(change.Id));
+            var preview = await Task.Run(() => Optimizer.Preview(change.Id));
             // Any ClearPreview or confirm during the await bumps _previewRevision, so a stale
             // preview result is dropped rather than shown over a newer choice or a restore in
             // progress.
@@ -102,7 +102,7 @@ public partial class HistoryView : UserControl
 
         try
         {
-            var result = await Task.Run(() => Actions.Restore(preview));
+            var result = await Task.Run(() => Optimizer.Restore(preview));
             RestoreHeading.Text = result.Failed ? "Restore needs attention" : "Restore verified";
             RestoreDescription.Text = FocusOptimizationPresentation.RestoreOutcome(preview, result);
             RestoreResult.Text = result.Detail;
