@@ -47,7 +47,7 @@ internal static partial class AdapterCapabilityRules
     internal static GpuVendor GraphicsVendor(PciDeviceIdentity? pci) => pci?.VendorId switch
     {
         0x10DE => GpuVendor.Nvidia,
-        0x1002 => GpuVendor.Amd,
+        AmdVendorId => GpuVendor.Amd,
         0x8086 => GpuVendor.Intel,
         _ => GpuVendor.Unknown,
     };

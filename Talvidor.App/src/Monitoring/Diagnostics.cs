@@ -15,7 +15,7 @@ public sealed record AmdAdlxAssessment(string InstanceId, string Name, string? B
     /// </summary>
     public bool CanMutate => false;
     public string MutationUnavailableReason =>
-        "AMD driver preferences remain read-only: the reviewed ADLX API does not expose original override presence or a targeted clear operation. Anti-Lag can also change Radeon Chill. Exact rollback has not been established.";
+        AmdAdlxDiagnostics.ExactRestoreUnavailable;
 }
 public sealed record AmdAdlxDiagnosticSnapshot(DateTimeOffset CapturedAtUtc, AmdAdlxApiSnapshot? Api, IReadOnlyList<AmdAdlxAssessment> Adapters, IReadOnlyList<string> Issues);
 
