@@ -99,10 +99,10 @@ internal sealed class GpuUsageCounter : IDisposable
                 continue;
             }
 
-            var dot = key.IndexOf('|');
+            var separator = key.IndexOf('|');
             // The key part before '|' is the adapter identifier in PdhLuid form, compared ignoring
             // case.
-            if (!key[..dot].Equals(luid, StringComparison.OrdinalIgnoreCase))
+            if (!key[..separator].Equals(luid, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }

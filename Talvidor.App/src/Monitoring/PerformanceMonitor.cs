@@ -59,8 +59,8 @@ public sealed class PerformanceMonitor : IDisposable
                 try
                 {
                     var memory = ReadMemory();
-                    var downloadMbps = network.Read();
-                    sample = new(cpu.Read(), gpuUsage.Read(_gpu?.PdhLuid), gpuTemperature.Read(), memory.Gb, memory.Percent, downloadMbps.Download, downloadMbps.Upload);
+                    var throughput = network.Read();
+                    sample = new(cpu.Read(), gpuUsage.Read(_gpu?.PdhLuid), gpuTemperature.Read(), memory.Gb, memory.Percent, throughput.Download, throughput.Upload);
                 }
                 catch (Exception exception) when (exception is NetworkInformationException or InvalidOperationException or ExternalException)
                 {

@@ -209,13 +209,13 @@ public sealed class ScanService : ObservableObject
     /// </summary>
     private static int CountBackgroundApps()
     {
-        var ignored = Process.GetCurrentProcess().SessionId;
+        var session = Process.GetCurrentProcess().SessionId;
         var count = 0;
         foreach (var process in Process.GetProcesses())
         {
             using (process)
             {
-                try { if (process.SessionId == ignored && process.MainWindowHandle == 0) count++; }
+                try { if (process.SessionId == session && process.MainWindowHandle == 0) count++; }
                 catch (InvalidOperationException) { }
             }
         }

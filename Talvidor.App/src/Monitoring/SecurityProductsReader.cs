@@ -13,7 +13,7 @@ internal static class SecurityProductsReader
     {
         object? locatorValue = null;
         object? services = null;
-        var processes = new List<SecurityProduct>();
+        var products = new List<SecurityProduct>();
 
         try
         {
@@ -39,8 +39,8 @@ internal static class SecurityProductsReader
                         try
                         {
                             dynamic product = rawProduct;
-                            Add(ReadProperty(product, "pathToSignedProductExe"), processes);
-                            Add(ReadProperty(product, "pathToSignedReportingExe"), processes);
+                            Add(ReadProperty(product, "pathToSignedProductExe"), products);
+                            Add(ReadProperty(product, "pathToSignedReportingExe"), products);
                         }
                         finally
                         {
@@ -56,14 +56,14 @@ internal static class SecurityProductsReader
                 }
             }
 
-            return new SecurityProductInventory(true, processes);
+            return new SecurityProductInventory(true, products);
         }
         catch (Exception exception) when (
             exception is COMException or UnauthorizedAccessException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or IOException or ArgumentException)
         {
             // Products already collected before the failure are still returned, flagged as
             // incomplete, with the exception text.
-            return new SecurityProductInventory(false, processes, exception.ToString());
+            return new SecurityProductInventory(false, products, exception.ToString());
         }
         finally
         {
