@@ -43,7 +43,7 @@ public static class AmdAdlxDiagnostics
         // bindings.
         var issues = before.Issues.Concat(after.Issues).Concat(apiIssues ?? []).Distinct().ToList();
         var devices = before.GraphicsAdapters.Where(IsAmdCandidate).ToArray();
-        var list = new List<AmdAdlxAssessment>();
+        var assessments = new List<AmdAdlxAssessment>();
         foreach (var device in devices)
         {
             var localIssues = new List<string>();
@@ -64,13 +64,13 @@ public static class AmdAdlxDiagnostics
             if (gpu is null) localIssues.Add("No unambiguous installed-driver ADLX observation is available for this AMD device.");
             // A binding is produced only when no local issue was recorded; that implies gpu was
             // matched, so api is non-null and the null-forgiving access holds.
-            list.Add(new(device.InstanceId, device.Name, localIssues.Count == 0 ? AdapterCapabilityRules.Fingerprint((DeviceBinding(device), api!.LibrarySha256, api.RuntimeVersion)) : null, localIssues.Count == 0, gpu?.Features ?? [], localIssues.AsReadOnly()));
+            assessments.Add(new(device.InstanceId, device.Name, localIssues.Count == 0 ? AdapterCapabilityRules.Fingerprint((DeviceBinding(device), api!.LibrarySha256, api.RuntimeVersion)) : null, localIssues.Count == 0, gpu?.Features ?? [], localIssues.AsReadOnly()));
         }
 
         // Any ADLX GPU without an exactly matching AMD candidate is reported globally; no fallback
         // match on names or driver strings is attempted.
         if (api is not null && api.Gpus.Any(g => !devices.Any(d => SamePnp(g.PnpString, d.InstanceId)))) issues.Add("ADLX reported an unmatched GPU; no identity was inferred from friendly names or driver strings.");
-        return new(DateTimeOffset.UtcNow, api, list.AsReadOnly(), issues.AsReadOnly());
+        return new(DateTimeOffset.UtcNow, api, assessments.AsReadOnly(), issues.AsReadOnly());
     }
 
     /// <summary>

@@ -196,7 +196,7 @@ public static class HardwareInventory
     {
         using var parameters = software.OpenSubKey(@"Ndi\Params");
         if (parameters is null) return [];
-        var list = new List<NetworkAdvancedProperty>();
+        var properties = new List<NetworkAdvancedProperty>();
         foreach (var keyword in parameters.GetSubKeyNames())
         {
             using var param = parameters.OpenSubKey(keyword);
@@ -219,9 +219,9 @@ public static class HardwareInventory
                 _ => current.Error,
             };
             if (current.Error is not null) issues.Add($"Current value of {keyword} on {instanceId} could not be read: {current.Error}");
-            list.Add(new(keyword, Value("ParamDesc") ?? keyword, type, current, choices.AsReadOnly(), range, Value("default"), Value("optional") == "1", reason));
+            properties.Add(new(keyword, Value("ParamDesc") ?? keyword, type, current, choices.AsReadOnly(), range, Value("default"), Value("optional") == "1", reason));
         }
-        return list.AsReadOnly();
+        return properties.AsReadOnly();
     }
 
     /// <summary>The value under the software key as its native type and base64 bytes.</summary>
