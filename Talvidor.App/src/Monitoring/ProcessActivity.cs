@@ -140,7 +140,7 @@ public sealed class ProcessActivity {
 		}
 		// Baselines of processes that are gone are dropped.
 		foreach (int stale in _previous.Keys.Where(id => !seen.Contains(id)).ToList()) _previous.Remove(stale);
-		var byName = occurrences
+		return occurrences
 			.OrderByDescending(g => g.Value.Cpu).ThenByDescending(g => g.Value.Memory).Take(6)
 			.Select(g => {
 				// ImagePath is never null here: every entry is written with credited.ImagePath ??
@@ -148,7 +148,6 @@ public sealed class ProcessActivity {
 				var (label, icon) = Identity(g.Key, g.Value.ImagePath!);
 				return new ProcessActivityRow(label, icon, g.Value.Cpu, g.Value.Memory);
 			}).ToList();
-		return byName;
 	}
 
 	private (string Label, ImageSource? Icon) Identity(string processName, string path) {
