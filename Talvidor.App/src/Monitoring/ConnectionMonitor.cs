@@ -64,12 +64,12 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
         _ => "Checking"
     };
 
-    public string AdapterText => Network?.Active is { } a
-        ? $"{a.KindText} connected"
+    public string AdapterText => Network?.Active is { } adapter
+        ? $"{adapter.KindText} connected"
         : Network is null ? "Checking connection" : "No active connection";
 
-    public string DnsProviderText => Network?.PrimaryDns is { } d
-        ? $"{Resolvers.NameFor(d)} ({d})"
+    public string DnsProviderText => Network?.PrimaryDns is { } server
+        ? $"{Resolvers.NameFor(server)} ({server})"
         : "DNS server not found";
 
     /// fast = every second instead of every 30s.

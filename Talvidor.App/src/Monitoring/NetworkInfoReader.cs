@@ -137,8 +137,8 @@ public static partial class NetworkInfoReader
                 @"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
             if (key is null) return null;
             // A manual proxy wins over a PAC script when both are configured.
-            if (key.GetValue("ProxyEnable") is int on && on != 0 && key.GetValue("ProxyServer") is string s && s.Length > 0)
-                return s;
+            if (key.GetValue("ProxyEnable") is int on && on != 0 && key.GetValue("ProxyServer") is string server && server.Length > 0)
+                return server;
             return key.GetValue("AutoConfigURL") is string pac && pac.Length > 0 ? "Automatic configuration script" : null;
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
