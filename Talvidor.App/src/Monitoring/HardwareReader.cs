@@ -178,16 +178,16 @@ public static partial class HardwareReader
     /// </summary>
     internal static string CleanCpuName(string raw)
     {
-        var s = raw.Replace("(R)", "", StringComparison.OrdinalIgnoreCase)
+        var name = raw.Replace("(R)", "", StringComparison.OrdinalIgnoreCase)
                    .Replace("(TM)", "", StringComparison.OrdinalIgnoreCase);
         // The suffix pattern matches only at the end, so trademarks are removed first: "AMD Ryzen
         // 7 7800X3D 8-Core Processor" becomes "AMD Ryzen 7 7800X3D".
-        s = CpuSuffix().Replace(s, "");
-        s = CpuSpeed().Replace(s, ""); // the base clock is reported where readings appear
+        name = CpuSuffix().Replace(name, "");
+        name = CpuSpeed().Replace(name, ""); // the base clock is reported where readings appear
         // "Intel(R) Core(TM) i7-9700K CPU @ 3.60GHz" becomes "Intel Core i7-9700K".
-        s = s.Replace(" CPU", "", StringComparison.Ordinal);
+        name = name.Replace(" CPU", "", StringComparison.Ordinal);
         // Each removal can leave double spaces behind, so runs of whitespace are collapsed last.
-        return Spaces().Replace(s, " ").Trim();
+        return Spaces().Replace(name, " ").Trim();
     }
 
     /// <summary>
