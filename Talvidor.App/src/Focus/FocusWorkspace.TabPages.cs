@@ -156,7 +156,7 @@ internal sealed partial class FocusWorkspace : UserControl
         // A single placeholder row keeps the table area from rendering empty when there is nothing
         // to choose.
         if (rows.Count == 0) rows.Add(FocusUI.Text("No optional launch entries available.", 20, FocusUI.Muted));
-        FocusLayout.At(main, (FrameworkElement)FocusLayout.Table(rows, 68), 25, 166, 943, 272);
+        FocusLayout.At(main, FocusLayout.Table(rows, 68), 25, 166, 943, 272);
         FocusLayout.Glyph(main, "Icon.Info", 27, 465, 25, FocusUI.Muted);
         FocusLayout.Copy(main, "Security and system entries are protected.", 76, 453, 863, 42, 18, FocusUI.Muted);
         FocusLayout.Action(footer, "Cancel selection", ClearStartupSelections, 1185, 29, 228, 61);
@@ -252,7 +252,7 @@ internal sealed partial class FocusWorkspace : UserControl
             FocusLayout.Description(r.IsCurrent ? "Current DNS" : r.Name, r.Detail),
             FocusUI.Text(r.MedianText == "—" ? "Not tested" : $"{r.MedianText} ms", 18),
             FocusUI.Text(r.ReliabilityText, 18))).ToList();
-        FocusLayout.At(dnsCard, (FrameworkElement)FocusLayout.Table(rows, 56), 25, 86, 930, 166);
+        FocusLayout.At(dnsCard, FocusLayout.Table(rows, 56), 25, 86, 930, 166);
         // A single button moves through three states: it starts the comparison, shows progress
         // while disabled, and once results exist it switches to running the automatic DNS
         // optimization.
