@@ -204,8 +204,7 @@ internal sealed partial class FocusWorkspace : UserControl
         _catalogReading = true;
         try
         {
-            var catalog = await Task.Run(() => _services.Optimizer.AssessCatalog().ToArray());
-            _catalog = catalog;
+            _catalog = await Task.Run(() => _services.Optimizer.AssessCatalog().ToArray());
             _catalogSelection.Clear();
             _catalogRead = true;
             _catalogReading = false;
@@ -516,8 +515,7 @@ internal sealed partial class FocusWorkspace : UserControl
     {
         try
         {
-            var gpus = await Task.Run(HardwareReader.ReadGpus);
-            _driverGpus = gpus;
+            _driverGpus = await Task.Run(HardwareReader.ReadGpus);
             _driversCheckedAt = DateTime.Now;
             if (_page == "drivers") Render();
         }

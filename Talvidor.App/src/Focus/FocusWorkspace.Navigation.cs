@@ -349,8 +349,7 @@ internal sealed partial class FocusWorkspace : UserControl
         try
         {
             // The preview runs off the UI thread so the window stays responsive.
-            var previewTask = Task.Run(() => _services.Optimizer.Preview(change.Id));
-            var preview = await previewTask;
+            var preview = await Task.Run(() => _services.Optimizer.Preview(change.Id));
             // The preview is dropped if the user moved on or a run started while it was loading.
             if (revision != _restorePreviewRevision || _busy) return;
             _preview = preview;
