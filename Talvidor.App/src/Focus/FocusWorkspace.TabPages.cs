@@ -19,8 +19,8 @@ internal sealed partial class FocusWorkspace : UserControl
     /// </summary>
     private FrameworkElement GraphicsPage()
     {
-        Canvas sp = FocusLayout.Surface();
-        Canvas header = FocusLayout.Plate(sp, "graphics-main", 0, 0, 1438, 872);
+        Canvas page = FocusLayout.Surface();
+        Canvas header = FocusLayout.Plate(page, "graphics-main", 0, 0, 1438, 872);
         FocusLayout.Title(header, "Graphics settings", 26, 17, 1300, 48, 62);
         FocusLayout.Copy(header, "Review GPU-specific settings and driver compatibility.", 26, 81, 1300, 30, 20, FocusUI.Muted);
         FocusLayout.At(header, OptimizationTabs(false), 26, 127, 1384, 49);
@@ -90,18 +90,18 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Action(footer, "Review GPU settings  →", async () => await LoadHardwareOptionsAsync("Graphics"), 8, 18, 321, 55, primary: true);
         FocusLayout.Action(footer, "Inspect GPU identity", async () => await LoadDevicesAsync("Graphics"), 348, 18, 339, 55);
         if (_message != null) FocusLayout.Copy(footer, _message, 706, 18, 680, 55, 16, FocusUI.Amber);
-        return sp;
+        return page;
     }
 
     private FrameworkElement StartupPage()
     {
-        Canvas sp = FocusLayout.Surface();
+        Canvas page = FocusLayout.Surface();
 
-        Canvas header = FocusLayout.Plate(sp, "startup-header", 0, 0, 1438, 197);
+        Canvas header = FocusLayout.Plate(page, "startup-header", 0, 0, 1438, 197);
         SectionHeading(header, "Optimize", "Start with less in the background.");
         FocusLayout.At(header, OptimizationTabs(true), 27, 140, 1380, 48);
 
-        Canvas main = FocusLayout.Plate(sp, "startup-main", 0, 211, 995, 520);
+        Canvas main = FocusLayout.Plate(page, "startup-main", 0, 211, 995, 520);
 
         FocusLayout.Title(main, "Apps at sign-in", 25, 17, 900, 38, 55);
         FocusLayout.Copy(main, "Choose which optional apps launch with Windows.", 25, 75, 930, 32, 20, FocusUI.Muted);
@@ -119,14 +119,14 @@ internal sealed partial class FocusWorkspace : UserControl
                                       .FirstOrDefault(r => r.Kind == RecommendationKind.StartupApps);
         var entries = recommendation?.StartupApps ?? _services.Scan.Result?.StartupApps ?? Array.Empty<StartupEntry>();
 
-        Canvas selection = FocusLayout.Plate(sp, "startup-selection", 1009, 211, 429, 520);
+        Canvas selection = FocusLayout.Plate(page, "startup-selection", 1009, 211, 429, 520);
         FocusLayout.Eyebrow(selection, "Selection", 26, 17);
         FocusLayout.LineAt(selection, 25, 63, 378);
         TextBlock selected = FocusLayout.Title(selection, "", 27, 91, 374, 36, 65);
         FocusLayout.Copy(selection, "Their current launch entries will be saved.", 27, 156, 370, 65, 21, FocusUI.Muted);
         FocusLayout.Copy(selection, "Running apps stay open.", 27, 230, 370, 35, 21, FocusUI.Muted);
 
-        Canvas footer = FocusLayout.Plate(sp, "startup-footer", 0, 748, 1438, 119);
+        Canvas footer = FocusLayout.Plate(page, "startup-footer", 0, 748, 1438, 119);
         TextBlock count = FocusLayout.Copy(footer, "", 26, 24, 500, 31, 24, null, true);
         FocusLayout.Copy(footer, "Choose what to do with the selected apps.", 26, 63, 620, 32, 17, FocusUI.Muted);
         Button apply = FocusLayout.Action(footer, "Apply changes  →", ApplyStartupSelections, 874, 29, 288, 61, true);
@@ -165,7 +165,7 @@ internal sealed partial class FocusWorkspace : UserControl
         // button state reflect the initial check states.
         (_startupEntries, _startupSelectionText, _startupCountText, _startupApply) = (entries, selected, count, apply);
         UpdateStartupSelection();
-        return sp;
+        return page;
     }
 
     /// <summary>
@@ -185,7 +185,7 @@ internal sealed partial class FocusWorkspace : UserControl
 
     private FrameworkElement NetworkPage()
     {
-        Canvas sp = FocusLayout.Surface();
+        Canvas page = FocusLayout.Surface();
         ConnectionMonitor connection = _services.Connection;
         DnsBenchmark dns = _services.DnsBenchmark;
         // The resolver table is seeded only once, when it is empty and no run is in progress, so
@@ -193,7 +193,7 @@ internal sealed partial class FocusWorkspace : UserControl
         if (dns.Rows.Count == 0 && !dns.IsRunning)
             dns.Prepare(connection.Network);
 
-        Canvas header = FocusLayout.Plate(sp, "network-header", 0, 0, 1438, 222);
+        Canvas header = FocusLayout.Plate(page, "network-header", 0, 0, 1438, 222);
         SectionHeading(header, "Optimize your PC", "Understand your connection.");
         string diagnostics = DescribeDiagnostics(connection.IsDiagnosing, connection.LastDiagnostics);
         var diagnosticsText = FocusLayout.Copy(header, diagnostics, 28, 132, 1380, 34, 18, FocusUI.Muted);
@@ -214,9 +214,9 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Copy(adapter, connection.Network?.Active is null ? "Not connected" : "Connected",
                          89, 40, 308, 24, 16, connection.Network?.Active is null ? FocusUI.Amber : FocusUI.Lime);
 
-        FocusLayout.Metric(sp, "network-latency", 0, 232, 394, 140, "Test-server latency", connection, nameof(ConnectionMonitor.LatencyText), connection.Latency, " ms", max: 100);
-        FocusLayout.Metric(sp, "network-jitter", 405, 232, 364, 140, "Jitter", connection, nameof(ConnectionMonitor.JitterText), connection.Jitter, " ms", max: 20);
-        Canvas loss = FocusLayout.Plate(sp, "network-loss", 780, 232, 658, 140);
+        FocusLayout.Metric(page, "network-latency", 0, 232, 394, 140, "Test-server latency", connection, nameof(ConnectionMonitor.LatencyText), connection.Latency, " ms", max: 100);
+        FocusLayout.Metric(page, "network-jitter", 405, 232, 364, 140, "Jitter", connection, nameof(ConnectionMonitor.JitterText), connection.Jitter, " ms", max: 20);
+        Canvas loss = FocusLayout.Plate(page, "network-loss", 780, 232, 658, 140);
         FocusLayout.Eyebrow(loss, "Packet loss", 23, 14);
         FocusLayout.At(loss, FocusUI.Bound(connection, nameof(ConnectionMonitor.LossText), 42, format: "{0}%"), 23, 44, 265, 55);
         FocusLayout.At(loss, new FocusSparkline { Series = connection.Loss, Maximum = 5, Unit = "%" }, 23, 87, 321, 41);
@@ -240,7 +240,7 @@ internal sealed partial class FocusWorkspace : UserControl
                                    }, 378, 74, 256, 49, primary: true, connection.IsDiagnosing is false);
         runTests.Tag = "network-diagnostics-run";
 
-        Canvas dnsCard = FocusLayout.Plate(sp, "network-dns", 0, 383, 1438, 274);
+        Canvas dnsCard = FocusLayout.Plate(page, "network-dns", 0, 383, 1438, 274);
         FocusLayout.Eyebrow(dnsCard, "DNS comparison", 24, 13);
         FocusLayout.At(dnsCard, FocusLayout.Cells([74, -1, 245, 130],
             FocusUI.Label(""), FocusUI.Text("Resolver", 18, FocusUI.Muted),
@@ -274,7 +274,7 @@ internal sealed partial class FocusWorkspace : UserControl
             1004, 131, 400, 48, enabled: dns.IsRunning is false);
         FocusLayout.Copy(dnsCard, "DNS lookup time is different from game-server latency. IPv6 stays unchanged.", 1004, 196, 398, 59, 16, FocusUI.Muted);
 
-        Canvas settings = FocusLayout.Plate(sp, "network-settings", 0, 669, 1438, 195);
+        Canvas settings = FocusLayout.Plate(page, "network-settings", 0, 669, 1438, 195);
         FocusLayout.Eyebrow(settings, "Adapter settings", 24, 12);
         FocusLayout.At(settings, FocusLayout.Cells([-1, 600, 205],
             FocusUI.Text("Setting", 18, FocusUI.Muted), FocusUI.Text("Status", 18, FocusUI.Muted), FocusUI.Text("Action", 18, FocusUI.Muted)),
@@ -287,7 +287,7 @@ internal sealed partial class FocusWorkspace : UserControl
             25, 86, 1380, 68);
         FocusLayout.LineAt(settings, 25, 151, 1380);
         FocusLayout.Copy(settings, _message ?? "Not all network adapter properties are supported on every device.", 25, 159, 1370, 25, 16, FocusUI.Muted);
-        return sp;
+        return page;
     }
 
     /// <summary>
@@ -309,9 +309,9 @@ internal sealed partial class FocusWorkspace : UserControl
 
     private FrameworkElement HardwarePage()
     {
-        Canvas sp = FocusLayout.Surface();
+        Canvas page = FocusLayout.Surface();
 
-        Canvas header = FocusLayout.Plate(sp, "monitor-header", 0, 0, 1438, 360);
+        Canvas header = FocusLayout.Plate(page, "monitor-header", 0, 0, 1438, 360);
         SectionHeading(header, "Overview / Hardware", "Live hardware.",
             _services.Metrics.IsPaused ? "Monitoring paused. Resume in Settings." : "Real-time system resource usage and hardware information.", 64);
         FocusLayout.At(header, Tabs(["Monitor", "Drivers"], "Monitor",
@@ -334,14 +334,14 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Metric(header, "monitor-ram", 754, 219, 331, 140, "Memory usage", live, nameof(LiveMetrics.RamPercentText), live.RamPercent, "%", Ram(_services.Hardware));
         FocusLayout.Metric(header, "monitor-network", 1097, 219, 329, 140, "Network usage", live, nameof(LiveMetrics.DownloadText), live.Download, " Mbps");
 
-        Canvas chart = FocusLayout.Plate(sp, "monitor-chart", 0, 374, 951, 301);
+        Canvas chart = FocusLayout.Plate(page, "monitor-chart", 0, 374, 951, 301);
         FocusLayout.Eyebrow(chart, "CPU & GPU utilization", 24, 12);
         FocusLayout.Copy(chart, "●  CPU", 774, 13, 80, 25, 16, FocusUI.Lime);
         FocusLayout.Copy(chart, "●  GPU", 857, 13, 80, 25, 16, FocusUI.Muted);
         FocusLayout.At(chart, new Controls.TimeChart { Series1 = live.Cpu, Series2 = live.Gpu, Stroke1 = FocusUI.Lime, Stroke2 = FocusUI.Muted, Maximum = 100, AxisBrush = FocusUI.Muted, GridBrush = FocusUI.Line, YFormat = "{0}%", Window = _range, Frozen = _freeze },
             20, 51, 904, 226);
 
-        Canvas details = FocusLayout.Plate(sp, "monitor-details", 965, 374, 473, 301);
+        Canvas details = FocusLayout.Plate(page, "monitor-details", 965, 374, 473, 301);
         FocusLayout.Eyebrow(details, "Hardware details", 24, 12);
         double hardwareY = 60;
         // At most two adapters are listed so the RAM and temperature rows still fit inside the 301
@@ -363,7 +363,7 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Copy(details, "CPU temperature", 100, hardwareY + 6, 345, 27, 19);
         FocusLayout.Copy(details, "Not available", 100, hardwareY + 32, 345, 24, 16, FocusUI.Muted);
 
-        Canvas processes = FocusLayout.Plate(sp, "monitor-processes", 0, 687, 1438, 183);
+        Canvas processes = FocusLayout.Plate(page, "monitor-processes", 0, 687, 1438, 183);
         FocusLayout.Eyebrow(processes, "Resource activity", 24, 11);
         FocusLayout.Copy(processes, "Live readings · updated just now", 1130, 14, 280, 25, 14, FocusUI.Muted);
         FocusLayout.At(processes, FocusLayout.Cells([54, -1, 425, 266],
@@ -397,6 +397,6 @@ internal sealed partial class FocusWorkspace : UserControl
         rows.ItemTemplate = template;
         FocusLayout.At(processes, new ScrollViewer { Content = rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
             30, 78, 1370, 93);
-        return sp;
+        return page;
     }
 }
