@@ -20,11 +20,11 @@ internal sealed partial class FocusWorkspace : UserControl
     private FrameworkElement GraphicsPage()
     {
         Canvas page = FocusLayout.Surface();
-        Canvas header = FocusLayout.Plate(page, "graphics-main", 0, 0, 1438, 872);
-        FocusLayout.Title(header, "Graphics settings", 26, 17, 1300, 48, 62);
-        FocusLayout.Copy(header, "Review GPU-specific settings and driver compatibility.", 26, 81, 1300, 30, 20, FocusUI.Muted);
-        FocusLayout.At(header, OptimizationTabs(false), 26, 127, 1384, 49);
-        FocusLayout.LineAt(header, 26, 174, 1384);
+        Canvas main = FocusLayout.Plate(page, "graphics-main", 0, 0, 1438, 872);
+        FocusLayout.Title(main, "Graphics settings", 26, 17, 1300, 48, 62);
+        FocusLayout.Copy(main, "Review GPU-specific settings and driver compatibility.", 26, 81, 1300, 30, 20, FocusUI.Muted);
+        FocusLayout.At(main, OptimizationTabs(false), 26, 127, 1384, 49);
+        FocusLayout.LineAt(main, 26, 174, 1384);
 
         IReadOnlyList<GpuInfo> gpus = DisplayGpuModels(_services.Hardware?.Gpus ?? Array.Empty<GpuInfo>());
         // The remembered adapter is kept only while it is still in the displayed list; otherwise
@@ -41,7 +41,7 @@ internal sealed partial class FocusWorkspace : UserControl
             // The vendor name is stripped case-insensitively from the model name so the label does
             // not repeat it, e.g. "NVIDIA · GeForce RTX 4070" rather than "NVIDIA · NVIDIA GeForce
             // RTX 4070".
-            FocusLayout.Action(header,
+            FocusLayout.Action(main,
                 gpu.VendorName + " · " +
                 gpu.Name.Replace(gpu.VendorName, "", StringComparison.OrdinalIgnoreCase).Trim(),
                 () => { _selectedGpu = captured; Render(); },
@@ -55,7 +55,7 @@ internal sealed partial class FocusWorkspace : UserControl
             x += Math.Min(436, 1380.0 / Math.Max(1, gpus.Count));
         }
 
-        Canvas profile = FocusLayout.Plate(header, "graphics-profile", 15, 272, 968, 383);
+        Canvas profile = FocusLayout.Plate(main, "graphics-profile", 15, 272, 968, 383);
         GpuInfo? selected = _selectedGpu;
         FocusLayout.Title(profile, "Supported GPU controls", 22, 19, 915, 32, 47);
         FocusLayout.Copy(profile, "Current values and eligibility are checked when you open Review.", 22, 76, 905, 50, 19, FocusUI.Muted);
@@ -66,7 +66,7 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Copy(profile, "Optional maximum-performance preference. May increase power use and heat.", 22, 275, 900, 62, 20, FocusUI.Amber);
         FocusLayout.Copy(profile, "AMD support is inspected read-only; exact rollback is not yet supported.", 22, 344, 900, 29, 18, FocusUI.Muted);
 
-        Canvas changes = FocusLayout.Plate(header, "graphics-before", 998, 272, 423, 383);
+        Canvas changes = FocusLayout.Plate(main, "graphics-before", 998, 272, 423, 383);
         FocusLayout.Title(changes, "Before applying", 20, 19, 382, 32, 45);
         FocusLayout.Copy(changes, "Required for each supported provider.", 20, 66, 380, 44, 18, FocusUI.Muted);
         FocusLayout.Glyph(changes, "Icon.Shield", 24, 127, 34);
@@ -78,13 +78,13 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.Glyph(changes, "Icon.Restore", 24, 303, 34);
         FocusLayout.Copy(changes, "Verify rollback in Activity", 80, 294, 320, 57, 20);
 
-        Canvas secondary = FocusLayout.Plate(header, "graphics-secondary", 15, 674, 1406, 88);
+        Canvas secondary = FocusLayout.Plate(main, "graphics-secondary", 15, 674, 1406, 88);
         FocusLayout.Glyph(secondary, "Icon.Gpu", 26, 22, 44);
         FocusLayout.Copy(secondary, selected?.Name ?? "No adapter selected", 96, 16, 700, 30, 22, null, true);
         FocusLayout.Copy(secondary, "Device inventory · profile scope is shown before applying", 96, 49, 700, 23, 16, FocusUI.Muted);
         FocusLayout.TextAction(secondary, "View installed drivers  →", () => _window.Navigate(Section.Drivers), 1080, 22, 290, 43);
 
-        Canvas footer = FocusLayout.Plate(header, "graphics-footer", 15, 783, 1406, 87);
+        Canvas footer = FocusLayout.Plate(main, "graphics-footer", 15, 783, 1406, 87);
         // Both footer actions pass the "Graphics" scope so the loaded options and devices are
         // limited to this page's category.
         FocusLayout.Action(footer, "Review GPU settings  →", async () => await LoadHardwareOptionsAsync("Graphics"), 8, 18, 321, 55, primary: true);
