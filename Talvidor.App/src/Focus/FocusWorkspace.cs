@@ -88,13 +88,13 @@ internal sealed partial class FocusWorkspace : UserControl
     /// <summary>
     /// A null snapshot and an unknown size both fall back to the same text.
     /// </summary>
-    private static string Ram(HardwareSnapshot? h) => h?.InstalledMemoryGb is { } gb ? $"{gb:0} GB memory" : "Memory not identified";
-    private static void SectionHeading(Canvas c, string eyebrow, string title, string? subtitle = null, double size = 64)
+    private static string Ram(HardwareSnapshot? hardware) => hardware?.InstalledMemoryGb is { } gb ? $"{gb:0} GB memory" : "Memory not identified";
+    private static void SectionHeading(Canvas canvas, string eyebrow, string title, string? subtitle = null, double size = 64)
     {
         // Text positions are fixed. The title and subtitle widths leave a 28-pixel margin on each
         // side of the canvas.
-        FocusLayout.Eyebrow(c, eyebrow, 28, 18, 700); FocusLayout.Title(c, title, 28, 51, c.Width - 56, size);
-        if (subtitle != null) FocusLayout.Copy(c, subtitle, 28, 132, c.Width - 56, 34, 22, FocusUI.Muted);
+        FocusLayout.Eyebrow(canvas, eyebrow, 28, 18, 700); FocusLayout.Title(canvas, title, 28, 51, canvas.Width - 56, size);
+        if (subtitle != null) FocusLayout.Copy(canvas, subtitle, 28, 132, canvas.Width - 56, 34, 22, FocusUI.Muted);
     }
     private FrameworkElement Tabs(string[] names, string active, Action<string> change, bool solid = false)
     {
@@ -103,30 +103,30 @@ internal sealed partial class FocusWorkspace : UserControl
         {
             // Each button captures its own name. Foreach gives a fresh variable per iteration in
             // C#, so each click reports the right tab.
-            var b = FocusUI.Button(name, () => change(name));
-            b.MinWidth = 132;
-            b.MinHeight = 46; b.Padding = new Thickness(solid ? 18 : 26, 8, solid ? 18 : 26, 8);
+            var button = FocusUI.Button(name, () => change(name));
+            button.MinWidth = 132;
+            button.MinHeight = 46; button.Padding = new Thickness(solid ? 18 : 26, 8, solid ? 18 : 26, 8);
             if (solid)
             {
                 // In solid mode only the active tab is restyled. The other tabs keep the default
                 // style that FocusUI.Button gives them.
-                if (name == active) b.Style = (Style)FindResource("FocusPrimary");
-                b.MinWidth = 132;
+                if (name == active) button.Style = (Style)FindResource("FocusPrimary");
+                button.MinWidth = 132;
             }
             else
             {
                 // The selected state is carried in Tag, where the FocusTab style is expected to
                 // read it.
-                b.Style = (Style)FindResource("FocusTab"); b.Tag = name == active ? "Selected" : null;
+                button.Style = (Style)FindResource("FocusTab"); button.Tag = name == active ? "Selected" : null;
             }
-            b.Margin = new Thickness(0, 0, solid ? 4 : 0, 0); panel.Children.Add(b);
+            button.Margin = new Thickness(0, 0, solid ? 4 : 0, 0); panel.Children.Add(button);
         }
         return panel;
     }
     private FrameworkElement OptimizationTabs(bool solid = false) => Tabs(["System", "Graphics", "Network", "Startup"], _tab, ChangeTab, solid);
     private void HardwareRows(Canvas panel, bool compact = false, bool includeCpu = true)
     {
-        var h = _services.Hardware;
+        var hardware = _services.Hardware;
         double y = 62;
         // Each call draws a row at the current y, then advances y and draws the separator line
         // beneath it. The order of calls therefore sets the visual order.
@@ -135,12 +135,12 @@ internal sealed partial class FocusWorkspace : UserControl
             FocusLayout.Glyph(panel, icon, 30, y + 12, 44); FocusLayout.Copy(panel, title, 122, y + 7, panel.Width - 146, 30, 18.5); FocusLayout.Copy(panel, detail, 122, y + 39, panel.Width - 146, 25, 17, FocusUI.Muted);
             y += compact ? 86 : 92; FocusLayout.LineAt(panel, 26, y, panel.Width - 52);
         }
-        if (includeCpu) Add(h?.CpuName ?? "Processor not identified", h == null ? "" : $"{h.LogicalProcessors} logical processors", "Icon.Cpu");
+        if (includeCpu) Add(hardware?.CpuName ?? "Processor not identified", hardware == null ? "" : $"{hardware.LogicalProcessors} logical processors", "Icon.Cpu");
         // The compact layout shows only the primary GPU, or no GPU row when there is none. The
         // full layout lists every distinct model.
-        foreach (var g in compact ? h?.PrimaryGpu is { } primary ? [primary] : [] : DisplayGpuModels(h?.Gpus ?? [])) Add(g.Name, Memory(g), "Icon.Gpu");
+        foreach (var gpu in compact ? hardware?.PrimaryGpu is { } primary ? [primary] : [] : DisplayGpuModels(hardware?.Gpus ?? [])) Add(gpu.Name, Memory(gpu), "Icon.Gpu");
         // The memory row is always drawn, even when no hardware snapshot exists.
-        Add(Ram(h), "Installed memory", "Icon.Ram");
+        Add(Ram(hardware), "Installed memory", "Icon.Ram");
     }
     /// <summary>
     /// Returns the current and proposed values shown for a recommendation. A missing snapshot or
@@ -172,10 +172,10 @@ internal sealed partial class FocusWorkspace : UserControl
         var hardware = FocusLayout.Plate(canvas, "overview-hardware", 892, 0, 546, 309);
         FocusLayout.Eyebrow(hardware, "Your PC", 24, 16, 700); FocusLayout.TextAction(hardware, "View details  →", () => _window.Navigate(Section.Hardware), 360, 15, 160, 30);
         HardwareRows(hardware, true);
-        var m = _services.Metrics;
-        FocusLayout.Metric(canvas, "overview-cpu", 0, 324, 471, 154, "CPU usage", m, nameof(m.CpuText), m.Cpu, "%", _services.Hardware?.CpuName, () => _window.Navigate(Section.Hardware));
-        FocusLayout.Metric(canvas, "overview-gpu", 485, 324, 470, 154, "GPU usage", m, nameof(m.GpuText), m.Gpu, "%", _services.Hardware?.PrimaryGpu?.Name, () => _window.Navigate(Section.Hardware));
-        FocusLayout.Metric(canvas, "overview-memory", 969, 324, 469, 154, "Memory usage", m, nameof(m.RamPercentText), m.RamPercent, "%", Ram(_services.Hardware), () => _window.Navigate(Section.Hardware));
+        var metrics = _services.Metrics;
+        FocusLayout.Metric(canvas, "overview-cpu", 0, 324, 471, 154, "CPU usage", metrics, nameof(metrics.CpuText), metrics.Cpu, "%", _services.Hardware?.CpuName, () => _window.Navigate(Section.Hardware));
+        FocusLayout.Metric(canvas, "overview-gpu", 485, 324, 470, 154, "GPU usage", metrics, nameof(metrics.GpuText), metrics.Gpu, "%", _services.Hardware?.PrimaryGpu?.Name, () => _window.Navigate(Section.Hardware));
+        FocusLayout.Metric(canvas, "overview-memory", 969, 324, 469, 154, "Memory usage", metrics, nameof(metrics.RamPercentText), metrics.RamPercent, "%", Ram(_services.Hardware), () => _window.Navigate(Section.Hardware));
 
         // Optional kinds are left out here, so the pending count and the rows match only the
         // required recommendations.
