@@ -335,15 +335,15 @@ internal sealed partial class FocusWorkspace : UserControl
         FocusLayout.LineAt(list, 24, 50, 1388);
         var rows = new List<UIElement>();
         if (graphics)
-            foreach (var d in _devices?.GraphicsAdapters ?? [])
-                rows.Add(DeviceRow("Icon.Gpu", d.Name, d.InstanceId, d.HardwareIds, d.Driver, d.Present, d.Started, d.ProblemCode,
-                    d.IdentityVerified, d.UnavailableReasons, d.Pci is { } pci
+            foreach (var adapter in _devices?.GraphicsAdapters ?? [])
+                rows.Add(DeviceRow("Icon.Gpu", adapter.Name, adapter.InstanceId, adapter.HardwareIds, adapter.Driver, adapter.Present, adapter.Started, adapter.ProblemCode,
+                    adapter.IdentityVerified, adapter.UnavailableReasons, adapter.Pci is { } pci
                     ? $"PCI VEN_{pci.VendorId:X4} DEV_{pci.DeviceId:X4}" + (pci.SubsystemId is { } sub ? $" SUBSYS_{sub:X8}" : "") + (pci.Revision is { } rev ? $" REV_{rev:X2}" : "")
                     : "PCI identity not read"));
         else
-            foreach (var d in _devices?.NetworkAdapters ?? [])
-                rows.Add(DeviceRow("Icon.Wifi", d.Name, d.InstanceId, d.HardwareIds, d.Driver,
-                    d.Present, d.Started, d.ProblemCode, d.IdentityVerified, d.UnavailableReasons, d.MutationUnavailableReason));
+            foreach (var adapter in _devices?.NetworkAdapters ?? [])
+                rows.Add(DeviceRow("Icon.Wifi", adapter.Name, adapter.InstanceId, adapter.HardwareIds, adapter.Driver,
+                    adapter.Present, adapter.Started, adapter.ProblemCode, adapter.IdentityVerified, adapter.UnavailableReasons, adapter.MutationUnavailableReason));
         if (rows.Count == 0) rows.Add(FocusUI.Text(graphics ? "No display adapters were reported." : "No network adapters were reported.", 19, FocusUI.Muted));
         FocusLayout.At(list, FocusLayout.Table(rows, 120), 24, 52, 1388, 530);
         // Inventory issues come from the capture itself; the page message wins when both exist.
