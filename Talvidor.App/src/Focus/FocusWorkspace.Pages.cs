@@ -77,7 +77,7 @@ internal sealed partial class FocusWorkspace : UserControl
     /// Shows the details of one recommendation row in a dialog, without leaving the page: current
     /// and proposed values and what the change does.
     /// </summary>
-    private void DetailsLocal(string category, string title, string description)
+    private void ShowRecommendationDetails(string category, string title, string description)
     {
         var settings = _services.Scan.Result?.Settings;
         var recommendation = _services.Scan.Result?.Recommendations.FirstOrDefault(r => r.Title == title);

@@ -261,7 +261,7 @@ internal sealed partial class FocusWorkspace : UserControl
             // The power plan row replaces its description with fixed text that mentions the higher
             // power use.
             var detail = recommendation.Kind == RecommendationKind.PowerPlan ? "Use a high performance power plan.\nUses more power." : recommendation.Description;
-            rows.Add(FocusLayout.Cells([50, 72, -1, 100, 54, 204, 110], check, FocusUI.Icon(recommendation.Icon, 40), FocusLayout.Description(recommendation.Title, detail), FocusUI.Text(values.Current), FocusUI.Text("→", 24, FocusUI.Muted), FocusUI.Text(values.Proposed, 18, FocusUI.Lime), FocusUI.Link("Details  ›", () => DetailsLocal("System", recommendation.Title, recommendation.Description))));
+            rows.Add(FocusLayout.Cells([50, 72, -1, 100, 54, 204, 110], check, FocusUI.Icon(recommendation.Icon, 40), FocusLayout.Description(recommendation.Title, detail), FocusUI.Text(values.Current), FocusUI.Text("→", 24, FocusUI.Muted), FocusUI.Text(values.Proposed, 18, FocusUI.Lime), FocusUI.Link("Details  ›", () => ShowRecommendationDetails("System", recommendation.Title, recommendation.Description))));
         }
         if (rows.Count == 0) rows.Add(FocusUI.Text("No changes recommended by the available checks.", 20, FocusUI.Muted));
         FocusLayout.At(panel, FocusLayout.Table(rows, 65), 18, 46, 960, 213);
