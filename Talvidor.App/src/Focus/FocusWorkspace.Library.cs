@@ -58,7 +58,7 @@ internal sealed partial class FocusWorkspace : UserControl
         var rows = new List<UIElement>();
         foreach (var change in shown)
         {
-            var status = change.State switch
+            var statusBrush = change.State switch
             {
                 ChangeState.Verified => FocusUI.Lime,
                 ChangeState.Restored => FocusUI.Muted,
@@ -66,7 +66,7 @@ internal sealed partial class FocusWorkspace : UserControl
             };
             rows.Add(FocusLayout.Cells(widths, FocusUI.Icon("Icon.Restore", 32),
                 FocusLayout.Description(change.Title, $"{change.BeforeText}  →  {change.AfterText}"),
-                FocusUI.Text(change.StatusText, 18, status), FocusUI.Text(change.TimeText, 18, FocusUI.Muted),
+                FocusUI.Text(change.StatusText, 18, statusBrush), FocusUI.Text(change.TimeText, 18, FocusUI.Muted),
                 FocusUI.Link(change.CanRestore ? "Review  ›" : "View  ›", () => PreviewRestore(change))));
         }
         if (rows.Count == 0) rows.Add(FocusUI.Text(problem ?? (changes.Count == 0
