@@ -102,19 +102,19 @@ public sealed class TimeChart : FrameworkElement
         }
 
         // Four bands: grid lines at 0, 25, 50, 75 and 100% of the scale, labelled on the left.
-        var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         var gridPen = new Pen(GridBrush, 1) { DashStyle = DashStyles.Dash };
         for (var i = 0; i <= 4; i++)
         {
             var y = plot.Bottom - plot.Height * i / 4;
             dc.DrawLine(gridPen, new Point(plot.Left, y), new Point(plot.Right, y));
-            var label = Text(string.Format(CultureInfo.CurrentCulture, YFormat, Math.Round(max * i / 4, 1)), dpi);
+            var label = Text(string.Format(CultureInfo.CurrentCulture, YFormat, Math.Round(max * i / 4, 1)), pixelsPerDip);
             dc.DrawText(label, new Point(Math.Max(0, plot.Left - 10 - label.Width), y - label.Height / 2));
         }
 
-        var start = Text(_window >= 120 ? $"{_window / 60} min ago" : $"{_window} s ago", dpi);
+        var start = Text(_window >= 120 ? $"{_window / 60} min ago" : $"{_window} s ago", pixelsPerDip);
         dc.DrawText(start, new Point(plot.Left, plot.Bottom + 4));
-        var end = Text("Now", dpi);
+        var end = Text("Now", pixelsPerDip);
         dc.DrawText(end, new Point(plot.Right - end.Width, plot.Bottom + 4));
 
         // The second series is drawn first, so the first stays on top.
@@ -134,6 +134,6 @@ public sealed class TimeChart : FrameworkElement
         }
     }
 
-    private FormattedText Text(string value, double dpi) =>
-        new(value, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Consolas"), 12, AxisBrush, dpi);
+    private FormattedText Text(string value, double pixelsPerDip) =>
+        new(value, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Consolas"), 12, AxisBrush, pixelsPerDip);
 }
