@@ -104,8 +104,8 @@ public static class StartupRegistration
     {
         using (var key = Registry.CurrentUser.OpenSubKey(RunKeyPath))
             if (key?.GetValue(ValueName) is not null)
-                using (var file = Registry.CurrentUser.OpenSubKey(RunKeyPath, true)!)
-                    file.DeleteValue(ValueName, throwOnMissingValue: false);
+                using (var writable = Registry.CurrentUser.OpenSubKey(RunKeyPath, true)!)
+                    writable.DeleteValue(ValueName, throwOnMissingValue: false);
         File.Delete(ShortcutPath);
     }
 
