@@ -10,7 +10,7 @@ public static class StartupRegistration
 {
     public const string ValueName = "TALVIDOR";
     public const string ShortcutName = "TALVIDOR.lnk";
-    public const string TrayArgument = "--tray";
+    public const string TrayArgument = Talvidor.Lifecycle.LifecycleTaskPolicy.WatchdogArgument;
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string ApprovedKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved";
 
