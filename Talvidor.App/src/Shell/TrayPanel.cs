@@ -108,16 +108,16 @@ public partial class TrayPanel : Window
 
         // The badge and label come straight off the shared phase. Paused is the one state that
         // isn't optimization state, so it keeps its own label.
-        string iconKey;
+        string textBrushKey;
         if (paused)
         {
             StatusBadge.Kind = BadgeKind.Warning;
             StatusText.Text = "Monitoring paused";
-            iconKey = "AmberBrush";
+            textBrushKey = "AmberBrush";
         }
         else
         {
-            (BadgeKind kind, string label, string pillKey, string iconKeyForPhase) = status.Phase switch
+            (BadgeKind kind, string label, string pillKey, string textBrushKeyForPhase) = status.Phase switch
             {
                 OptimizationPhase.Optimizing =>
                     (BadgeKind.Busy, "Optimizing", "VioletPillStyle", "TextBrush"),
@@ -138,7 +138,7 @@ public partial class TrayPanel : Window
             };
             StatusBadge.Kind = kind;
             StatusText.Text = label;
-            iconKey = iconKeyForPhase;
+            textBrushKey = textBrushKeyForPhase;
         }
 
         // The pill is restyled the same way each update, so the phase's pill style key is not
@@ -148,9 +148,9 @@ public partial class TrayPanel : Window
         StatusPill.CornerRadius = new CornerRadius(16);
         // The text colour follows the chosen brush key: success is lime, amber stays amber,
         // anything else white.
-        StatusText.Foreground = iconKey == "SuccessBrush"
+        StatusText.Foreground = textBrushKey == "SuccessBrush"
             ? FocusUI.Lime
-            : iconKey == "AmberBrush" ? FocusUI.Amber : FocusUI.White;
+            : textBrushKey == "AmberBrush" ? FocusUI.Amber : FocusUI.White;
 
         ConnectionMonitor conn = _services.Connection;
         ConnectionSummary.Text = conn.State switch
