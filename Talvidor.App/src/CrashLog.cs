@@ -19,7 +19,7 @@ internal static class CrashLog
             string path = Path.Combine(directory, $"crash-{DateTime.Now:yyyyMMdd}.log");
             File.AppendAllText(path, $"[{DateTime.Now:O}] {exception}{Environment.NewLine}{Environment.NewLine}");
         }
-        catch (Exception cleanupException) when (cleanupException is IOException or UnauthorizedAccessException)
+        catch (Exception logException) when (logException is IOException or UnauthorizedAccessException)
         {
             // Diagnostics must never mask the user's original failure.
         }
