@@ -115,8 +115,8 @@ public sealed class PowerRing : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        var s = Math.Min(ActualWidth, ActualHeight);
-        if (s <= 0)
+        var side = Math.Min(ActualWidth, ActualHeight);
+        if (side <= 0)
         {
             return;
         }
@@ -129,7 +129,7 @@ public sealed class PowerRing : FrameworkElement
         var breath = _animating ? 0.82 + 0.18 * Math.Sin(phase * Math.PI * 4.0) : 1.0;
 
         var center = new Point(ActualWidth / 2.0, ActualHeight / 2.0);
-        var r = s / 2.0;
+        var r = side / 2.0;
         var state = State;
         var ready = state == RingState.Ready;
         // Progress and Busy share cyan; Neutral and any other state fall to violet.
@@ -282,8 +282,8 @@ public sealed class PowerRing : FrameworkElement
     // Outlined power glyph with a breathing violet/green glow.
     private static void DrawPowerGlyph(DrawingContext dc, Point c, double r, bool ready, double breath)
     {
-        var g = new StreamGeometry();
-        using (var ctx = g.Open())
+        var geometry = new StreamGeometry();
+        using (var ctx = geometry.Open())
         {
             // The open arc runs clockwise from -55 round to 235 degrees, which leaves a 70 degree
             // gap at the top for the stem.
@@ -294,20 +294,20 @@ public sealed class PowerRing : FrameworkElement
             ctx.LineTo(new Point(c.X, c.Y - r * 0.15), true, true);
         }
 
-        g.Freeze();
-        var th = r * 0.28;
+        geometry.Freeze();
+        var thickness = r * 0.28;
         var glow = ready ? Green : Violet;
-        foreach (var l in new[] { (Th: 3.4, A: 24), (Th: 2.2, A: 48) })
+        foreach (var pass in new[] { (Th: 3.4, A: 24), (Th: 2.2, A: 48) })
         {
             // The wide pass (3.4 times, alpha 24) is drawn before the narrower one (2.2 times,
             // alpha 48), and both scale with breath.
-            dc.DrawGeometry(null, RoundPen(Brush(Color.FromArgb((byte)(l.A * breath), glow.R, glow.G, glow.B)), th * l.Th), g);
+            dc.DrawGeometry(null, RoundPen(Brush(Color.FromArgb((byte)(pass.A * breath), glow.R, glow.G, glow.B)), thickness * pass.Th), geometry);
         }
 
         var brush = ready
             ? new LinearGradientBrush(Mint, Green, 90)
             : new LinearGradientBrush(Color.FromRgb(0xE4, 0xDA, 0xFF), Lavender, 90);
-        dc.DrawGeometry(null, RoundPen(brush, th), g);
+        dc.DrawGeometry(null, RoundPen(brush, thickness), geometry);
     }
 
     /// <summary>
