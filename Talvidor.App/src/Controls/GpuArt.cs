@@ -94,16 +94,16 @@ public sealed class GpuArt : FrameworkElement
 
         // Nine swirly blade paths with sweeping tips around the hub.
         var blades = new StreamGeometry();
-        using (var sg = blades.Open())
+        using (var context = blades.Open())
         {
             for (int i = 0; i < 9; i++)
             {
                 // Nine blades 40 degrees apart cover the full 360 degrees.
-                double a = i * 40;
-                sg.BeginFigure(Polar(c, 15, a), false, false);
+                double angle = i * 40;
+                context.BeginFigure(Polar(c, 15, angle), false, false);
                 // Each blade curves from radius 15 at the hub to radius 49 at the tip, 52 degrees
                 // further round, so it stays inside the 52 ring.
-                sg.QuadraticBezierTo(Polar(c, 36, a + 30), Polar(c, 49, a + 52), true, true);
+                context.QuadraticBezierTo(Polar(c, 36, angle + 30), Polar(c, 49, angle + 52), true, true);
             }
         }
         // The finished geometry is frozen before it is drawn with both neon pens.
