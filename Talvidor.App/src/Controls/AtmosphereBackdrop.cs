@@ -85,13 +85,13 @@ public sealed class AtmosphereBackdrop : FrameworkElement
         }
 
         // Counter stream
-        var stream2 = Geometry.Parse(
+        var counterStream = Geometry.Parse(
             "M 560,170 C 820,110 1040,190 1280,140 C 1420,110 1520,120 1586,132");
-        var pen2 = new Pen(
+        var counterPen = new Pen(
             new SolidColorBrush(Color.FromArgb(42, 91, 124, 255)), 1.2);
-        dc.DrawGeometry(null, pen2, stream2);
+        dc.DrawGeometry(null, counterPen, counterStream);
         // A wide, faint stroke drawn over the thin line gives the counter stream its halo.
-        dc.DrawGeometry(null, new Pen(new SolidColorBrush(Color.FromArgb(12, 91, 124, 255)), 12), stream2);
+        dc.DrawGeometry(null, new Pen(new SolidColorBrush(Color.FromArgb(12, 91, 124, 255)), 12), counterStream);
 
         // Brand tab anchored to the top-left corner, with an accent line along its lower and
         // trailing edges.
