@@ -17,9 +17,9 @@ internal sealed record UpdateConfiguration(string FeedUrl, string? Channel)
         string path = Path.Combine(baseDirectory, FileName);
         using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path));
         JsonElement root = document.RootElement;
-        string? feed = root.TryGetProperty("feedUrl", out JsonElement f) && f.ValueKind == JsonValueKind.String ? f.GetString() : null;
+        string? feed = root.TryGetProperty("feedUrl", out JsonElement feedElement) && feedElement.ValueKind == JsonValueKind.String ? feedElement.GetString() : null;
         if (string.IsNullOrWhiteSpace(feed)) throw new InvalidDataException($"{FileName} has no feedUrl.");
-        string? channel = root.TryGetProperty("channel", out JsonElement c) && c.ValueKind == JsonValueKind.String ? c.GetString() : null;
+        string? channel = root.TryGetProperty("channel", out JsonElement channelElement) && channelElement.ValueKind == JsonValueKind.String ? channelElement.GetString() : null;
         return new UpdateConfiguration(feed.Trim(), string.IsNullOrWhiteSpace(channel) ? null : channel.Trim());
     }
 }
