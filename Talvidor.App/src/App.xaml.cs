@@ -453,7 +453,7 @@ public partial class App : Application
     private void ToggleTrayPanel()
     {
         if (_quitting || Services is null) return;
-        // TrayPanel constructs StatusTile controls. Keep every construction and
+        // TrayPanel constructs StatusBadge controls. Keep every construction and
         // reposition on the WPF UI thread; tray callbacks can originate elsewhere.
         _trayPanel ??= new TrayPanel(this);
         if (_trayPanel.IsVisible)
