@@ -202,7 +202,7 @@ internal static class AdditionalGameConfigSelection
         // Configuration files may be at most 2 MiB (2,097,152 bytes); other required files, such
         // as the League executables, may be up to 1 GiB. A zero-length file is always rejected.
         if ((info.Attributes & FileAttributes.Directory) != 0 || !info.Exists || info.Length <= 0 ||
-            info.Length > (configuration ? 2_097_152L : 1_073_741_824L))
+            info.Length > (configuration ? GameConfigFormat.MaxBytes : 1_073_741_824L))
         {
             throw new InvalidDataException("The existing game file is empty, oversized or not a supported file.");
         }

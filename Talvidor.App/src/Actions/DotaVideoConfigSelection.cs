@@ -48,7 +48,7 @@ internal static class DotaVideoConfigSelection
         }
         var info = new FileInfo(path);
         // Zero is empty, and the ceiling bounds the size of the settings file.
-        if (info.Length is <= 0 or > 2_097_152) throw new InvalidDataException("The existing Dota 2 video configuration is empty or oversized. Files were kept.");
+        if (info.Length is <= 0 or > GameConfigFormat.MaxBytes) throw new InvalidDataException("The existing Dota 2 video configuration is empty or oversized. Files were kept.");
         return new(profile, RelativePath, path, Path.GetFileName(profile));
     }
 

@@ -323,7 +323,7 @@ internal sealed class ExactGameConfigSetting : IOptimizationSetting
             snapshot.Binding != _eligibilityIdentity?.Invoke() ||
             (snapshot.File is not null && (string.IsNullOrWhiteSpace(snapshot.File.Identity) ||
              snapshot.File.Identity.Length > 160 || snapshot.File.Bytes is null ||
-             Convert.FromBase64String(snapshot.File.Bytes).Length > 2 * 1024 * 1024)))
+             Convert.FromBase64String(snapshot.File.Bytes).Length > GameConfigFormat.MaxBytes)))
             throw new InvalidDataException("The configuration snapshot does not match this game, file or Windows user.");
         return snapshot;
     }

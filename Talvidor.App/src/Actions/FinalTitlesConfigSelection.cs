@@ -43,7 +43,7 @@ internal static class FinalTitlesConfigSelection
         }
         var info = new FileInfo(path);
         // Limited to 1 to 2 MiB, the same cap the Apex transform enforces.
-        if (info.Length <= 0 || info.Length > 2 * 1024 * 1024) throw new InvalidDataException("The existing game configuration is empty or oversized. Existing files were kept.");
+        if (info.Length <= 0 || info.Length > GameConfigFormat.MaxBytes) throw new InvalidDataException("The existing game configuration is empty or oversized. Existing files were kept.");
         return new GameConfigCandidate(root, relative, path);
     }
 

@@ -13,7 +13,7 @@ internal static class GameConfigCvarXml
     internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > 2 * 1024 * 1024) throw Unsupported();
+        if (original.Length > GameConfigFormat.MaxBytes) throw Unsupported();
         if (original.AsSpan().StartsWith(new byte[] { 0xef, 0xbb, 0xbf }) || original.AsSpan().StartsWith(new byte[] { 0xff, 0xfe }) || original.AsSpan().StartsWith(new byte[] { 0xfe, 0xff }))
             throw new InvalidDataException("Cvar XML configurations require UTF-8 text without a byte-order mark.");
         var encoding = new UTF8Encoding(false, true);
@@ -184,7 +184,7 @@ internal static class GameConfigDotaVideo
     internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > 2 * 1024 * 1024) throw Unsupported();
+        if (original.Length > GameConfigFormat.MaxBytes) throw Unsupported();
         // This format only accepts one vsync edit guarded by exactly two required values, Version
         // "0" and setting.version "1", all under the video.cfg root.
         if (allowGlobalSection || edits.Count != 1 || requiredValues is not { Count: 2 }

@@ -16,7 +16,7 @@ internal static class GameConfigApexVideo
     internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > 2 * 1024 * 1024 || allowGlobalSection || edits.Count != 1 || requiredValues?.Count > 0 || edits[0] is not { Section: Root, Key: OwnedKey } owned || !Allowed(owned.Value) || owned.AllowedValues is not { Length: 3 } allowed || !allowed.Contains(Original) || !allowed.Contains(Balanced) || !allowed.Contains(Reference)) throw Unsupported();
+        if (original.Length > GameConfigFormat.MaxBytes || allowGlobalSection || edits.Count != 1 || requiredValues?.Count > 0 || edits[0] is not { Section: Root, Key: OwnedKey } owned || !Allowed(owned.Value) || owned.AllowedValues is not { Length: 3 } allowed || !allowed.Contains(Original) || !allowed.Contains(Balanced) || !allowed.Contains(Reference)) throw Unsupported();
         // UTF-16 byte order marks are refused; only UTF-8 with or without its BOM is accepted.
         if (original.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFF, 0xFE]) || original.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFE, 0xFF])) throw Unsupported();
         int bom = original.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF]) ? 3 : 0;
@@ -48,7 +48,7 @@ internal static class GameConfigApexVideo
         // the token adds 2 bytes.
         int start = bom + encoding.GetByteCount(text.AsSpan(0, position)); int oldLength = values[0]!.Length;
         int newLength = original.Length - oldLength + edits[0].Value.Length;
-        if (newLength > 2 * 1024 * 1024) throw Unsupported();
+        if (newLength > GameConfigFormat.MaxBytes) throw Unsupported();
         byte[] result = new byte[newLength];
         original.AsSpan(0, start).CopyTo(result);
         encoding.GetBytes(edits[0].Value.AsSpan(), result.AsSpan(start, edits[0].Value.Length));

@@ -19,7 +19,7 @@ internal static class GameConfigHaloSettingsJson
     internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > 2 * 1024 * 1024 || allowGlobalSection || edits.Count != 1
+        if (original.Length > GameConfigFormat.MaxBytes || allowGlobalSection || edits.Count != 1
             || requiredValues is not [{ Section: Section, Key: Version, Value: "1", AllowedValues: null }]) throw Unsupported();
         var edit = edits[0];
         if (edit.Section != Section || edit.Key != Value || edit.Value is not ("0" or "1") || edit.AllowedValues is not { Length: 2 } allowed || !allowed.Contains("0", StringComparer.Ordinal) || !allowed.Contains("1", StringComparer.Ordinal)) throw Unsupported();

@@ -18,7 +18,7 @@ internal static class GameConfigKeyValuesVideo
     internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > 2 * 1024 * 1024 || allowGlobalSection || edits.Count != 1 || requiredValues is { Count: > 0 }) throw Unsupported();
+        if (original.Length > GameConfigFormat.MaxBytes || allowGlobalSection || edits.Count != 1 || requiredValues is { Count: > 0 }) throw Unsupported();
         var edit = edits[0];
         if (edit.Section != Root || edit.Key != OwnedKey || edit.Value is not ("0" or "1") || edit.AllowedValues is not { Length: 2 } allowed || !allowed.Contains("0", StringComparer.Ordinal) || !allowed.Contains("1", StringComparer.Ordinal)) throw Unsupported();
         // UTF-16 byte order marks are refused; a UTF-8 BOM is skipped for parsing and kept.

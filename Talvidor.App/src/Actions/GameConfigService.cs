@@ -160,7 +160,7 @@ internal static class GameConfigSelection
         FileInfo info = new(full);
         // The size must be between 1 byte and 2 MiB. An empty file is refused because it carries
         // no state to restore.
-        if (!info.Exists || info.Length <= 0 || info.Length > 2_097_152)
+        if (!info.Exists || info.Length <= 0 || info.Length > GameConfigFormat.MaxBytes)
             throw new InvalidDataException("The selected game configuration is absent, empty or too large.");
         return match;
     }

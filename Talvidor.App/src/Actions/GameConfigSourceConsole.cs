@@ -39,7 +39,7 @@ internal static class GameConfigSourceConsole
         bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > 2 * 1024 * 1024)
+        if (original.Length > GameConfigFormat.MaxBytes)
         {
             throw new InvalidDataException("The game configuration is too large to edit safely.");
         }

@@ -21,7 +21,7 @@ internal static class GameConfigOverwatchQuotedIni
         values = new string[edits.Count];
         // Files over 2 MiB, global-section edits, more than one edit, or any required values are
         // rejected before decoding.
-        if (original.Length > 2 * 1024 * 1024 || allowGlobalSection || edits.Count != 1 || requiredValues is { Count: > 0 }) throw Unsupported();
+        if (original.Length > GameConfigFormat.MaxBytes || allowGlobalSection || edits.Count != 1 || requiredValues is { Count: > 0 }) throw Unsupported();
         var edit = edits[0];
         // The recipe must target exactly this section and key with a value of 0 or 1 and allow
         // exactly those two values.
@@ -109,7 +109,7 @@ internal static class GameConfigRobloxXml
         int total = original.Length;
         // Empty or oversized files and any byte order mark are refused; the text is then decoded
         // as strict UTF-8.
-        if (total is > 2 * 1024 * 1024 or 0
+        if (total is > GameConfigFormat.MaxBytes or 0
             || original.AsSpan().StartsWith(new byte[] { 0xEF, 0xBB, 0xBF })
             || original.AsSpan().StartsWith(new byte[] { 0xFF, 0xFE })
             || original.AsSpan().StartsWith(new byte[] { 0xFE, 0xFF })) throw Unsupported();
