@@ -13,7 +13,7 @@ internal static class GenshinGraphicsData
     {
         if (raw.Type != RegBinary || raw.Bytes is null) throw new InvalidDataException("Genshin settings require an existing REG_BINARY value.");
         var length = Convert.FromBase64String(raw.Bytes).Length;
-        if (length is > 1024 * 1024 or 0) throw new InvalidDataException("Genshin registry value exceeds supported size.");
+        if (length is > NativeUserRegistryStore.MaxBytes or 0) throw new InvalidDataException("Genshin registry value exceeds supported size.");
     }
     internal static bool IsOff(RawRegistryValue raw) => Parse(raw).Value is 1;
     internal static RawRegistryValue Target(RawRegistryValue raw)
