@@ -47,11 +47,11 @@ internal static class AdditionalGameConfigSelection
         "destiny-2" => "Bungie/DestinyPC/prefs/CVARS.xml",
         "roblox" => "Roblox/GlobalBasicSettings_13.xml",
         "smite" => "My Games/Smite/BattleGame/Config/BattleSystemSettings.ini",
-        "cs2" => "730/local/cfg/cs2_video.txt",
-        "dota-2" => "570/local/cfg/video.txt",
-        "apex-legends" => "Respawn/Apex/local/videoconfig.txt",
-        "overwatch" => "Overwatch/Settings/Settings_v0.ini",
-        "halo-infinite" => "HaloInfinite/Settings/SpecControlSettings.json",
+        "cs2" => SteamVideoConfigSelection.RelativePath,
+        "dota-2" => DotaVideoConfigSelection.RelativePath,
+        "apex-legends" => FinalTitlesConfigSelection.ApexRelativePath,
+        "overwatch" => FinalTitlesConfigSelection.OverwatchRelativePath,
+        "halo-infinite" => FinalTitlesConfigSelection.HaloRelativePath,
         _ => throw new InvalidDataException("This game has no supported existing configuration location.")
     };
 

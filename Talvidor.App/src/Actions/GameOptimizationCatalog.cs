@@ -292,7 +292,7 @@ public static class GameOptimizationCatalog
         // Rocket League). Any id with no matching edit throws.
         if (selectedGame is not null) return selectedGame switch
         {
-            "dota-2" => new(definition.Id, definition.Title, "570/local/cfg/video.txt", ["dota2.exe", "steam.exe"],
+            "dota-2" => new(definition.Id, definition.Title, DotaVideoConfigSelection.RelativePath, ["dota2.exe", "steam.exe"],
                 [new("video.cfg", "setting.mat_vsync", "0", ["0", "1"])],
                 [new("video.cfg", "Version", "0"),
                     new("video.cfg", "setting.version", "1")], false, GameConfigDialect.DotaVideo),
