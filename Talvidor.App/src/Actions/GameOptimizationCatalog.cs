@@ -242,11 +242,11 @@ public static class GameOptimizationCatalog
 
     internal static GameConfigDefinition Recipe(string key)
     {
-        var d = Find(key);
+        var definition = Find(key);
         // Every non-Fortnite definition is built by AdditionalRecipe. The switch below only covers
         // Fortnite ids.
-        if (!d.Id.StartsWith("fortnite-", StringComparison.Ordinal)) return AdditionalRecipe(d);
-        GameConfigEdit[] edits = d.Id switch
+        if (!definition.Id.StartsWith("fortnite-", StringComparison.Ordinal)) return AdditionalRecipe(definition);
+        GameConfigEdit[] edits = definition.Id switch
         {
             "fortnite-lower-effects" =>
             [
@@ -265,7 +265,7 @@ public static class GameOptimizationCatalog
         };
         // Fortnite paths are relative to LocalApplicationData (see Create). The
         // FortniteReleaseVersion "14" guard must match in the file before any edit.
-        return new(d.Id, d.Title, FortniteRelativePath,
+        return new(definition.Id, definition.Title, FortniteRelativePath,
             ["FortniteClient-Win64-Shipping.exe", "FortniteClient-Win64-Shipping_EAC.exe",
                 "FortniteClient-Win64-Shipping_EAC_EOS.exe", "FortniteClient-Win64-Shipping_BE.exe",
                 "FortniteLauncher.exe"], edits,
@@ -397,11 +397,11 @@ public static class GameOptimizationCatalog
         // normalized (backslashes become slashes, then upper-invariant), so "a\B.ini" and
         // "A/b.ini" count as the same file. Values keep their case here and are compared
         // case-insensitively below.
-        var rules = recipes.SelectMany(recipe => recipe.Edits.Select(edit => (edit, true))
-            .Concat((recipe.RequiredValues ?? []).Select(edit => (edit, false)))
+        var rules = recipes.SelectMany(recipe => recipe.Edits.Select(edit => (edit, IsEdit: true))
+            .Concat((recipe.RequiredValues ?? []).Select(edit => (edit, IsEdit: false)))
             .Select(rule => (Path: recipe.RelativePath.Replace('\\', '/').ToUpperInvariant(),
                 Section: rule.edit.Section.ToUpperInvariant(), Key: rule.edit.Key.ToUpperInvariant(),
-                Value: rule.edit.Value, IsEdit: rule.Item2)));
+                Value: rule.edit.Value, IsEdit: rule.IsEdit)));
         foreach (var group in rules.GroupBy(rule => (rule.Path, rule.Section, rule.Key)))
         {
             var edits = group.Count(rule => rule.IsEdit);
