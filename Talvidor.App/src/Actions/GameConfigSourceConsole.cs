@@ -117,12 +117,12 @@ internal static class GameConfigSourceConsole
             {
                 throw Unsupported();
             }
-            var rule = Array.FindIndex(
+            var ruleIndex = Array.FindIndex(
                 rules,
                 candidate => candidate.Key.Equals(command.Value, StringComparison.OrdinalIgnoreCase));
-            if (rule >= 0)
+            if (ruleIndex >= 0)
             {
-                var uniqueRule = rules[rule];
+                var uniqueRule = rules[ruleIndex];
                 // The key's case must match the recipe exactly, with one quoted numeric argument
                 // and nothing else.
                 if (command.Value != uniqueRule.Key || tokens.Count != 2 || !tokens[1].Quoted || !Number(tokens[1].Value))
@@ -134,10 +134,10 @@ internal static class GameConfigSourceConsole
                 {
                     throw Unsupported();
                 }
-                ++counts[rule];
+                ++counts[ruleIndex];
                 // Indexes at or beyond edits.Count belong to requiredValues. Those lines must
                 // already hold the exact value and are never rewritten.
-                if (rule >= edits.Count)
+                if (ruleIndex >= edits.Count)
                 {
                     if (number != uniqueRule.Value)
                     {
@@ -146,7 +146,7 @@ internal static class GameConfigSourceConsole
                     offset += source.Length;
                     continue;
                 }
-                values[rule] = number;
+                values[ruleIndex] = number;
                 // Token starts are relative to the trimmed line; adding the line's offset gives
                 // the index into the whole text.
                 changes.Add((offset + tokens[1].Start, number.Length, uniqueRule.Value));
