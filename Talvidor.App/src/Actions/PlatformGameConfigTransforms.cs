@@ -129,9 +129,9 @@ internal static class GameConfigRobloxXml
         var container = properties[0];
         // Searches the whole tree, ignoring case and padding, so that a look-alike name anywhere
         // makes the match count differ from one.
-        var predecessor = root.Descendants().SelectMany(element => element.Attributes()).Where(attribute => attribute.Name.LocalName.Equals("name", StringComparison.OrdinalIgnoreCase) && attribute.Value.Trim().Equals("SavedQualityLevel", StringComparison.OrdinalIgnoreCase)).ToArray();
-        if (predecessor.Length != 1) throw Unsupported();
-        var attribute = predecessor[0];
+        var nameAttributes = root.Descendants().SelectMany(element => element.Attributes()).Where(attribute => attribute.Name.LocalName.Equals("name", StringComparison.OrdinalIgnoreCase) && attribute.Value.Trim().Equals("SavedQualityLevel", StringComparison.OrdinalIgnoreCase)).ToArray();
+        if (nameAttributes.Length != 1) throw Unsupported();
+        var attribute = nameAttributes[0];
         var token = attribute.Parent;
         // The token must sit directly in Properties with one attribute and a single text node that
         // already holds a valid level.
