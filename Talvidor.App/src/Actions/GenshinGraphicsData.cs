@@ -41,8 +41,8 @@ internal static class GenshinGraphicsData
         // Each token is compared byte for byte against both its original and applied form,
         // catching rewrites that Parse would still accept, such as other spellings of the same
         // number.
-        foreach (var span in new[] { (cur.Graphics, old.Graphics, target.Graphics), (cur.Perf, old.Perf, target.Perf) })
-            if (!Bytes(cur, span.Item1).SequenceEqual(Bytes(old, span.Item2)) && !Bytes(cur, span.Item1).SequenceEqual(Bytes(target, span.Item3)))
+        foreach (var (currentSpan, originalSpan, appliedSpan) in new[] { (cur.Graphics, old.Graphics, target.Graphics), (cur.Perf, old.Perf, target.Perf) })
+            if (!Bytes(cur, currentSpan).SequenceEqual(Bytes(old, originalSpan)) && !Bytes(cur, currentSpan).SequenceEqual(Bytes(target, appliedSpan)))
                 throw new InvalidOperationException("Restore blocked: a Genshin VSync token was rewritten externally. The restore record was kept.");
         // Spans come from the current data, so any other edits made since applying are kept and
         // only the two tokens go back.
