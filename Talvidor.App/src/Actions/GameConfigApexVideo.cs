@@ -16,7 +16,7 @@ internal static class GameConfigApexVideo
     internal static byte[] Transform(byte[] original, IReadOnlyList<GameConfigEdit> edits, IReadOnlyList<GameConfigEdit>? requiredValues, out string[] values, bool allowGlobalSection)
     {
         values = new string[edits.Count];
-        if (original.Length > GameConfigFormat.MaxBytes || allowGlobalSection || edits.Count != 1 || requiredValues?.Count > 0 || edits[0] is not { Section: Root, Key: OwnedKey } owned || !Allowed(owned.Value) || owned.AllowedValues is not { Length: 3 } allowed || !allowed.Contains(Original) || !allowed.Contains(Balanced) || !allowed.Contains(Reference)) throw Unsupported();
+        if (original.Length > GameConfigFormat.MaxBytes || allowGlobalSection || edits.Count != 1 || requiredValues?.Count > 0 || edits[0] is not { Section: Root, Key: OwnedKey } owned || !Allowed(owned.Value) || owned.AllowedValues is not { Length: 3 } allowed || !allowed.Contains(Low) || !allowed.Contains(Medium) || !allowed.Contains(High)) throw Unsupported();
         // UTF-16 byte order marks are refused; only UTF-8 with or without its BOM is accepted.
         if (original.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFF, 0xFE]) || original.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFE, 0xFF])) throw Unsupported();
         int bom = original.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF]) ? 3 : 0;
@@ -58,8 +58,8 @@ internal static class GameConfigApexVideo
         return result;
     }
 
-    private static bool Allowed(string value) => value is Original or Balanced or Reference;
-    private const string Original = "0.6", Balanced = "0.8", Reference = "1";
+    private static bool Allowed(string value) => value is Low or Medium or High;
+    private const string Low = "0.6", Medium = "0.8", High = "1";
     private static InvalidDataException Unsupported() => new("This Apex video settings file or recipe has an unsupported or ambiguous shape. Existing files were kept.");
     private sealed class Reader
     {
