@@ -25,7 +25,7 @@ internal static class DotaVideoConfigSelection
         // the path is refused as well.
         for (string? part = full; part != null; part = Path.GetDirectoryName(part)) if (!Check(part, true)) throw Missing();
         var userdata = Path.Combine(full, "userdata");
-        // Sixty-four plus one reads only enough to reject an unexpectedly large profile tree without exhausting memory.
+        // The userdata folder must itself exist as a plain local folder before its profiles are listed.
         if (!Check(userdata, true)) throw Missing();
         // Taking 65 is enough to tell whether there are more than 64 profiles without listing all
         // of them.
