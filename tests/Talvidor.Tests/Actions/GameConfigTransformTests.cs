@@ -57,10 +57,10 @@ public sealed class GameConfigTransformTests
     public static TheoryData<string> Recipes => new(Files.Keys);
 
     private static GameConfigDefinition Recipe(string id) => GameOptimizationCatalog.Recipe(GameOptimizationCatalog.Prefix + id);
-    private static byte[] Apply(GameConfigDefinition r, byte[] file) => GameConfigFormat.Apply(file, r.Edits, r.RequiredValues, r.AllowGlobalSection, r.Dialect);
-    private static string[] Read(GameConfigDefinition r, byte[] file) => GameConfigFormat.ReadValues(file, r.Edits, r.RequiredValues, r.AllowGlobalSection, r.Dialect);
-    private static byte[] Restore(GameConfigDefinition r, byte[] original, byte[] applied, byte[] current) =>
-        GameConfigFormat.Restore(original, applied, current, r.Edits, r.RequiredValues, r.AllowGlobalSection, r.Dialect);
+    private static byte[] Apply(GameConfigDefinition recipe, byte[] file) => GameConfigFormat.Apply(file, recipe.Edits, recipe.RequiredValues, recipe.AllowGlobalSection, recipe.Dialect);
+    private static string[] Read(GameConfigDefinition recipe, byte[] file) => GameConfigFormat.ReadValues(file, recipe.Edits, recipe.RequiredValues, recipe.AllowGlobalSection, recipe.Dialect);
+    private static byte[] Restore(GameConfigDefinition recipe, byte[] original, byte[] applied, byte[] current) =>
+        GameConfigFormat.Restore(original, applied, current, recipe.Edits, recipe.RequiredValues, recipe.AllowGlobalSection, recipe.Dialect);
     private static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
 
     [Theory]
