@@ -49,9 +49,9 @@ internal static class AdditionalGameConfigSelection
         "smite" => "My Games/Smite/BattleGame/Config/BattleSystemSettings.ini",
         "cs2" => SteamVideoConfigSelection.RelativePath,
         "dota-2" => DotaVideoConfigSelection.RelativePath,
-        "apex-legends" => FinalTitlesConfigSelection.ApexRelativePath,
-        "overwatch" => FinalTitlesConfigSelection.OverwatchRelativePath,
-        "halo-infinite" => FinalTitlesConfigSelection.HaloRelativePath,
+        "apex-legends" => UserFolderConfigSelection.ApexRelativePath,
+        "overwatch" => UserFolderConfigSelection.OverwatchRelativePath,
+        "halo-infinite" => UserFolderConfigSelection.HaloRelativePath,
         _ => throw new InvalidDataException("This game has no supported existing configuration location.")
     };
 
@@ -64,8 +64,8 @@ internal static class AdditionalGameConfigSelection
         {
             "cs2" => SteamVideoConfigSelection.Resolve(),
             "dota-2" => DotaVideoConfigSelection.Resolve(),
-            "halo-infinite" => FinalTitlesConfigSelection.Resolve(game),
-            "apex-legends" or "overwatch" => FinalTitlesConfigSelection.Resolve(game),
+            "halo-infinite" => UserFolderConfigSelection.Resolve(game),
+            "apex-legends" or "overwatch" => UserFolderConfigSelection.Resolve(game),
             _ => Resolve(game, CurrentRoot(game))
         };
 
@@ -102,12 +102,12 @@ internal static class AdditionalGameConfigSelection
 
         if (game == "halo-infinite")
         {
-            return FinalTitlesConfigSelection.Resolve(game, trustedRoot);
+            return UserFolderConfigSelection.Resolve(game, trustedRoot);
         }
 
         if (game is "apex-legends" or "overwatch")
         {
-            return FinalTitlesConfigSelection.Resolve(game, trustedRoot);
+            return UserFolderConfigSelection.Resolve(game, trustedRoot);
         }
 
         var relative = RelativePath(game);

@@ -59,10 +59,10 @@ public sealed class GameConfigLocatorTests : IDisposable
     public void EmptyMissingOrAmbiguousFilesAreRefused()
     {
         Write("Overwatch/Settings/Settings_v0.ini", "");
-        Assert.Throws<InvalidDataException>(() => FinalTitlesConfigSelection.Resolve("overwatch", _root));
-        Assert.Throws<InvalidOperationException>(() => FinalTitlesConfigSelection.Resolve("apex-legends", _root));
-        Assert.Throws<InvalidDataException>(() => FinalTitlesConfigSelection.Resolve("warzone", _root));
-        Assert.Throws<ArgumentException>(() => FinalTitlesConfigSelection.Resolve("overwatch", "relative/root"));
+        Assert.Throws<InvalidDataException>(() => UserFolderConfigSelection.Resolve("overwatch", _root));
+        Assert.Throws<InvalidOperationException>(() => UserFolderConfigSelection.Resolve("apex-legends", _root));
+        Assert.Throws<InvalidDataException>(() => UserFolderConfigSelection.Resolve("warzone", _root));
+        Assert.Throws<ArgumentException>(() => UserFolderConfigSelection.Resolve("overwatch", "relative/root"));
 
         Write("userdata/1/730/local/cfg/cs2_video.txt");
         Write("userdata/2/730/local/cfg/cs2_video.txt");

@@ -4,7 +4,7 @@ namespace Talvidor.App.Actions;
 
 
 /// <summary>Selects the known existing configuration for a scanner-confirmed installed game.</summary>
-internal static class FinalTitlesConfigSelection
+internal static class UserFolderConfigSelection
 {
     internal const string ApexRelativePath = "Respawn/Apex/local/videoconfig.txt";
     internal const string OverwatchRelativePath = "Overwatch/Settings/Settings_v0.ini";
