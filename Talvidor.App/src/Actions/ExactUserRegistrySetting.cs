@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Bytes = System.Convert;
 
 namespace Talvidor.App.Actions;
 
@@ -41,9 +40,9 @@ internal sealed class ExactUserRegistrySetting : IOptimizationSetting
     {
         var state = Parse(value);
         if (state.Value is null) return "Windows default (no saved preference)";
-        if (state.Value.Type == 4 && Bytes.FromBase64String(state.Value.Bytes) is { Length: 4 } dword) return System.BitConverter.ToInt32(dword).ToString(System.Globalization.CultureInfo.InvariantCulture);
-        if (state.Value.Type == 1) return System.Text.Encoding.Unicode.GetString(Bytes.FromBase64String(state.Value.Bytes)).TrimEnd('\0');
-        return $"Saved registry type {state.Value.Type} ({Bytes.FromBase64String(state.Value.Bytes).Length} bytes)";
+        if (state.Value.Type == 4 && Convert.FromBase64String(state.Value.Bytes) is { Length: 4 } dword) return System.BitConverter.ToInt32(dword).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (state.Value.Type == 1) return System.Text.Encoding.Unicode.GetString(Convert.FromBase64String(state.Value.Bytes)).TrimEnd('\0');
+        return $"Saved registry type {state.Value.Type} ({Convert.FromBase64String(state.Value.Bytes).Length} bytes)";
     }
     public void Write(string expected, string value)
     {
@@ -120,7 +119,7 @@ internal sealed class ExactUserRegistrySetting : IOptimizationSetting
             throw new InvalidDataException("Preference snapshot does not match this user, registry view or resource.");
         // Applies the same 1 MiB limit the store enforces when reading, so a restored value is
         // never larger than one that could have been captured.
-        if (state.Value is not null && (state.Value.Bytes is null || Bytes.FromBase64String(state.Value.Bytes).Length > NativeUserRegistryStore.MaxBytes)) throw new InvalidDataException("Preference snapshot exceeds the supported size.");
+        if (state.Value is not null && (state.Value.Bytes is null || Convert.FromBase64String(state.Value.Bytes).Length > NativeUserRegistryStore.MaxBytes)) throw new InvalidDataException("Preference snapshot exceeds the supported size.");
         return state;
     }
     private static string Serialize(UserRegistrySnapshot value) => JsonSerializer.Serialize(value);
