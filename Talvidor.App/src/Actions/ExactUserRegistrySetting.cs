@@ -88,13 +88,13 @@ internal sealed class ExactUserRegistrySetting : IOptimizationSetting
         // exists.
         if (!state.KeyExists) foreach (var child in state.MissingKeys.Reverse()) store.DeleteEmptyKey(child);
     }
-    private void CheckCleanup(UserRegistrySnapshot original)
+    private void CheckCleanup(UserRegistrySnapshot state)
     {
-        foreach (var missing in original.MissingKeys) if (store.KeyExists(missing))
+        foreach (var missing in state.MissingKeys) if (store.KeyExists(missing))
         {
             // Only the next created child, exactly one level deeper, may remain under a created
             // key; anything else is foreign data.
-            string allowedChild = original.MissingKeys.FirstOrDefault(p => p.StartsWith(missing + "\\", StringComparison.OrdinalIgnoreCase) && p.LastIndexOf('\\') == missing.Length);
+            string allowedChild = state.MissingKeys.FirstOrDefault(p => p.StartsWith(missing + "\\", StringComparison.OrdinalIgnoreCase) && p.LastIndexOf('\\') == missing.Length);
             // Only the owned value name is tolerated, and only on the leaf key itself.
             string? allowedName = missing.Equals(path, StringComparison.OrdinalIgnoreCase) ? name : null;
             if (store.ValueNames(missing).Any(n => !n.Equals(allowedName, StringComparison.OrdinalIgnoreCase))
