@@ -193,7 +193,7 @@ public sealed class Optimizer
             => new StartupSetting(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(key[8..]))),
         _ when key.StartsWith("dns:", StringComparison.Ordinal) => new DnsSetting(Guid.Parse(key[4..])),
         _ when key.StartsWith("catalog:", StringComparison.Ordinal) => SystemOptimizationCatalog.Create(key[8..]),
-        _ when key.StartsWith("game-config:", StringComparison.Ordinal) => GameOptimizationCatalog.Resolve(key),
+        _ when key.StartsWith(GameOptimizationCatalog.Prefix, StringComparison.Ordinal) => GameOptimizationCatalog.Resolve(key),
         _ when key.StartsWith("gpu:", StringComparison.Ordinal) || key.StartsWith("network:", StringComparison.Ordinal)
             => ResolveHardware(key),
         _ => throw new InvalidDataException("Unsupported saved action. History has been kept.")
@@ -484,7 +484,7 @@ public sealed class Optimizer
                     OptimizationResult result;
                     try
                     {
-                        var setting = GameOptimizationCatalog.Resolve("game-config:" + definition.Id);
+                        var setting = GameOptimizationCatalog.Resolve(GameOptimizationCatalog.Prefix + definition.Id);
                         // The live value at apply time is the expected original. Unlike catalog
                         // and hardware paths, no prior review snapshot is compared.
                         var expected = setting.Read();
@@ -640,9 +640,9 @@ public sealed class Optimizer
 
     internal static IOptimizationSetting ResolveHardware(string key) => key switch
     {
-        "gpu:nvidia:base-profile:preferred-pstate" => NvidiaDrsSetting.CreateNative(),
-        _ when key.StartsWith("network:interrupt-moderation:", StringComparison.Ordinal) => NetworkOptimizationCatalog.Create(key),
-        _ when key.StartsWith("network:wifi-power-ac:", StringComparison.Ordinal) => WifiPowerOptimizationCatalog.Create(key),
+        NvidiaDrsSetting.ResourceKey => NvidiaDrsSetting.CreateNative(),
+        _ when key.StartsWith(NetworkOptimizationCatalog.Prefix, StringComparison.Ordinal) => NetworkOptimizationCatalog.Create(key),
+        _ when key.StartsWith(WifiPowerOptimizationCatalog.Prefix, StringComparison.Ordinal) => WifiPowerOptimizationCatalog.Create(key),
         _ => throw new InvalidDataException("Unsupported hardware action. Original information has been kept.")
     };
 }

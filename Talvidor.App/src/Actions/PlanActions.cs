@@ -19,5 +19,5 @@ public sealed record GameOptimizationAssessment(
     /// <summary>
     /// Prefixing the id separates configuration keys from other keys sharing the same space.
     /// </summary>
-    public string Key => "game-config:" + Definition.Id;
+    public string Key => GameOptimizationCatalog.Prefix + Definition.Id;
 }
