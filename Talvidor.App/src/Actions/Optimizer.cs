@@ -446,8 +446,8 @@ public sealed class Optimizer
 
         // The network is read again after probing. A different active adapter or an unsupported
         // state means the measurements no longer apply.
-        var before2 = NetworkInfoReader.Read();
-        if (before2.Active?.Id != network.Active.Id || DnsSetting.UnsupportedReason(before2) is not null)
+        var networkNow = NetworkInfoReader.Read();
+        if (networkNow.Active?.Id != network.Active.Id || DnsSetting.UnsupportedReason(networkNow) is not null)
             return new("DNS", "Kept", "Network changed during assessment. Run Optimize now again.");
         // Primary and secondary are written together as "primary,secondary".
         var result = await Task.Run(() => _engine.Apply(setting, $"{best.Resolver.Primary},{best.Resolver.Secondary}", before));
