@@ -87,13 +87,13 @@ internal sealed class OptimizationEngine
         lock (_gate)
         {
             using var _ = _journal.Acquire();
-            var c = _journal.Load().Single(c => c.Id == id);
-            if (!c.CanRestore) throw new InvalidOperationException("Already restored.");
-            var setting = _resolve(c.Key); setting.BindSavedState(c.Before, c.After);
-            var current = setting.Read(); var preview = new OptimizationPreview(c, current, setting.Describe(current));
+            var change = _journal.Load().Single(c => c.Id == id);
+            if (!change.CanRestore) throw new InvalidOperationException("Already restored.");
+            var setting = _resolve(change.Key); setting.BindSavedState(change.Before, change.After);
+            var current = setting.Read(); var preview = new OptimizationPreview(change, current, setting.Describe(current));
             try
             {
-                var restore = setting.PrepareRestore(current, c.Before, c.After);
+                var restore = setting.PrepareRestore(current, change.Before, change.After);
                 return preview with { PreparedRestore = restore, PreparedRestoreText = setting.Describe(restore) };
             }
             catch (Exception ex) when (Recoverable(ex)) { return preview with { RestoreConflict = ex.Message }; }
