@@ -63,7 +63,7 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             AvailableValueCount = U32(available.DangerousGetHandle(), 4),
             SettingType = U32(available.DangerousGetHandle(), 8),
             DefaultValue = U32(available.DangerousGetHandle(), 12),
-            AvailableValues = availableStatus == 0 ? Enumerable.Range(0, (int)Math.Min(availableCount, 100)).Select(i => U32(available.DangerousGetHandle(), 4112 + SettingIdOffset * i)).ToArray() : Array.Empty<uint>()
+            AvailableValues = availableStatus == 0 ? Enumerable.Range(0, (int)Math.Min(availableCount, 100)).Select(i => U32(available.DangerousGetHandle(), 4112 + 4100 * i)).ToArray() : Array.Empty<uint>()
         };
 
         object Read(IntPtr profile)
@@ -82,7 +82,7 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
                 SettingType = U32(ptr, 4104),
                 SettingLocation = U32(ptr, 4108),
                 CurrentPredefined = U32(ptr, 4112),
-                PredefinedValid = U32(ptr, ProfileSize),
+                PredefinedValid = U32(ptr, 4116),
                 PredefinedValue = U32(ptr, 4120),
                 CurrentValue = U32(ptr, CurrentValueOffset)
             };
@@ -215,9 +215,8 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             if (status == -160) return new(profileName, profileLocation, NvidiaDrsSetting.SettingId, 0, 3, true, false, null, 0, false);
             Check(status, "read power management");
             var ptr = setting.DangerousGetHandle();
-            // The offset equal to ProfileSize, 4116, is reused here as a field position inside the
-            // setting buffer, not as a profile size.
-            bool predefinedExists = Marshal.ReadInt32(ptr, ProfileSize) != 0;
+            // Offset 4116 of the setting buffer holds the flag saying whether a predefined value exists.
+            bool predefinedExists = Marshal.ReadInt32(ptr, 4116) != 0;
             return new(profileName, profileLocation, U32(ptr, SettingIdOffset), U32(ptr, 4104), U32(ptr, 4108), U32(ptr, 4112) != 0, predefinedExists, predefinedExists ? U32(ptr, 4120) : null, U32(ptr, CurrentValueOffset), true);
         }
         public void Dispose() => Api.Destroy(Handle);
