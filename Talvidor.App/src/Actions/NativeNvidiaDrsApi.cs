@@ -207,17 +207,17 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
             using var name = Buffer(ProfileSize);
             Check(Api.ProfileInfo(Handle, Profile, name.DangerousGetHandle()), "read base profile identity");
             var profileName = Marshal.PtrToStringUni(name.DangerousGetHandle() + 4, 2048)?.TrimEnd('\0') ?? "";
-            uint profileLocation = unchecked((uint)Marshal.ReadInt32(name.DangerousGetHandle(), 4104));
+            uint profilePredefined = unchecked((uint)Marshal.ReadInt32(name.DangerousGetHandle(), 4104));
             using var setting = Buffer(SettingSize);
             int status = Api.GetSetting(Handle, Profile, NvidiaDrsSetting.SettingId, setting.DangerousGetHandle());
             // Status -160 is treated as an absent setting and yields a placeholder with Exists
             // false and location 3 instead of throwing.
-            if (status == -160) return new(profileName, profileLocation, NvidiaDrsSetting.SettingId, 0, 3, true, false, null, 0, false);
+            if (status == -160) return new(profileName, profilePredefined, NvidiaDrsSetting.SettingId, 0, 3, true, false, null, 0, false);
             Check(status, "read power management");
             var ptr = setting.DangerousGetHandle();
             // Offset 4116 of the setting buffer holds the flag saying whether a predefined value exists.
             bool predefinedExists = Marshal.ReadInt32(ptr, 4116) != 0;
-            return new(profileName, profileLocation, U32(ptr, SettingIdOffset), U32(ptr, 4104), U32(ptr, 4108), U32(ptr, 4112) != 0, predefinedExists, predefinedExists ? U32(ptr, 4120) : null, U32(ptr, CurrentValueOffset), true);
+            return new(profileName, profilePredefined, U32(ptr, SettingIdOffset), U32(ptr, 4104), U32(ptr, 4108), U32(ptr, 4112) != 0, predefinedExists, predefinedExists ? U32(ptr, 4120) : null, U32(ptr, CurrentValueOffset), true);
         }
         public void Dispose() => Api.Destroy(Handle);
     }
