@@ -20,21 +20,21 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
 
     public NvidiaDrsValue Read()
     {
-        using var s = new Session(Driver.Value);
-        return s.Read();
+        using var session = new Session(Driver.Value);
+        return session.Read();
     }
 
     public NvidiaDrsValue Preview(NvidiaDrsValue expected, uint value)
     {
-        using var s = new Session(Driver.Value);
+        using var session = new Session(Driver.Value);
         // Preview never calls Save, so the prepared value exists only in this session and is
         // discarded when the session is destroyed.
-        if (s.Read() != expected) throw new InvalidOperationException("NVIDIA profile changed before target preparation.");
-        using var b = Buffer(SettingSize);
-        Marshal.WriteInt32(b.DangerousGetHandle(), SettingIdOffset, unchecked((int)NvidiaDrsSetting.SettingId));
-        Marshal.WriteInt32(b.DangerousGetHandle(), CurrentValueOffset, unchecked((int)value));
-        Check(s.Api.SetSetting(s.Handle, s.Profile, b.DangerousGetHandle()), "prepare power-management target in an unsaved session");
-        var current = s.Read();
+        if (session.Read() != expected) throw new InvalidOperationException("NVIDIA profile changed before target preparation.");
+        using var setting = Buffer(SettingSize);
+        Marshal.WriteInt32(setting.DangerousGetHandle(), SettingIdOffset, unchecked((int)NvidiaDrsSetting.SettingId));
+        Marshal.WriteInt32(setting.DangerousGetHandle(), CurrentValueOffset, unchecked((int)value));
+        Check(session.Api.SetSetting(session.Handle, session.Profile, setting.DangerousGetHandle()), "prepare power-management target in an unsaved session");
+        var current = session.Read();
         // The driver's read-back must match exactly, otherwise the preview is rejected rather than
         // reporting a value the driver did not accept.
         if (!current.Exists || current.Location != 0 || current.CurrentPredefined || current.CurrentValue != value)
@@ -44,18 +44,18 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
 
     internal object ReadDiagnostics()
     {
-        using var s = new Session(Driver.Value);
+        using var session = new Session(Driver.Value);
         // The result of each diagnostic call is recorded as a status rather than checked, so a
         // partial failure still returns a report.
         using var available = Buffer(414112);
         // The count is passed in as capacity and overwritten with the driver's count; reads are
         // still clamped to 100 entries below.
         uint availableCount = 100;
-        int availableStatus = s.Api.AvailableValues(NvidiaDrsSetting.SettingId, ref availableCount, available.DangerousGetHandle());
-        int globalStatus = s.Api.CurrentGlobal(s.Handle, out var global);
+        int availableStatus = session.Api.AvailableValues(NvidiaDrsSetting.SettingId, ref availableCount, available.DangerousGetHandle());
+        int globalStatus = session.Api.CurrentGlobal(session.Handle, out var global);
         return new
         {
-            Base = Read(s.Profile),
+            Base = Read(session.Profile),
             GlobalStatus = globalStatus,
             Global = globalStatus == 0 ? Read(global) : null,
             AvailableStatus = availableStatus,
@@ -69,9 +69,9 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
         object Read(IntPtr profile)
         {
             using var name = Buffer(ProfileSize);
-            int profileStatus = s.Api.ProfileInfo(s.Handle, profile, name.DangerousGetHandle());
+            int profileStatus = session.Api.ProfileInfo(session.Handle, profile, name.DangerousGetHandle());
             using var setting = Buffer(SettingSize);
-            int settingStatus = s.Api.GetSetting(s.Handle, profile, NvidiaDrsSetting.SettingId, setting.DangerousGetHandle());
+            int settingStatus = session.Api.GetSetting(session.Handle, profile, NvidiaDrsSetting.SettingId, setting.DangerousGetHandle());
             var ptr = setting.DangerousGetHandle();
             return new
             {
@@ -112,10 +112,10 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
         // any other desired state removes the override instead.
         if (desired.Exists && desired.Location == 0 && !desired.CurrentPredefined)
         {
-            using var b = Buffer(SettingSize);
-            Marshal.WriteInt32(b.DangerousGetHandle(), SettingIdOffset, unchecked((int)NvidiaDrsSetting.SettingId));
-            Marshal.WriteInt32(b.DangerousGetHandle(), CurrentValueOffset, unchecked((int)desired.CurrentValue));
-            Check(session.Api.SetSetting(session.Handle, session.Profile, b.DangerousGetHandle()), "set power management");
+            using var setting = Buffer(SettingSize);
+            Marshal.WriteInt32(setting.DangerousGetHandle(), SettingIdOffset, unchecked((int)NvidiaDrsSetting.SettingId));
+            Marshal.WriteInt32(setting.DangerousGetHandle(), CurrentValueOffset, unchecked((int)desired.CurrentValue));
+            Check(session.Api.SetSetting(session.Handle, session.Profile, setting.DangerousGetHandle()), "set power management");
         }
         else Check(session.Api.DeleteSetting(session.Handle, session.Profile, NvidiaDrsSetting.SettingId), "remove power-management override");
         // Nothing reaches the driver store until Save succeeds; a failed set or delete leaves the
@@ -131,19 +131,19 @@ internal sealed class NativeNvidiaDrsApi : INvidiaDrsApi
         // reaching the cap throws below.
         for (uint index = 0; index < 4096; index++)
         {
-            using var b = Buffer(SettingSize);
+            using var setting = Buffer(SettingSize);
             uint count = 1;
-            int s = session.Api.EnumSettings(session.Handle, session.Profile, index, ref count, b.DangerousGetHandle());
+            int status = session.Api.EnumSettings(session.Handle, session.Profile, index, ref count, setting.DangerousGetHandle());
             // Status -7 or a zero count ends enumeration normally; any other non-zero status
             // throws in the next check.
-            if (s == -7 || (s == 0 && count == 0)) return capture;
-            Check(s, "enumerate base-profile settings for verification");
+            if (status == -7 || (status == 0 && count == 0)) return capture;
+            Check(status, "enumerate base-profile settings for verification");
             if (count != 1) throw new InvalidOperationException("Unexpected NVIDIA setting enumeration count.");
             var bytes = new byte[SettingSize];
-            Marshal.Copy(b.DangerousGetHandle(), bytes, 0, bytes.Length);
+            Marshal.Copy(setting.DangerousGetHandle(), bytes, 0, bytes.Length);
             // Each setting is keyed by its identifier and stored as the Base64 of its full 12320
             // raw bytes; a repeated identifier aborts the capture.
-            if (!capture.TryAdd(U32(b.DangerousGetHandle(), SettingIdOffset), Convert.ToBase64String(bytes)))
+            if (!capture.TryAdd(U32(setting.DangerousGetHandle(), SettingIdOffset), Convert.ToBase64String(bytes)))
                 throw new InvalidOperationException("Duplicate NVIDIA base-profile setting identity.");
         }
         throw new InvalidOperationException("NVIDIA profile exceeds the bounded verification limit.");
