@@ -42,7 +42,7 @@ internal sealed class NvidiaDrsSetting : IOptimizationSetting
     /// The binding is taken before and after the driver read, so a device or driver swap during
     /// capture fails instead of pairing a value with the wrong identity.
     /// </summary>
-    public string Read() { string b=binding(); var v=api.Read(); Validate(v); if(binding()!=b) throw new InvalidOperationException("NVIDIA device or driver identity changed during capture."); return Serialize(new(1,Key,b,v)); }
+    public string Read() { string identity=binding(); var value=api.Read(); Validate(value); if(binding()!=identity) throw new InvalidOperationException("NVIDIA device or driver identity changed during capture."); return Serialize(new(1,Key,identity,value)); }
     internal string Target(string before)
     {
         // If the setting already exists with the desired value, the original text comes back
@@ -89,7 +89,7 @@ internal sealed class NvidiaDrsSetting : IOptimizationSetting
         // Snapshots are Base64 encoded so the JSON travels as single arguments without quoting
         // problems; the helper is this same executable started elevated through the shell verb.
         var psi=new ProcessStartInfo(Environment.ProcessPath??throw new InvalidOperationException("App path unavailable.")){UseShellExecute=true,Verb="runas"}; psi.ArgumentList.Add("--set-nvidia-power"); psi.ArgumentList.Add(Convert.ToBase64String(Encoding.UTF8.GetBytes(expected))); psi.ArgumentList.Add(Convert.ToBase64String(Encoding.UTF8.GetBytes(desired)));
-        try { using var p=Process.Start(psi)??throw new InvalidOperationException("NVIDIA settings helper did not start."); p.WaitForExit(); if(p.ExitCode!=0) throw new InvalidOperationException("NVIDIA settings helper could not verify the operation. Saved original retained in Activity."); }
+        try { using var process=Process.Start(psi)??throw new InvalidOperationException("NVIDIA settings helper did not start."); process.WaitForExit(); if(process.ExitCode!=0) throw new InvalidOperationException("NVIDIA settings helper could not verify the operation. Saved original retained in Activity."); }
         catch(System.ComponentModel.Win32Exception w) when(w.NativeErrorCode==1223) { throw new InvalidOperationException("NVIDIA settings permission was cancelled. Saved original retained.",w); }
     }
     internal NvidiaDrsSnapshot Parse(string text)

@@ -118,7 +118,7 @@ internal static class NetworkHelperProcess
         var psi = new ProcessStartInfo(Environment.ProcessPath ?? throw new InvalidOperationException("App path unavailable.")) { UseShellExecute = true, Verb = "runas" };
         psi.ArgumentList.Add(flag); psi.ArgumentList.Add(key);
         psi.ArgumentList.Add(Convert.ToBase64String(Encoding.UTF8.GetBytes(expected))); psi.ArgumentList.Add(Convert.ToBase64String(Encoding.UTF8.GetBytes(value)));
-        try { using var p = Process.Start(psi) ?? throw new InvalidOperationException(name + " helper did not start."); p.WaitForExit(); if (p.ExitCode != 0) throw new InvalidOperationException(name + " helper could not verify the operation. Saved original retained in Activity."); }
+        try { using var process = Process.Start(psi) ?? throw new InvalidOperationException(name + " helper did not start."); process.WaitForExit(); if (process.ExitCode != 0) throw new InvalidOperationException(name + " helper could not verify the operation. Saved original retained in Activity."); }
         catch (System.ComponentModel.Win32Exception w) when (w.NativeErrorCode == 1223) { throw new InvalidOperationException(name + " permission was cancelled. Saved original retained.", w); }
     }
 

@@ -46,7 +46,7 @@ sealed class PowerSetting:IOptimizationSetting
  /// The GUID is parsed before the expected check, so a malformed target fails without reading or
  /// changing anything.
  /// </summary>
- public void Write(string expected,string value){Guid scheme=Guid.Parse(value);if(Read()!=expected)throw new InvalidOperationException("Power plan changed before write.");uint e=PowerSetActiveScheme(0,ref scheme);if(e!=0)throw new System.ComponentModel.Win32Exception(unchecked((int)e));}
+ public void Write(string expected,string value){Guid scheme=Guid.Parse(value);if(Read()!=expected)throw new InvalidOperationException("Power plan changed before write.");uint result=PowerSetActiveScheme(0,ref scheme);if(result!=0)throw new System.ComponentModel.Win32Exception(unchecked((int)result));}
  internal static bool OnAcPower=>System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus==System.Windows.Forms.PowerLineStatus.Online;
 }
 
