@@ -71,12 +71,12 @@ internal static class SteamVideoConfigSelection
             throw new InvalidDataException("Steam's profile inventory exceeds the supported scan limit. Files were kept.");
         // Non-numeric folders are ignored rather than counted, so a stray folder does not block
         // selection; only one canonical profile may remain.
-        var profile = profiles.Where(path => CanonicalProfile(Path.GetFileName(path))).ToArray();
-        if (profile.Length != 1)
-            throw new InvalidOperationException(profile.Length == 0
+        var canonical = profiles.Where(path => CanonicalProfile(Path.GetFileName(path))).ToArray();
+        if (canonical.Length != 1)
+            throw new InvalidOperationException(canonical.Length == 0
                 ? "No unique supported Steam profile was found. Existing files were kept."
                 : "Multiple Steam profiles were found. TALVIDOR cannot select the active account safely; existing files were kept.");
-        string candidate = profile[0];
+        string candidate = canonical[0];
         RejectCloud(candidate);
         if (!Check(candidate, directory: true)) throw Missing();
 
