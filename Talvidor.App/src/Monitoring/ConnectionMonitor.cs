@@ -42,11 +42,7 @@ public sealed class ConnectionMonitor : ObservableObject, IDisposable
     public bool IsOnline => _state is ConnectionState.Online or ConnectionState.Attention;
 
     public bool LatencyHigh => LatencyMs is >= 100;   // gamers can feel 100+ms
-    /// <summary>
-    /// The jitter threshold reuses StatsWindow, so the limit is 30 ms and changing the window size
-    /// also moves this threshold.
-    /// </summary>
-    public bool JitterHigh => JitterMs is >= StatsWindow;
+    public bool JitterHigh => JitterMs is >= 30;
     public bool LossHigh => LossPercent is >= 5;
 
     public string LatencyText => Display.Number(LatencyMs);
